@@ -1,0 +1,5 @@
+using Avalonia.Controls;
+
+namespace PhotoCleaner.Avalonia.Views;
+
+public partial class DirectorySelectionView : UserControl;

@@ -1,0 +1,74 @@
+/*
+ * Drag events over the drop zone set or clear the view model's highlight flag, and each new data
+ * context marks the last result seen and copies its split columns into the progress grid,
+ * repeating the copy whenever that property changes.
+ */
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Controls;
+using PhotoCleaner.Avalonia.ViewModels;
+using System;
+using System.Linq;
+
+namespace PhotoCleaner.Avalonia.Views
+{
+    public partial class ImportView : UserControl
+    {
+        public ImportView()
+        {
+            InitializeComponent();
+
+            // Attached after InitializeComponent, which sets ImportDropZone from the markup.
+            ImportDropZone.AddHandler(DragDrop.DragEnterEvent, DropZone_DragEnter);
+            ImportDropZone.AddHandler(DragDrop.DragLeaveEvent, DropZone_DragLeave);
+            ImportDropZone.AddHandler(DragDrop.DropEvent, DropZone_Drop);
+            
+            DataContextChanged += (_, __) =>
+            {
+                if (DataContext is ImportViewModel vm)
+                {
+                    vm.MarkResultSeen();
+                    // Copied now, since the model may already hold columns before it raises any
+                    // change.
+                    SplitBarGrid.ColumnDefinitions = vm.SplitColumns;
+                    
+                    vm.PropertyChanged += (_, e) => 
+                    {
+                        if (e.PropertyName == nameof(vm.SplitColumns))
+                        {
+                            SplitBarGrid.ColumnDefinitions = vm.SplitColumns;
+                        }
+                    };
+                }
+            };
+        }
+
+        private void DropZone_DragEnter(object? sender, DragEventArgs e)
+        {
+            // Only drags carrying files turn the highlight on.
+            if (DataContext is ImportViewModel vm && e.Data.Contains(DataFormats.Files))
+            {
+                vm.IsDropZoneHot = true;
+            }
+        }
+
+        private void DropZone_DragLeave(object? sender, DragEventArgs e)
+        {
+            if (DataContext is ImportViewModel vm)
+            {
+                // Cleared whatever was dragged, so a non-file drag leaves it off too.
+                vm.IsDropZoneHot = false;
+            }
+        }
+
+        private void DropZone_Drop(object? sender, DragEventArgs e)
+        {
+            if (DataContext is ImportViewModel vm)
+            {
+                // Dropping ends the drag, so the highlight clears here just as it does on leave.
+                vm.IsDropZoneHot = false;
+            }
+        }
+    }
+}
