@@ -33,7 +33,7 @@ public interface ILibraryContentService
     /// fromUtc and toUtc are both nullable; CountEntries takes the same three arguments, so a list
     /// and its count for one range are requested with identical values.
     /// </summary>
-    IReadOnlyList<LibraryContentEntry> GetEntries(string libraryDirectoryPath, DateTime? fromUtc, DateTime? toUtc);
+    IReadOnlyList<LibraryContentEntry> GetEntries(string libraryDirectoryPath, DateTime? fromUtc = null, DateTime? toUtc = null);
 
     int CountEntries(string libraryDirectoryPath, DateTime? fromUtc, DateTime? toUtc);
 
@@ -96,10 +96,10 @@ public interface ILibraryContentService
     /// <summary>
     /// Regenerates missing or stale thumbnails for the library's indexed entries.
     /// </summary>
-    Task<int> RepairThumbnailsAsync(string libraryDirectoryPath, CancellationToken cancellationToken);
+    Task<int> RepairThumbnailsAsync(string libraryDirectoryPath, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Prunes index entries whose files are missing on disk.
     /// </summary>
-    Task<int> PruneMissingEntriesAsync(string libraryDirectoryPath, CancellationToken cancellationToken);
+    Task<int> PruneMissingEntriesAsync(string libraryDirectoryPath, CancellationToken cancellationToken = default);
 }

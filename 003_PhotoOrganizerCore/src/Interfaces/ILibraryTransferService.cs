@@ -14,5 +14,5 @@ public interface ILibraryTransferService
     Task<LibraryTransferResult> CopyToLibraryAsync(
         IReadOnlyList<string> sourceFilePaths,
         string targetLibraryPath,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 }

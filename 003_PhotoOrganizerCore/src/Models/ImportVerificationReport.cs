@@ -23,7 +23,7 @@ public sealed record ImportVerificationIssue
 
     /// <summary>True for real errors, false for informational findings.</summary>
     public bool IsError => Type is
-        ImportVerificationIssueType.Missing or
+        ImportVerificationIssueType.MissingFromLibrary or
         ImportVerificationIssueType.SizeMismatch or
         ImportVerificationIssueType.ChecksumMismatch or
         ImportVerificationIssueType.ReadError;

@@ -8,20 +8,7 @@ using MessagePack;
 namespace PhotoOrganizer.Core.Models;
 
 /// <summary>
-/// How a library's photos are laid out under its root directory.
-/// </summary>
-public enum LibraryLayout
-{
-    /// <summary>Photos are grouped by location first, then by date. This is the default.</summary>
-    LocationFirst = 0,
-
-    /// <summary>Year folders come first, then files are partitioned into location subfolders
-    /// (<c>YearYYYY/&lt;location&gt;/yyyyMMdd/filename</c>).</summary>
-    YearFirst = 1
-}
-
-/// <summary>
-/// Layout has no initializer, so a new entry gets enum value 0, LocationFirst.
+/// Layout has no initializer, so a new entry gets enum value 0, ByDate.
 /// </summary>
 [MessagePackObject]
 public class LibraryEntry
@@ -47,7 +34,7 @@ public class LibraryEntry
     public DateTime LastUsedUtc { get; set; } = DateTime.UtcNow;
 
     /// <summary>
-    /// Directory layout of this library. Defaults to <see cref="LibraryLayout.LocationFirst"/>.
+    /// Directory layout of this library. Defaults to <see cref="LibraryLayout.ByDate"/>.
     /// </summary>
     [Key(4)]
     public LibraryLayout Layout { get; set; }

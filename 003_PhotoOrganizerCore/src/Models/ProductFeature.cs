@@ -26,4 +26,7 @@ public enum ProductFeature
     SmartDetection,
     ProMediaFormats,
     CrossMachineLibraryAccess,
+    PhotoEditingWatermarkRemoval,
+    AutomationRules,
+    MultiplePoolLibraries,
 }

@@ -201,10 +201,8 @@ public class CleanProcessor : ICleanProcessor
             _featureGateService?.Check(ProductFeature.OrganizeQuota, totalPhotosOrganized.ToString());
         }
         // Byte-for-byte verification on a destination organize is a Pro feature.
-        if (verificationLevel != CopyVerificationLevel.None)
+        if (verificationLevel == CopyVerificationLevel.Full)
         {
-            // Any level other than None counts as byte-for-byte verification for the gate,
-            // whatever the specific level is.
             _featureGateService?.Check(ProductFeature.ByteForByteVerification, "true");
         }
 

@@ -76,7 +76,7 @@ public sealed class EngagementApiService : IEngagementApiService
             var os = ResolveOsDescription();
             var fraudState = _fraudDetectionService.GetFraudDetectionState();
             var totalPhotos = _statisticsService.GetTotalPhotosProcessed();     // Primary counter
-            var registryBackupPhotos = _statisticsBackupService.LoadBackupStatistics().photosDeleted;  // Backup/reference
+            var registryBackupPhotos = _statisticsBackupService.LoadBackupStatistics().TotalPhotos;  // Backup/reference
 
             // Keep registry backup fresher when current stats exceed backup and no fraud is detected.
             if (!fraudState.FraudDetected && totalPhotos > (registryBackupPhotos ?? 0))

@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.IO;
 using PhotoOrganizer.Core.Interfaces;
+using PhotoOrganizer.Core.Models;
 
 namespace PhotoOrganizer.Core.Services;
 

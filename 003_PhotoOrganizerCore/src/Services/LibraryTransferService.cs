@@ -142,7 +142,7 @@ public class LibraryTransferService : ILibraryTransferService
         {
             if (isChangeLayout)
             {
-                OrganizationResult poolResult = await _directoryOrganizer.OrganizeMediaPoolAsync(
+                VirtualDirectory poolResult = await _directoryOrganizer.OrganizeMediaPoolAsync(
                     photosToProcess,
                     history,
                     cancellationToken);

@@ -141,7 +141,7 @@ public sealed class LocalHistoryMigrationService : ILocalHistoryMigrationService
                     scannedAtUtc = DateTime.UtcNow;
                 }
 
-                _rootPcdtFileService.Write(nextMarkerFilePath, PcdtFileKind.ScanMarker, new LibraryIndexScanMarker
+                _rootPcdtFileService.Write(nextMarkerFilePath, RootPcdtFileConstants.FileType.LibraryIndexScan, new LibraryIndexScanMarker
                 {
                     ScannedAtUtc = scannedAtUtc
                 });

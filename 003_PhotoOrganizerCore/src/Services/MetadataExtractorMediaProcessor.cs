@@ -184,7 +184,7 @@ public sealed class MetadataExtractorMediaProcessor : IMediaProcessor
                 var mediaType = GetMediaType(filePath) ?? MediaType.Photo;
 
                 var mediaFile = new MediaFile(
-                    filePath: filePath,
+                    sourcePath: filePath,
                     fileName: Path.GetFileName(filePath),
                     dateTaken: dateTaken,
                     mediaType: mediaType

@@ -60,7 +60,7 @@ public sealed class StatisticsBackupService : IStatisticsBackupService
     /// <summary>
     /// Load backup statistics from registry
     /// </summary>
-    public (long? totalPhotos, string? machineGuid, DateTime? timestamp, bool registryKeyDeleted) LoadBackupStatistics()
+    public (long? TotalPhotos, string? MachineGuid, DateTime? LastUpdated, bool RegistryKeyDeleted) LoadBackupStatistics()
     {
         try
         {

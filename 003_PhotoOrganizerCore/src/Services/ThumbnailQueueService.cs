@@ -303,7 +303,7 @@ public sealed class ThumbnailQueueService : IThumbnailQueue, IDisposable
 
             try
             {
-                var queue = _pcdtFileService.Read<ThumbnailQueueData>(file.Path, PcdtFormat.ThumbnailQueue);
+                var queue = _pcdtFileService.Read<ThumbnailQueueData>(file.Path, RootPcdtFileConstants.FileType.ThumbnailQueue);
 
                 foreach (var mediaPath in queue?.MediaPaths ?? new List<string>())
                 {
@@ -563,7 +563,7 @@ public sealed class ThumbnailQueueService : IThumbnailQueue, IDisposable
                 // Writing to a .tmp sibling and then moving it over the target keeps a crash from
                 // leaving a half-written file under the chunk's real name.
                 var tempPath = path + ".tmp";
-                _pcdtFileService.Write(tempPath, PcdtFormat.ThumbnailQueue, new ThumbnailQueueData { MediaPaths = paths });
+                _pcdtFileService.Write(tempPath, RootPcdtFileConstants.FileType.ThumbnailQueue, new ThumbnailQueueData { MediaPaths = paths });
                 File.Move(tempPath, path, overwrite: true);
             }
 

@@ -69,7 +69,7 @@ public class UserDataService : IUserDataService
             {
                 foundPath = _userDataFilePath;
                 // The current file is read with the session format.
-                userData = await _pcdtFileService.ReadAsync<UserData>(foundPath, PcdtFormat.UserSession);
+                userData = await _pcdtFileService.ReadAsync<UserData>(foundPath, RootPcdtFileConstants.FileType.UserSession);
             }
             else
             {
@@ -134,7 +134,7 @@ public class UserDataService : IUserDataService
             userData.LastUpdated = DateTime.UtcNow;
             
             // Write to file
-            await _pcdtFileService.WriteAsync(_userDataFilePath, PcdtFormat.UserSession, userData);
+            await _pcdtFileService.WriteAsync(_userDataFilePath, RootPcdtFileConstants.FileType.UserSession, userData);
             
             _logger.LogInformation("User data saved successfully to {FilePath}", _userDataFilePath);
         }
@@ -208,7 +208,7 @@ public class UserDataService : IUserDataService
             // Written before the legacy file is deleted. If the write fails, the legacy file stays
             // and is read again later. If only the delete fails, the current file already exists
             // and is preferred from then on.
-            await _pcdtFileService.WriteAsync(_userDataFilePath, PcdtFormat.UserSession, userData);
+            await _pcdtFileService.WriteAsync(_userDataFilePath, RootPcdtFileConstants.FileType.UserSession, userData);
             File.Delete(legacyPath);
 
             _logger.LogInformation(

@@ -11,7 +11,7 @@ namespace PhotoCleaner.Shared.Configuration;
 /// </summary>
 public class UrlResolutionException : Exception
 {
-    public string UrlTemplate { get; }
+    public string? UrlTemplate { get; }
     /// <summary>
     /// UrlResolver lists entries with their braces, such as {CODE}, while ClientUrlResolver lists
     /// bare names such as CODE. This property and UrlTemplate stay null when the shorter
