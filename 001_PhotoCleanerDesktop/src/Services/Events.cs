@@ -21,7 +21,7 @@ public sealed record LibraryDto(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("path")] string Path,
     [property: JsonPropertyName("isDefault")] bool IsDefault,
-    [property: JsonPropertyName("layout")] string Layout = LayoutByDate)
+    [property: JsonPropertyName("layout")] string Layout = "byDate")
 {
     // Valeurs exposées en JSON, conformes à la spec (« byDate » | « pool »).
     // « flat » est accepté en entrée (clients existants) et normalisé en pool.
@@ -38,12 +38,12 @@ public sealed record LibraryDto(
 
     /// <summary>
     /// Matching ignores case: "pool" or "flat" gives Pool, while anything else, including null or
-    /// an unknown string, gives ByYearMonth; so "FLAT" comes back out of ToWire as "pool".
+    /// an unknown string, gives ByDate; so "FLAT" comes back out of ToWire as "pool".
     /// </summary>
     public static LibraryLayout FromWire(string? layout) => string.Equals(
         layout, LayoutPool, System.StringComparison.OrdinalIgnoreCase)
         || string.Equals(layout, LayoutPoolLegacy, System.StringComparison.OrdinalIgnoreCase)
-            ? LibraryLayout.Pool : LibraryLayout.ByYearMonth;
+            ? LibraryLayout.Pool : LibraryLayout.ByDate;
 }
 
 /// <summary>Demande du dossier racine d'une bibliothèque mobile pour un appareil.</summary>
