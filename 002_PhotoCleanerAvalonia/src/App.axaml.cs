@@ -271,7 +271,7 @@ public partial class App : Application
     /// resolve, so a registration may refer to a service registered further down, as
     /// IHistoryService does with HistoryService.
     /// </summary>
-    private static void ConfigureServices(IServiceCollection services)
+    internal static void ConfigureServices(IServiceCollection services)
     {
         // Configuration
         var configuration = new ConfigurationBuilder()

@@ -5,6 +5,7 @@
  */
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Threading;
 using PhotoCleaner.Avalonia.ViewModels;
 using PhotoCleaner.Avalonia.Views;
@@ -13,11 +14,33 @@ namespace PhotoCleaner.Avalonia;
 
 public partial class MainWindow : Window
 {
-    public MainWindow(MainViewModel vm)
+    private WindowState? _preSlideshowState;
+    private Control? _preSlideshowFocus;
+
+    public MainWindow()
     {
         InitializeComponent();
+        AddPageTemplates();
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is MainViewModel vm)
+                Attach(vm);
+        };
+    }
 
+    public MainWindow(MainViewModel vm) : this()
+    {
 		DataContext = vm;
+    }
+
+    private void Attach(MainViewModel vm)
+    {
+		UpdateMainScrollMode(vm);
+		// Navigation records the page's offset and asks for it back when returning to a page;
+		// the restore is posted so it lands after the posted page switch below resets it.
+		vm.Navigation.ScrollOffsetProvider = () => MainScroll.Offset.Y;
+		vm.Navigation.ScrollRestoreRequested += y =>
+			Dispatcher.UIThread.Post(() => MainScroll.Offset = new Vector(0, y), DispatcherPriority.Background);
 
 		vm.PropertyChanged += (s, e) =>
 		{
@@ -57,6 +80,37 @@ public partial class MainWindow : Window
 				_preSlideshowFocus = null;
 			}
 		};
+	}
+
+	/// <summary>
+	/// The library page scrolls its own grid, so the window's scroller stays still there.
+	/// </summary>
+	private void UpdateMainScrollMode(MainViewModel vm)
+	{
+		MainScroll.VerticalScrollBarVisibility = vm.CurrentViewModel is LibraryViewModel
+			? global::Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled
+			: global::Avalonia.Controls.Primitives.ScrollBarVisibility.Auto;
+	}
+
+	/// <summary>One template per page view model, each built by its ViewTemplates builder.</summary>
+	private void AddPageTemplates()
+	{
+		DataTemplates.Add(new FuncDataTemplate<HomeViewModel>((_, _) => ViewTemplates.BuildHome()));
+		DataTemplates.Add(new FuncDataTemplate<DirectorySelectionViewModel>((_, _) => ViewTemplates.BuildDirectorySelection()));
+		DataTemplates.Add(new FuncDataTemplate<ImportViewModel>((_, _) => ViewTemplates.BuildImport()));
+		DataTemplates.Add(new FuncDataTemplate<LibraryViewModel>((_, _) => ViewTemplates.BuildLibrary()));
+		DataTemplates.Add(new FuncDataTemplate<RecentSyncViewModel>((_, _) => ViewTemplates.BuildRecentSync()));
+		DataTemplates.Add(new FuncDataTemplate<SummaryReportViewModel>((_, _) => ViewTemplates.BuildSummaryReport()));
+		DataTemplates.Add(new FuncDataTemplate<HistoryViewModel>((_, _) => ViewTemplates.BuildHistory()));
+		DataTemplates.Add(new FuncDataTemplate<DirectoryStatisticsViewModel>((_, _) => ViewTemplates.BuildDirectoryStatistics()));
+		DataTemplates.Add(new FuncDataTemplate<AboutViewModel>((_, _) => ViewTemplates.BuildAbout()));
+		DataTemplates.Add(new FuncDataTemplate<SettingsViewModel>((_, _) => ViewTemplates.BuildSettings()));
+		DataTemplates.Add(new FuncDataTemplate<ShareViewModel>((_, _) => ViewTemplates.BuildShare()));
+		DataTemplates.Add(new FuncDataTemplate<MessagesViewModel>((_, _) => ViewTemplates.BuildMessages()));
+		DataTemplates.Add(new FuncDataTemplate<MobileReceiveViewModel>((_, _) => ViewTemplates.BuildMobileReceive()));
+		DataTemplates.Add(new FuncDataTemplate<MobileComingSoonViewModel>((_, _) => ViewTemplates.BuildMobileComingSoon()));
+		DataTemplates.Add(new FuncDataTemplate<AgentDownloadViewModel>((_, _) => ViewTemplates.BuildAgentDownload()));
+		DataTemplates.Add(new FuncDataTemplate<AgentInstalledViewModel>((_, _) => ViewTemplates.BuildAgentInstalled()));
 	}
 
 	private static class ViewTemplates

@@ -300,7 +300,7 @@ namespace PhotoCleaner.Avalonia.Controls
             public static Player Build(byte[] json)
             {
                 // Owned by the Player once it is built; disposed here if building throws.
-                var resources = new DataUriResourceProvider(decodeBuffers: false);
+                var resources = new DataUriResourceProvider(preDecode: false);
                 try
                 {
                     using var builder = Lottie.CreateBuilder();

@@ -108,7 +108,7 @@ public static class ImportFileClassifier
             {
                 // Thumbnails follow input order, not the sorted order below; a null result takes
                 // no slot, so a later image is tried instead.
-                var thumb = ReceivedPhotoItem.CreateThumbnail(filePath);
+                var thumb = ReceivedPhotoItem.CreateThumbnail(filePath, null);
                 if (thumb != null)
                     thumbnails.Add(thumb);
             }

@@ -7,7 +7,6 @@
  */
 using PhotoCleaner.Avalonia.Models;
 using PhotoOrganizer.Core.Interfaces;
-using PhotoCleaner.Avalonia.Localization;
 using PhotoOrganizer.Core.Models;
 using PhotoOrganizer.Core.Options;
 using Microsoft.Extensions.Logging;
@@ -113,7 +112,7 @@ public class MessagesApiService : IMessagesApiService
         return new AppMessage
         {
             Id = string.IsNullOrWhiteSpace(dto.Id) ? Guid.NewGuid().ToString("N") : dto.Id,
-            Source = MessageSource.Server,
+            Source = MessageSource.Online,
             Kind = ParseKind(dto.Kind),
             Title = dto.Title?.Trim() ?? string.Empty,
             Body = dto.Body?.Trim() ?? string.Empty,
@@ -123,7 +122,7 @@ public class MessagesApiService : IMessagesApiService
     }
 
     /// <summary>
-    /// Matching ignores case, so "SYNC" maps to Sync; null or unknown kinds map to General.
+    /// Matching ignores case, so "SYNC" maps to Sync; null or unknown kinds map to Generic.
     /// </summary>
     private static MessageKind ParseKind(string? kind) => kind?.ToLowerInvariant() switch
     {
@@ -134,6 +133,6 @@ public class MessagesApiService : IMessagesApiService
         "organize" => MessageKind.Organize,
         "trial" => MessageKind.Trial,
         "import" => MessageKind.Import,
-        _ => MessageKind.General
+        _ => MessageKind.Generic
     };
 }

@@ -92,10 +92,10 @@ public static class VideoThumbnailExtractor
         // fall back to the GDI extraction below.
         var pargb = ThumbnailProviders.ShellThumbnailProvider.TryExtractPArgb32(filePath, (uint)Math.Max(1, width));
         // An empty pixel array is treated like no result, so the GDI path still gets a chance.
-        if (pargb is not null && pargb.Value.BgraPixels.Length > 0)
+        if (pargb is not null && pargb.Value.Pixels.Length > 0)
         {
             var fromPargb = PixelsToBitmap(pargb.Value.Width, pargb.Value.Height,
-                pargb.Value.HasAlpha, pargb.Value.BgraPixels);
+                pargb.Value.Premultiplied, pargb.Value.Pixels);
             // If wrapping the pixels throws, PixelsToBitmap returns null and the GDI path runs
             // instead.
             if (fromPargb is not null)

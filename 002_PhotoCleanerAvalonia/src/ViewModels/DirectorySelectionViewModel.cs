@@ -396,7 +396,7 @@ public class DirectorySelectionViewModel : BaseViewModel
     /// Layout handed to AddOrGet when a typed or browsed folder becomes a new library; it does not
     /// affect libraries that already exist.
     /// </summary>
-    private LibraryLayout NewLibraryLayout => _newLibraryPool ? LibraryLayout.LibraryPool : LibraryLayout.ByDate;
+    private LibraryLayout NewLibraryLayout => _newLibraryPool ? LibraryLayout.Pool : LibraryLayout.ByDate;
     public ICommand ToggleLibraryPickerCommand { get; }
     public ICommand ToggleSourceLibraryPickerCommand { get; }
     public ICommand ManageLibrariesCommand { get; }
@@ -1749,9 +1749,9 @@ public class DirectorySelectionViewModel : BaseViewModel
             _directoryConfigService.SaveApplicationSettings(appSettings);
             var handleDuplicatesMode = appSettings.HandleDuplicates;
 
-            // Only in AlwaysAsk mode are the already-imported files counted, using the chosen
-            // filter. When none exist, no dialog appears and AlwaysAsk is passed on to RunAsync.
-            if (handleDuplicatesMode == DuplicateHandling.AlwaysAsk)
+            // Only in Ask mode are the already-imported files counted, using the chosen
+            // filter. When none exist, no dialog appears and Ask is passed on to RunAsync.
+            if (handleDuplicatesMode == DuplicateHandling.Ask)
             {
                 var existingKeys = await Task.Run(() =>
                     _mediaImportService.GetAlreadyImportedFileKeys(InputDirectory, OutputDirectory, appSettings.ImportMediaFilter));
@@ -1768,7 +1768,7 @@ public class DirectorySelectionViewModel : BaseViewModel
                     {
                         1 => DuplicateHandling.Skip,
                         2 => DuplicateHandling.Overwrite,
-                        _ => DuplicateHandling.AlwaysAsk
+                        _ => DuplicateHandling.Ask
                     };
                     handleDuplicatesMode = chosenMode;
                     if (choice == 0)

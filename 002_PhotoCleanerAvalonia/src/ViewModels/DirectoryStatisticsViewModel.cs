@@ -20,7 +20,6 @@ using Avalonia.Threading;
 using System.Windows.Input;
 using PhotoCleaner.Avalonia.Services;
 using PhotoCleaner.Core.Helpers;
-using PhotoOrganizer.Core.Configuration;
 using PhotoOrganizer.Core.Interfaces;
 using PhotoOrganizer.Core.Models;
 
@@ -144,7 +143,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
             Id = entry.Id;
             Path = entry.DirectoryPath;
             IsDefault = isDefault;
-            IsPool = entry.Layout == LibraryLayout.ChronologicalPool;
+            IsPool = entry.Layout == LibraryLayout.Pool;
             FolderName = LibraryPickerItemViewModel.GetDisplayName(Path);
             // A blank or whitespace-only stored name falls back to the folder name, so the row
             // never shows an empty title.
@@ -412,7 +411,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
         }
 
         private LibraryLayout NewLibraryLayout =>
-            _newLibraryPool ? LibraryLayout.ChronologicalPool : LibraryLayout.InPlace;
+            _newLibraryPool ? LibraryLayout.Pool : LibraryLayout.ByDate;
 
         /// <summary>True while the toolbar Refresh is rescanning every library.</summary>
         private bool _isRefreshingAll;

@@ -18,8 +18,8 @@ namespace PhotoCleaner.Avalonia.ViewModels
         public string Path { get; } = string.Empty;
 
         /// <summary>Decoded thumbnail.</summary>
-        [ObservableProperty]
         private Bitmap? _image;
+        public Bitmap? Image { get => _image; set => SetProperty(ref _image, value); }
 
         /// <summary>Figure text shown on the closing "+N" tile; null for a real file item.</summary>
         public string? MoreLabel { get; }

@@ -32,8 +32,8 @@ namespace PhotoCleaner.Avalonia.ViewModels
         public ICommand RemoveCommand { get; }
 
         /// <summary>True until the background probe completes — drives the pending spinner row.</summary>
-        [ObservableProperty]
         private bool _isPending = true;
+        public bool IsPending { get => _isPending; set => SetProperty(ref _isPending, value); }
 
         public IReadOnlyList<ImportStagedFile> Files { get; private set; } = Array.Empty<ImportStagedFile>();
         public int PhotoCount { get; private set; }
@@ -80,14 +80,14 @@ namespace PhotoCleaner.Avalonia.ViewModels
             foreach (var t in thumbnails) Thumbnails.Add(t);
             IsPending = false;
             // The first summary covers every probed file, because the filter starts at both types.
-            ApplyFilter(ImportMediaFilter.Both);
+            ApplyFilter(ImportMediaFilter.All);
         }
 
         public void ApplyFilter(ImportMediaFilter filter)
         {
-            // Both reuses the stored list. Video keeps files whose IsVideo is true, any other
+            // All reuses the stored list. Video keeps files whose IsVideo is true, any other
             // value keeps the non-videos, and both of these build a new list.
-            Files = filter == ImportMediaFilter.Both ? _allFiles
+            Files = filter == ImportMediaFilter.All ? _allFiles
                 : _allFiles.Where(f => f.IsVideo == (filter == ImportMediaFilter.Video)).ToList();
 
             PhotoCount = Files.Count(f => !f.IsVideo);

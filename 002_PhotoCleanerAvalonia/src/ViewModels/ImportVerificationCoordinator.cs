@@ -387,11 +387,11 @@ public sealed class ImportVerificationCoordinator : BaseViewModel
         var tile = new VerificationTileViewModel(result, ToggleTile);
         tile.PropertyChanged += OnTilePropertyChanged;
         Tiles.Add(tile);
-        if (result.Status == ImportVerificationFileStatus.CheckFailed)
+        if (result.Status == ImportVerificationFileStatus.Error)
         {
             ErrorCount++;
         }
-        else if (result.Status == ImportVerificationFileStatus.SameNameDifferentContent)
+        else if (result.Status == ImportVerificationFileStatus.Warning)
         {
             WarningCount++;
         }

@@ -680,8 +680,8 @@ namespace PhotoCleaner.Avalonia.ViewModels
                 _allLibraryOptions.Add(new LibraryPickerItemViewModel(
                     lib,
                     isDefault: lib.Id == currentDefaultId,
-                    isDefaultAuto: isAuto,
-                    onSelect: OnLibraryPicked,
+                    isAutoDefault: isAuto,
+                    select: OnLibraryPicked,
                     isLastImport: lib.Id == _lastImportLibraryId));
             }
             ApplyLibraryFilter();
@@ -1314,7 +1314,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
                 var captured = thumb;
                 _ = Task.Run(() =>
                 {
-                    var bmp = ReceivedPhotoItem.CreateThumbnail(source);
+                    var bmp = ReceivedPhotoItem.CreateThumbnail(source, null);
                     // If no thumbnail can be made, the tile keeps no image.
                     if (bmp != null)
                         Dispatcher.UIThread.Post(() => captured.Image = bmp);

@@ -75,7 +75,7 @@ public class LibraryPickerItemViewModel : BaseViewModel
         // Masked by isDefault, so a non-default row never reports auto.
         IsAutoDefault = isDefault && isAutoDefault;
         IsLastImport = isLastImport;
-        IsPool = entry.Layout == LibraryLayout.PicturesPhotoPool;
+        IsPool = entry.Layout == LibraryLayout.Pool;
         // The lambda captures this, so the callback receives the exact row that was clicked.
         SelectCommand = new RelayCommand(() => select(this));
     }

@@ -10,7 +10,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
     public record LibraryTransferOption(LibraryEntry? Library, string DisplayName, bool IsDefault)
     {
         /// <summary>True only for pool libraries — drives the pool badge the row renders.</summary>
-        public bool IsPool => Library?.Layout == LibraryLayout.PerSource;
+        public bool IsPool => Library?.Layout == LibraryLayout.Pool;
 
         /// <summary>The marker <see cref="IsPool"/> shows (localized).</summary>
         public string PoolBadgeText => LocalizationManager.Instance.LibLayoutPoolBadge;

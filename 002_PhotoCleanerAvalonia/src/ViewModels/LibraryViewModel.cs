@@ -801,7 +801,7 @@ public class LibraryViewModel : BaseViewModel, IGridSelectionViewModel
         RestoreSelectionCommand = new RelayCommand(RestoreSelected);
         ViewerShareCommand = new RelayCommand(() =>
         {
-            if (ViewerPhoto != null) ShareService.ShareFile(ViewerPhoto.FilePath);
+            if (ViewerPhoto != null) MacShareSheet.ShareFile(ViewerPhoto.FilePath);
         });
         OpenContainingFolderCommand = new RelayCommand(() =>
         {

@@ -66,7 +66,7 @@ public class MessageItemViewModel : BaseViewModel
     public bool IsKindDevice => Message.Kind == MessageKind.Device;
     public bool IsKindUpdate => Message.Kind == MessageKind.Update;
     public bool IsKindOrganize => Message.Kind == MessageKind.Organize;
-    public bool IsKindImport => Message.Kind == MessageKind.ImportFailure;
+    public bool IsKindImport => Message.Kind == MessageKind.Import;
     public bool IsKindTrial => Message.Kind == MessageKind.Trial;
     /// <summary>
     /// Looked up from resources on every read and may be null, so the view must allow a missing
@@ -157,7 +157,7 @@ public class MessageKindFilterViewModel : BaseViewModel
     public bool IsKindDevice => Kind == MessageKind.Device;
     public bool IsKindUpdate => Kind == MessageKind.Update;
     public bool IsKindOrganize => Kind == MessageKind.Organize;
-    public bool IsKindImport => Kind == MessageKind.ImportFailure;
+    public bool IsKindImport => Kind == MessageKind.Import;
     public bool IsKindTrial => Kind == MessageKind.Trial;
 
     public bool IsSelected
@@ -194,7 +194,7 @@ public static class MessageKindIcons
         MessageKind.Device => "IcoMobile",
         MessageKind.Update => "IcoDownload",
         MessageKind.Organize => "IcoCheckCircle",
-        MessageKind.ImportFailure => "IcoImport",
+        MessageKind.Import => "IcoImport",
         MessageKind.Trial => "IcoGift",
         _ => "IcoMail",
     };
@@ -211,7 +211,7 @@ public static class MessageKindIcons
             MessageKind.Device => loc.MsgKindDevice,
             MessageKind.Update => loc.MsgKindUpdate,
             MessageKind.Organize => loc.MsgKindOrganize,
-            MessageKind.ImportFailure => loc.MsgKindImport,
+            MessageKind.Import => loc.MsgKindImport,
             MessageKind.Trial => loc.MsgKindTrial,
             _ => loc.MsgKindGeneric,
         };

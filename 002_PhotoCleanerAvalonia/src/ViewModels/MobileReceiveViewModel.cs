@@ -1660,7 +1660,7 @@ public class MobileReceiveViewModel : BaseViewModel
         var isDefaultAuto = _libraryService.IsDefaultAuto;
         _allLibraryOptions.Clear();
         foreach (var lib in _libraryService.Libraries)
-            _allLibraryOptions.Add(new LibraryPickerItemViewModel(lib, lib.Id == defaultId, isDefaultAuto, OnLibraryPicked, isSource: false));
+            _allLibraryOptions.Add(new LibraryPickerItemViewModel(lib, lib.Id == defaultId, isDefaultAuto, OnLibraryPicked));
         ApplyLibraryFilter();
         UpdateLibrarySelection();
         OnPropertyChanged(nameof(OutputDisplayName));

@@ -19,12 +19,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
-using PhotoCleaner.Avalonia.Helpers;
 using PhotoOrganizer.Core.Interfaces;
 using PhotoOrganizer.Core.Models;
 using PhotoCleaner.Avalonia.Services;
 using PhotoCleaner.Desktop.Services;
-using PhotoCleaner.Desktop.Slideshow;
 using PhotoCleaner.Core.Helpers;
 using PhotoOrganizer.Core.Services;
 
@@ -746,7 +744,7 @@ public class RecentSyncViewModel : BaseViewModel, IGridSelectionViewModel
         {
             if (ViewerPhoto != null)
             {
-                ShareService.ShareFile(ViewerPhoto.FilePath);
+                MacShareSheet.ShareFile(ViewerPhoto.FilePath);
             }
         });
         OpenContainingFolderCommand = new RelayCommand(() =>
@@ -949,7 +947,7 @@ public class RecentSyncViewModel : BaseViewModel, IGridSelectionViewModel
 
         // Index 1 is the pool layout; index 0 is date folders, matching the order of the list
         // above.
-        var layout = layoutPick == 1 ? LibraryLayout.Pool : LibraryLayout.DateFolders;
+        var layout = layoutPick == 1 ? LibraryLayout.Pool : LibraryLayout.ByDate;
         // AddOrGet registers the folder and returns the entry used as the transfer target.
         var target = _libraryService.AddOrGet(path, out _, layout);
         await TransferSelectedAsync(target, isMove);

@@ -179,8 +179,8 @@ namespace PhotoCleaner.Avalonia.ViewModels
         /// </summary>
         public bool VerifySize
         {
-            get => CopyVerification == CopyVerificationLevel.Size;
-            set { if (value) CopyVerification = CopyVerificationLevel.Size; }
+            get => CopyVerification == CopyVerificationLevel.SizeOnly;
+            set { if (value) CopyVerification = CopyVerificationLevel.SizeOnly; }
         }
 
         public bool VerifyFull
@@ -258,7 +258,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
             // on, parallel processing off, all media and no removal from disk. Like the root,
             // these fields bypass the setters, so construction saves nothing.
             _handleDuplicates     = config?.HandleDuplicates        ?? DuplicateHandling.Skip;
-            _copyVerification     = config?.CopyVerification        ?? CopyVerificationLevel.Size;
+            _copyVerification     = config?.CopyVerification        ?? CopyVerificationLevel.SizeOnly;
             _generateReports      = config?.GenerateReports         ?? true;
             _useParallelProcessing = config?.UseParallelProcessing  ?? false;
             _importMediaFilter    = config?.ImportMediaFilter       ?? ImportMediaFilter.All;

@@ -22,7 +22,6 @@ using Markdig;
 using PhotoCleaner.Avalonia.Services;
 using PhotoOrganizer.Core.Interfaces;
 using PhotoOrganizer.Core.Models;
-using Loc = PhotoCleaner.Avalonia.Resources.Strings;
 
 namespace PhotoCleaner.Avalonia.ViewModels;
 

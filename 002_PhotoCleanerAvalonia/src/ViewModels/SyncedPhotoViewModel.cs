@@ -257,7 +257,7 @@ public class SyncedPhotoViewModel : BaseViewModel
         // lambda and awaits the inner task, so both branches yield a Bitmap; the small path
         // decodes synchronously on the pool thread.
         var bmp = await Task.Run(() => large
-            ? OrientedBitmapLoader.LoadGridThumbAsync(FilePath, IsVideo, decodeSize: largeDecodeSize)
+            ? OrientedBitmapLoader.LoadGridThumbAsync(FilePath, IsVideo, maxSize: largeDecodeSize)
             : Task.FromResult(ReceivedPhotoItem.CreateThumbnail(FilePath, ThumbPath)));
         // With no UI dispatcher the property is set on the current thread. Otherwise the
         // assignment is sent to the UI thread, so change notifications reach bindings there.

@@ -47,8 +47,8 @@ public sealed class VerificationTileViewModel : BaseViewModel
     /// Deleted counts as OK, so a tile still reads as OK after its source is removed;
     /// IsSourceDeleted then keeps it from being selected.
     /// </summary>
-    public bool IsOk => Status is ImportVerificationFileStatus.Confirmed or ImportVerificationFileStatus.Deleted;
-    public bool IsError => Status == ImportVerificationFileStatus.Failed;
+    public bool IsOk => Status is ImportVerificationFileStatus.Verified or ImportVerificationFileStatus.AlreadyVerified;
+    public bool IsError => Status == ImportVerificationFileStatus.Error;
     public bool IsWarning => Status == ImportVerificationFileStatus.Warning;
 
     /// <summary>Only a successfully-imported file whose source is not already removed

@@ -174,10 +174,9 @@ namespace PhotoCleaner.Avalonia.Views
             // Pressing Enter inside the key box runs the same command as the Activate button, so a
             // key can be submitted without reaching for the mouse.
             var activateOnEnter = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-            // A KeyBinding is not part of the visual tree and has no DataContext of its own.
-            // Passing the text box as the anchor makes the command path resolve against that box's
-            // DataContext.
-            activateOnEnter.Bind(KeyBinding.CommandProperty, new Binding("ActivateLicenseCommand"), licenseKeyBox);
+            // A KeyBinding is not part of the visual tree and has no DataContext of its own, so
+            // the command path is read from the text box's DataContext.
+            activateOnEnter.Bind(KeyBinding.CommandProperty, new Binding("DataContext.ActivateLicenseCommand") { Source = licenseKeyBox });
             licenseKeyBox.KeyBindings.Add(activateOnEnter);
 
             // The button's enabled state is bound to CanActivateLicense rather than to the
@@ -313,7 +312,7 @@ namespace PhotoCleaner.Avalonia.Views
             Grid.SetColumn(purchaseColumn, 2);
 
             // Offers are rendered through a typed FuncDataTemplate, which is used only for items
-            // of that view-model type. The lambda ignores both arguments; BuildOfferItem is called
+            // of that view-model type. The lambda ignores both arguments; BuildOfferCard is called
             // for each realised item, and the control it returns gets that item as its DataContext
             // from the container, so its bindings read the individual offer.
             var offersPanel = new StackPanel
@@ -344,7 +343,7 @@ namespace PhotoCleaner.Avalonia.Views
                     new ItemsControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Offers"),
-                        ItemTemplate = new FuncDataTemplate<OfferItemViewModel>((offer, scope) => BuildOfferItem())
+                        ItemTemplate = new FuncDataTemplate<OfferItemViewModel>((offer, scope) => BuildOfferCard())
                     }
                 }
             };

@@ -42,7 +42,7 @@ public partial class MobileReceiveView : UserControl
         }
 
         viewModel.SelectExplainerPhase(phase);
-        ExplainerLottie.SeekToFrame(MobileReceiveViewModel.ExplainerPhaseStartFrames[phase]);
+        ExplainerLottie.Seek(MobileReceiveViewModel.ExplainerPhaseStartFrames[phase]);
     }
 
     void OnExplainerPlayPauseClick(object? sender, RoutedEventArgs e)
@@ -56,12 +56,12 @@ public partial class MobileReceiveView : UserControl
         if (viewModel.IsExplainerPaused)
         {
             viewModel.SetExplainerPaused(false);
-            ExplainerLottie.Resume();
+            ExplainerLottie.IsPlaying = true;
         }
         else
         {
             viewModel.SetExplainerPaused(true);
-            ExplainerLottie.Pause();
+            ExplainerLottie.IsPlaying = false;
         }
     }
 }

@@ -1,0 +1,19 @@
+/*
+ * Checks the update feed, downloads an update ahead of time, and applies it with a restart.
+ */
+namespace PhotoCleaner.Avalonia.Interfaces;
+
+public interface IVelopackUpdateService
+{
+    /// <summary>True once an update has been downloaded and waits for ApplyUpdateAndRestart.</summary>
+    bool HasPendingUpdate { get; }
+
+    Task<UpdateCheckResult> CheckForUpdateAsync();
+
+    /// <summary>Checks and downloads the update; true when one is ready to apply.</summary>
+    Task<bool> CheckAndPrepareUpdateAsync(IProgress<int>? progress = null, CancellationToken cancellationToken = default);
+
+    void ApplyUpdateAndRestart();
+}
+
+public sealed record UpdateCheckResult(bool IsUpdateAvailable, string AvailableVersion);

@@ -1,0 +1,28 @@
+/*
+ * IRecycleBinService over RecycleBinHelper. Unlike the helper, a path that no longer exists is not
+ * a success here: the batch form returns only the paths that existed and are gone afterwards, which
+ * is what callers drop from their lists.
+ */
+namespace PhotoCleaner.Avalonia.Services;
+
+public sealed class RecycleBinService : IRecycleBinService
+{
+    public bool SendToRecycleBin(string path) => Exists(path) && RecycleBinHelper.Delete(path);
+
+    public IReadOnlyList<string> SendToRecycleBin(IReadOnlyList<string> paths)
+    {
+        var existing = paths.Where(Exists).ToList();
+        if (existing.Count == 0) return existing;
+
+        // One shell operation on Windows; elsewhere each path on its own, so one failure does not
+        // stop the rest.
+        if (OperatingSystem.IsWindows())
+            RecycleBinHelper.DeleteMany(existing);
+        else
+            foreach (var path in existing) RecycleBinHelper.Delete(path);
+
+        return existing.Where(p => !Exists(p)).ToList();
+    }
+
+    private static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
+}
