@@ -319,6 +319,7 @@ public class MainViewModel : BaseViewModel
         {
             OnPropertyChanged(nameof(ThemeName));
             OnPropertyChanged(nameof(IsFrench)); // EN|FR toggle reflects the active side
+            NotifyNavHistoryChanged(); // back/forward labels and tooltips name pages
         };
 
         _navigationService.NavigationRequested += OnNavigationRequested;
