@@ -206,9 +206,9 @@ public sealed class MediaThumbnailGenerator : IMediaThumbnailGenerator
         return bitmap;
     }
 
-    /// <summary>Scales to fit maxSize, turns the image upright and flattens any transparency onto
-    /// white, in one draw.</summary>
-    private static SKBitmap Render(SKBitmap source, SKEncodedOrigin origin, int maxSize)
+    /// <summary>Scales to fit maxSize and turns the image upright in one draw; transparency is
+    /// flattened onto white unless keepAlpha asks for a premultiplied RGBA result.</summary>
+    public static SKBitmap Render(SKBitmap source, SKEncodedOrigin origin, int maxSize, bool keepAlpha = false)
     {
         var scale = Math.Min(1.0, (double)maxSize / Math.Max(source.Width, source.Height));
         var w = Math.Max(1, (int)Math.Round(source.Width * scale));
@@ -218,9 +218,11 @@ public sealed class MediaThumbnailGenerator : IMediaThumbnailGenerator
         var outW = swap ? h : w;
         var outH = swap ? w : h;
 
-        var result = new SKBitmap(new SKImageInfo(outW, outH, SKImageInfo.PlatformColorType, SKAlphaType.Opaque));
+        var result = new SKBitmap(keepAlpha
+            ? new SKImageInfo(outW, outH, SKColorType.Rgba8888, SKAlphaType.Premul)
+            : new SKImageInfo(outW, outH, SKImageInfo.PlatformColorType, SKAlphaType.Opaque));
         using var canvas = new SKCanvas(result);
-        canvas.Clear(SKColors.White);
+        canvas.Clear(keepAlpha ? SKColors.Transparent : SKColors.White);
         switch (origin)
         {
             case SKEncodedOrigin.TopRight: canvas.Translate(outW, 0); canvas.Scale(-1, 1); break;
