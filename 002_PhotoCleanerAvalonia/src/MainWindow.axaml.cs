@@ -6,7 +6,9 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
 using Avalonia.Threading;
+using PhotoCleaner.Avalonia.Services;
 using PhotoCleaner.Avalonia.ViewModels;
 using PhotoCleaner.Avalonia.Views;
 
@@ -21,6 +23,8 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         AddPageTemplates();
+        AddTransferPickerTemplates();
+        AttachImportDrop();
         DataContextChanged += (_, _) =>
         {
             if (DataContext is MainViewModel vm)
@@ -65,7 +69,7 @@ public partial class MainWindow : Window
 				WindowState = WindowState.FullScreen;
 				// Posting defers activation to a later dispatcher pass, after this handler has
 				// finished.
-				Dispatcher.UIThread.Post(() => Activate());
+				Dispatcher.UIThread.Post(() => { Activate(); SlideshowOverlay.Focus(); });
 			}
 			else
 			{
@@ -92,6 +96,18 @@ public partial class MainWindow : Window
 			: global::Avalonia.Controls.Primitives.ScrollBarVisibility.Auto;
 	}
 
+	/// <summary>The transfer picker's rows: quick targets and the other libraries' list.</summary>
+	private void AddTransferPickerTemplates()
+	{
+		TransferTargetsItems.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ViewTemplates.BuildItemsPanel());
+		TransferTargetsItems.ItemTemplate = new FuncDataTemplate<LibraryTransferOption>((_, _) => BuildTransferLibraryItem());
+		TransferOtherCombo.ItemTemplate = new FuncDataTemplate<LibraryTransferOption>((_, _) => BuildLibraryNameItem());
+	}
+
+	/// <summary>Pointer movement over the slideshow brings its toolbar back.</summary>
+	private void OnSlideshowPointerMoved(object? sender, global::Avalonia.Input.PointerEventArgs e) =>
+		(DataContext as MainViewModel)?.Slideshow.PokeActivity();
+
 	/// <summary>One template per page view model, each built by its ViewTemplates builder.</summary>
 	private void AddPageTemplates()
 	{
@@ -111,6 +127,44 @@ public partial class MainWindow : Window
 		DataTemplates.Add(new FuncDataTemplate<MobileComingSoonViewModel>((_, _) => ViewTemplates.BuildMobileComingSoon()));
 		DataTemplates.Add(new FuncDataTemplate<AgentDownloadViewModel>((_, _) => ViewTemplates.BuildAgentDownload()));
 		DataTemplates.Add(new FuncDataTemplate<AgentInstalledViewModel>((_, _) => ViewTemplates.BuildAgentInstalled()));
+	}
+
+	/// <summary>
+	/// Files dragged over the window raise the Import page's drag flag (the drop overlay follows
+	/// it); a drop queues them for import and opens that page. Drags out of the app's own tiles
+	/// are left alone.
+	/// </summary>
+	private void AttachImportDrop()
+	{
+		AddHandler(DragDrop.DragEnterEvent, OnImportDragOver);
+		AddHandler(DragDrop.DragOverEvent, OnImportDragOver);
+		AddHandler(DragDrop.DragLeaveEvent, (_, _) => SetImportDragging(false));
+		AddHandler(DragDrop.DropEvent, OnImportDrop);
+	}
+
+	private void SetImportDragging(bool dragging)
+	{
+		if (DataContext is MainViewModel vm)
+			vm.ImportViewModel.IsDragging = dragging;
+	}
+
+	private void OnImportDragOver(object? sender, DragEventArgs e)
+	{
+		var files = !FileDragOutHelper.DragOutInProgress && e.Data.Contains(DataFormats.Files);
+		SetImportDragging(files);
+		e.DragEffects = files ? DragDropEffects.Copy : DragDropEffects.None;
+	}
+
+	private void OnImportDrop(object? sender, DragEventArgs e)
+	{
+		SetImportDragging(false);
+		if (FileDragOutHelper.DragOutInProgress || DataContext is not MainViewModel vm)
+			return;
+		var paths = ImportFileClassifier.DroppedPaths(e.Data);
+		if (paths.Count == 0)
+			return;
+		vm.ImportViewModel.AddPaths(paths);
+		vm.NavigateToCommand.Execute("Import");
 	}
 
 	private static class ViewTemplates

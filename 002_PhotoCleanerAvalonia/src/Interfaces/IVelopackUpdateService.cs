@@ -8,6 +8,9 @@ public interface IVelopackUpdateService
     /// <summary>True once an update has been downloaded and waits for ApplyUpdateAndRestart.</summary>
     bool HasPendingUpdate { get; }
 
+    /// <summary>False when the app was not installed through Velopack (run from a build folder).</summary>
+    bool IsInstalled { get; }
+
     Task<UpdateCheckResult> CheckForUpdateAsync();
 
     /// <summary>Checks and downloads the update; true when one is ready to apply.</summary>

@@ -1,9 +1,9 @@
 /*
  * Sorts import candidates into media to stage and skipped files, reading size and write time and
- * decoding up to three preview images. EnumerateFolderAsync flattens a dropped folder into file
- * paths on a background thread. Those paths, or picked ones, then go to Classify, which runs
- * synchronously on its caller and asks the media processor which paths are media and which are
- * videos.
+ * decoding up to three preview images. DroppedPaths reads the local paths a drag carries, and
+ * EnumerateFolderAsync flattens a dropped folder into file paths on a background thread. Those
+ * paths, or picked ones, then go to Classify, which runs synchronously on its caller and asks the
+ * media processor which paths are media and which are videos.
  */
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,9 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
+using Avalonia.Input;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
 
 using PhotoCleaner.Avalonia.Models;
 using PhotoCleaner.Avalonia.ViewModels;
@@ -56,6 +58,15 @@ public static class ImportFileClassifier
             }
         });
     }
+
+    /// <summary>
+    /// Local paths of the files and folders a drag carries; items with no local path are left out.
+    /// </summary>
+    public static IReadOnlyList<string> DroppedPaths(IDataObject data) =>
+        (data.GetFiles() ?? Enumerable.Empty<IStorageItem>())
+            .Select(item => item.TryGetLocalPath())
+            .OfType<string>()
+            .ToList();
 
     /// <summary>
     /// Classification: filter + metadata + thumbnails in one pass, returning ready-to-push

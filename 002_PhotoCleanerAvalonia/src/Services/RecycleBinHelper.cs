@@ -1,7 +1,8 @@
 /*
  * Moves files or folders to the platform trash. Windows uses a silent, undoable SHFileOperation
  * delete, macOS uses NSFileManager's trashItemAtURL, and every other system moves items into the
- * freedesktop trash under the home folder. Paths that no longer exist count as already deleted.
+ * freedesktop home trash ($XDG_DATA_HOME/Trash, else ~/.local/share/Trash). Paths that no longer
+ * exist count as already deleted.
  * DeleteMany sends all existing paths in one shell call on Windows and goes one at a time
  * elsewhere.
  */
@@ -116,9 +117,12 @@ public static class RecycleBinHelper
     {
         try
         {
-            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var trash = Path.Combine(home, ".local", "share", "Trash", "files");
-            var info = Path.Combine(home, ".local", "share", "Trash", "info");
+            // The home trash is $XDG_DATA_HOME/Trash, or ~/.local/share/Trash when it is unset.
+            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            if (string.IsNullOrWhiteSpace(dataHome) || !Path.IsPathRooted(dataHome))
+                dataHome = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
+            var trash = Path.Combine(dataHome, "Trash", "files");
+            var info = Path.Combine(dataHome, "Trash", "info");
             Directory.CreateDirectory(trash);
             Directory.CreateDirectory(info);
 

@@ -46,6 +46,8 @@ public sealed class VelopackUpdateService : IVelopackUpdateService
     /// <summary>The manager of an installed app, else null.</summary>
     private UpdateManager? Installed => _manager.Value is { IsInstalled: true } manager ? manager : null;
 
+    public bool IsInstalled => Installed is not null;
+
     public bool HasPendingUpdate
     {
         get

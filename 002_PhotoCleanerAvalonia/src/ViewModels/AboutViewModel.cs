@@ -263,9 +263,10 @@ public class AboutViewModel : BaseViewModel
 
     /// <summary>
     /// Replaces the offer cards with the server's current list in the UI language; a failed fetch
-    /// comes back empty from the service, which hides the offers block.
+    /// comes back empty from the service, which hides the offers block. The page asks again each
+    /// time it is shown, since this view model is made at start, before the first token exists.
     /// </summary>
-    private async Task LoadOffersAsync()
+    public async Task LoadOffersAsync()
     {
         try
         {
@@ -302,8 +303,17 @@ public class AboutViewModel : BaseViewModel
         await _uriLauncher.OpenAsync(uri);
     }
 
+    /// <summary>Fixed English text, as the other update results.</summary>
+    private const string NotInstalledText =
+        "This copy was not installed with the installer, so it cannot update itself. Install the latest version from the download page.";
+
     private async Task CheckForUpdatesAsync()
     {
+        if (!_updateService.IsInstalled)
+        {
+            ShowUpdateMessage(NotInstalledText);
+            return;
+        }
         IsCheckingForUpdates = true;
         try
         {
@@ -327,6 +337,11 @@ public class AboutViewModel : BaseViewModel
 
     private async Task UpdateNowAsync()
     {
+        if (!_updateService.IsInstalled)
+        {
+            ShowUpdateMessage(NotInstalledText);
+            return;
+        }
         IsCheckingForUpdates = true;
         try
         {

@@ -1998,5 +1998,12 @@ public class DirectorySelectionViewModel : BaseViewModel
     private void UpdateProcessButtonState()
     {
         IsProcessButtonEnabled = _directoryConfigService.IsConfigValid;
+        OnPropertyChanged(nameof(StartHintText));
     }
+
+    /// <summary>
+    /// What keeps the process button disabled: no existing source folder first, then no library.
+    /// </summary>
+    public string StartHintText =>
+        string.IsNullOrWhiteSpace(InputDirectory) || !Directory.Exists(InputDirectory) ? Loc.OrgSelectSource : Loc.OrgSelectTarget;
 }

@@ -578,9 +578,9 @@ namespace PhotoCleaner.Avalonia.ViewModels
                         CancellationToken.None,
                         _scanStatus.PauseToken,
                         entry => _scanStatus.Report(row.Path, entry));
-                    int repaired = await _libraryContentService.RepairThumbnailsAsync(row.Path);
+                    int repaired = await _libraryContentService.RepairThumbnailsAsync(row.Path, CancellationToken.None);
                     // Drop index rows whose file vanished.
-                    int pruned = await _libraryContentService.PruneMissingEntriesAsync(row.Path);
+                    int pruned = await _libraryContentService.PruneMissingEntriesAsync(row.Path, CancellationToken.None);
                     return (indexed, repaired, pruned);
                 });
 

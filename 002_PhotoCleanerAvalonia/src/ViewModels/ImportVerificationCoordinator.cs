@@ -289,6 +289,8 @@ public sealed class ImportVerificationCoordinator : BaseViewModel
 
         SourceDirectory = sourceDirectory;
         LibraryDirectory = libraryDirectory;
+        OnPropertyChanged(nameof(SourceDirectory));
+        OnPropertyChanged(nameof(LibraryDirectory));
         // A mobile source takes precedence over the missing-folder check; either warning disables
         // Start and hides the options card.
         SourceWarning = isMobileSource

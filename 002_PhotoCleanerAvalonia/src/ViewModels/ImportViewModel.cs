@@ -620,7 +620,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
         public string ConfirmChosenName
         {
             get => _confirmChosenName;
-            set => SetProperty(ref _confirmChosenName, value);
+            set { if (SetProperty(ref _confirmChosenName, value)) OnPropertyChanged(nameof(ConfirmChangeMessage)); }
         }
 
         private string _confirmChosenPath = string.Empty;
@@ -657,8 +657,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
         private LibraryEntry? _pendingConfirmLibrary;
 
         /// <summary>
-        /// Formats the message with ConfirmChosenName; that property's own change notification does
-        /// not raise this one.
+        /// Formats the message with ConfirmChosenName, whose setter raises this one too.
         /// </summary>
         public string ConfirmChangeMessage =>
             string.Format(Loc.LibChangeDefaultMessageFormat, ConfirmChosenName);
@@ -714,9 +713,9 @@ namespace PhotoCleaner.Avalonia.ViewModels
 
         /// <summary>
         /// Loads the saved statistics of every library and returns the one with the latest
-        /// LastRunDate. The comparison is strict, so a library whose date is DateTime.MinValue
-        /// never wins and the first of two equal dates is kept. With no runs at all the result is
-        /// null.
+        /// LastRunDate. A library with no recorded run never wins (its unsaved statistics carry
+        /// the current time), and the first of two equal dates is kept. With no runs at all the
+        /// result is null.
         /// </summary>
         private LibraryEntry? FindLastImportLibrary()
         {
@@ -725,7 +724,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
             foreach (var lib in _libraryService.Libraries)
             {
                 var stats = _libraryStatisticsService.LoadLibraryStatistics(lib.Id);
-                if (stats.LastRunDate > newest)
+                if (stats.TotalRuns > 0 && stats.LastRunDate > newest)
                 {
                     newest = stats.LastRunDate;
                     winner = lib;
@@ -1152,6 +1151,9 @@ namespace PhotoCleaner.Avalonia.ViewModels
         {
             Dispatcher.UIThread.Post(() =>
             {
+                // An update that lands after the run's result was applied is dropped, so it cannot
+                // add to the final counts.
+                if (!IsRunning) return;
                 // Processed is taken from the event rather than counted here, while imported and
                 // duplicate counts go up by one per event.
                 _processed = progress.Processed;

@@ -133,7 +133,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
             ((AsyncRelayCommand)NotifyCommand).NotifyCanExecuteChanged();
             try
             {
-                string lang = LocalizationManager.Instance.IsFrench ? "fr" : "en";
+                string lang = LocalizationManager.Instance.Language;
                 bool ok = await _notifySignupService.NotifyAsync(BetaEmail.Trim(), lang, null, "mobile");
                 // A false result leaves IsSubmitted false, so the form stays open to retry.
                 if (ok)

@@ -196,7 +196,7 @@ public class MobileReceiveViewModel : BaseViewModel
     /// the constructor re-raises this path.
     /// </summary>
     public string ExplainerLottiePath =>
-        "avares://Pixfolia/Assets/Lottie/pixfolia-pairing_" + LocalizationManager.Instance.Language + ".json";
+        "avares://Selletix/Assets/Lottie/pairing_" + LocalizationManager.Instance.Language + ".json";
 
     /// <summary>
     /// Jumps to a phase from 0 to 3 and ignores anything else; elapsed time and progress are zeroed
@@ -941,18 +941,6 @@ public class MobileReceiveViewModel : BaseViewModel
             PendingMobileOs = null;
             try
             {
-                // Devices without an id are not registered and show the reported name or
-                // "Unknown".
-                if (!string.IsNullOrEmpty(deviceId))
-                {
-                    await _deviceRegistry.RegisterOrUpdateAsync(deviceId, deviceName, mobileOs);
-                    CurrentDeviceName = _deviceRegistry.GetDisplayName(deviceId);
-                }
-                else
-                {
-                    CurrentDeviceName = deviceName ?? "Unknown";
-                }
-
                 // Counters are assigned to fields directly, so no change notifications are raised
                 // for them here.
                 _totalBytesReceived = 0;
@@ -982,6 +970,18 @@ public class MobileReceiveViewModel : BaseViewModel
                 _statsTimer = new System.Timers.Timer(1000) { AutoReset = true };
                 _statsTimer.Elapsed += OnStatsTick;
                 _statsTimer.Start();
+                // Registered after the reset, since the phone's next request (a batch) may arrive
+                // while this awaits. Devices without an id are not registered and show the
+                // reported name or "Unknown".
+                if (!string.IsNullOrEmpty(deviceId))
+                {
+                    await _deviceRegistry.RegisterOrUpdateAsync(deviceId, deviceName, mobileOs);
+                    CurrentDeviceName = _deviceRegistry.GetDisplayName(deviceId);
+                }
+                else
+                {
+                    CurrentDeviceName = deviceName ?? "Unknown";
+                }
                 CurrentMobileOs = mobileOs;
                 StatusMessage = $"{Loc.MobileConnected} — {Loc.MobileWaitingPhotos}";
                 State = MobileViewState.Syncing;

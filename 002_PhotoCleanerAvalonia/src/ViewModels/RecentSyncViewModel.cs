@@ -941,12 +941,9 @@ public class RecentSyncViewModel : BaseViewModel, IGridSelectionViewModel
                 LocalizationManager.Instance.LibLayoutPool
             },
             LocalizationManager.Instance.LibLayoutPickMessage);
-        // A negative index means the layout dialog was dismissed.
-        if (layoutPick < 0)
-            return;
 
         // Index 1 is the pool layout; index 0 is date folders, matching the order of the list
-        // above.
+        // above. A dismissed dialog also answers 0, so it keeps the date folders.
         var layout = layoutPick == 1 ? LibraryLayout.Pool : LibraryLayout.ByDate;
         // AddOrGet registers the folder and returns the entry used as the transfer target.
         var target = _libraryService.AddOrGet(path, out _, layout);
@@ -973,7 +970,7 @@ public class RecentSyncViewModel : BaseViewModel, IGridSelectionViewModel
             var paths = selected.Select(p => p.FilePath).ToList();
             // A move also copies first; the sources are removed only through the confirmation card
             // afterwards.
-            var result = await _libraryTransferService.CopyToLibraryAsync(paths, target.DirectoryPath);
+            var result = await _libraryTransferService.CopyToLibraryAsync(paths, target.DirectoryPath, CancellationToken.None);
             var copied = result.SucceededSourcePaths.Count;
 
             // With nothing copied, selection mode ends and a failure toast is shown; partial

@@ -271,7 +271,18 @@ public class SummaryReportViewModel : BaseViewModel
     }
     private string _reportHtml = string.Empty;
 
-    /// <summary>True when the run's report.md was found and rendered.</summary>
+    /// <summary>The run's markdown report as read from disk; the view renders it.</summary>
+    public string ReportMarkdown
+    {
+        get => _reportMarkdown;
+        private set => SetProperty(ref _reportMarkdown, value);
+    }
+    private string _reportMarkdown = string.Empty;
+
+    /// <summary>True once a run is loaded; before that the page shows its empty state.</summary>
+    public bool HasHistory => _currentHistory != null;
+
+    /// <summary>True when the run's markdown report was found and rendered.</summary>
     public bool HasReport
     {
         get => _hasReport;
@@ -309,6 +320,7 @@ public class SummaryReportViewModel : BaseViewModel
     public IRelayCommand OpenSourceCommand { get; }
     public IRelayCommand OpenDestinationCommand { get; }
     public ICommand NavigateToHistoryCommand { get; }
+    public ICommand NavigateToOrganizeCommand { get; }
     public ICommand CloseDialogCommand { get; }
     public ICommand ViewPhotosCommand { get; }
     public ICommand ShowDuplicatesCommand { get; }
@@ -348,6 +360,13 @@ public class SummaryReportViewModel : BaseViewModel
         OpenDestinationCommand = new RelayCommand(OpenDestination, () => !string.IsNullOrEmpty(DestinationDirectory));
         // Navigation is by route name here, while ViewPhotos navigates by view-model type.
         NavigateToHistoryCommand = new RelayCommand(() => _navigationService.NavigateTo("History"));
+        NavigateToOrganizeCommand = new RelayCommand(() => _navigationService.NavigateTo("Organize"));
+        // Opening the page with no run loaded and none handed over shows the newest run.
+        _navigationService.NavigationRequested += viewName =>
+        {
+            if (viewName == "Report" && _currentHistory == null && _navigationService.GetReportParams() == null)
+                LoadLatestHistory();
+        };
         CloseDialogCommand = new RelayCommand(() => IsDialogVisible = false);
         ViewPhotosCommand = new RelayCommand(ViewPhotos, () => !string.IsNullOrEmpty(DestinationDirectory));
         ShowDuplicatesCommand = new RelayCommand(ShowDuplicates);
@@ -361,6 +380,7 @@ public class SummaryReportViewModel : BaseViewModel
         // Must be assigned before any notification, because every computed getter reads it when
         // the view re-queries.
         _currentHistory = history;
+        OnPropertyChanged(nameof(HasHistory));
         OnPropertyChanged(nameof(StartTimeFormatted));
         OnPropertyChanged(nameof(EndTimeFormatted));
         OnPropertyChanged(nameof(DurationFormatted));
@@ -561,19 +581,19 @@ public class SummaryReportViewModel : BaseViewModel
         catch { /* unsupported shell; ignore */ }
     }
 
-    /// <summary>Opens the run's detailed report.md, or the destination folder when it is missing.</summary>
+    /// <summary>Opens the run's markdown report, or the destination folder when it is missing.</summary>
     private void OpenDetailedReport()
     {
         if (_currentHistory == null) return;
         // Must match the path built in LoadReportMarkdown: a ".PhotoCleaner" folder in the
         // destination, then a subfolder named from StartTime in yyyyMMdd_HHmmss form, then
         // report.md.
-        var reportPath = Path.Combine(DestinationDirectory, ".PhotoCleaner", _currentHistory.StartTime.ToString("yyyyMMdd_HHmmss"), "report.md");
+        var reportPath = FindReportPath(_currentHistory);
         try
         {
             // Falls back to opening the destination folder, which itself does nothing when that
             // folder does not exist.
-            if (File.Exists(reportPath))
+            if (reportPath != null)
                 ShellCommands.Start(new ProcessStartInfo { FileName = reportPath, UseShellExecute = true });
             else OpenDestination();
         }
@@ -599,26 +619,59 @@ public class SummaryReportViewModel : BaseViewModel
     {
         try
         {
-            // A null destination becomes an empty string, so Path.Combine yields a relative path
-            // instead of throwing.
-            var reportPath = Path.Combine(history.DestinationDirectory ?? string.Empty, ".PhotoCleaner", history.StartTime.ToString("yyyyMMdd_HHmmss"), "report.md");
-
-            if (File.Exists(reportPath))
+            var reportPath = FindReportPath(history);
+            if (reportPath != null)
             {
                 var markdown = File.ReadAllText(reportPath);
                 // HasReport is set only after a successful read and render, so any exception
                 // leaves it false through the catch.
                 ReportHtml = Markdown.ToHtml(markdown);
+                ReportMarkdown = markdown;
                 HasReport = true;
             }
             else
             {
+                ReportMarkdown = string.Empty;
                 HasReport = false;
             }
         }
         catch
         {
+            ReportMarkdown = string.Empty;
             HasReport = false;
+        }
+    }
+
+    /// <summary>
+    /// The run's markdown report: the summary the run recorded, else the one in the library's run
+    /// folder (.pixfolia/yyyyMMdd_HHmmss/summary.md), else an older run's
+    /// .PhotoCleaner/yyyyMMdd_HHmmss/report.md; null when none exists.
+    /// </summary>
+    internal static string? FindReportPath(ProcessingHistory history)
+    {
+        var destination = history.DestinationDirectory ?? string.Empty;
+        var stamp = history.StartTime.ToString("yyyyMMdd_HHmmss");
+        var candidates = new[]
+        {
+            history.SummaryMarkdownPath,
+            destination.Length > 0 ? Path.Combine(destination, ".pixfolia", stamp, "summary.md") : string.Empty,
+            destination.Length > 0 ? Path.Combine(destination, ".PhotoCleaner", stamp, "report.md") : string.Empty,
+        };
+        return candidates.FirstOrDefault(p => !string.IsNullOrEmpty(p) && File.Exists(p));
+    }
+
+    /// <summary>Loads the newest recorded run, when there is one.</summary>
+    private void LoadLatestHistory()
+    {
+        try
+        {
+            var latest = _historyService.GetHistories(0, 1).FirstOrDefault();
+            if (latest != null)
+                LoadHistory(latest);
+        }
+        catch
+        {
+            // An unreadable history store leaves the empty state.
         }
     }
 

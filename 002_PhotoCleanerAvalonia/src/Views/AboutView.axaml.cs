@@ -32,6 +32,14 @@ namespace PhotoCleaner.Avalonia.Views
             InitializeComponent();
         }
 
+        /// <summary>Each time the page is shown, the offers are asked for again.</summary>
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            if (DataContext is AboutViewModel vm)
+                _ = vm.LoadOffersAsync();
+        }
+
         /// <summary>
         /// The page column and the overlay share the grid's single cell. The overlay is added last,
         /// so it draws above the page. The "page" class lets styles target this view.

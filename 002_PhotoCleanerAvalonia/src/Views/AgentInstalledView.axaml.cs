@@ -1,9 +1,10 @@
 /*
- * Avalonia user control code-behind whose only work is building its markup-defined layout.
+ * The installed-agent page: markup holds the device row, AgentInstalledView.cs builds the page and
+ * AgentInstalledView.2.axaml.cs the transfer row.
  */
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
+using Avalonia.Controls.Templates;
+using PhotoCleaner.Avalonia.ViewModels;
 
 namespace PhotoCleaner.Avalonia.Views;
 
@@ -11,7 +12,13 @@ public partial class AgentInstalledView : UserControl
 {
     public AgentInstalledView()
     {
-        // Must run in the constructor, before anything touches the control tree.
+        // Loads the row template first; BuildLayout then sets the page as Content.
         InitializeComponent();
+        BuildLayout();
     }
+
+    private Control CreateTransferItem(AgentTransferItemViewModel? item) => BuildAgentRow();
+
+    private Control CreateDeviceItem(AgentDeviceItemViewModel? item) =>
+        ((IDataTemplate)Resources["DeviceRow"]!).Build(item)!;
 }

@@ -22,7 +22,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PhotoCleaner.Avalonia.Services;
 using PhotoCleaner.Avalonia.ViewModels;
-using PhotoCleaner.Core.Models;
 using ShapePath = Avalonia.Controls.Shapes.Path;
 
 namespace PhotoCleaner.Avalonia.Views;

@@ -17,11 +17,6 @@ namespace PhotoCleaner.Avalonia.Views;
 
 public partial class DirectorySelectionView : UserControl
 {
-    public DirectorySelectionView()
-    {
-        InitializeComponent();
-    }
-
     private static ITemplate<Panel?> CreateBarsPanelTemplate()
     {
         return new FuncTemplate<Panel?>(() => new StackPanel

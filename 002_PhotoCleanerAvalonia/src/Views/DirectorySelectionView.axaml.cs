@@ -1,8 +1,11 @@
 /*
  * Rearranges the bottom grid into a stacked or a side-by-side layout when the control's width
- * crosses the breakpoint.
+ * crosses the breakpoint, and gives the lists their code-built templates: the library rows
+ * (.3 BuildLibraryOption), the recent-folder panel (.6) and the year bars (.8).
  */
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using PhotoCleaner.Avalonia.ViewModels;
 
 namespace PhotoCleaner.Avalonia.Views;
 
@@ -17,9 +20,14 @@ public partial class DirectorySelectionView : UserControl
     public DirectorySelectionView()
     {
         InitializeComponent();
+        LibraryList.ItemTemplate = new FuncDataTemplate<LibraryPickerItemViewModel>((_, _) => BuildLibraryOption());
+        SourceLibraryList.ItemTemplate = new FuncDataTemplate<LibraryPickerItemViewModel>((_, _) => BuildLibraryOption());
+        RecentList.ItemsPanel = new FuncTemplate<Panel?>(BuildDirectoryItemsPanel);
+        YearBarsItems.ItemsPanel = CreateBarsPanelTemplate();
+        YearBarsItems.ItemTemplate = CreateBarTemplate();
     }
 
-    private void OnSizeChanged(object sender, SizeChangedEventArgs e)
+    private void OnSizeChanged(object? sender, SizeChangedEventArgs e)
     {
         // A width of exactly 1000 counts as narrow.
         bool narrow = e.NewSize.Width <= NarrowBreakpoint;

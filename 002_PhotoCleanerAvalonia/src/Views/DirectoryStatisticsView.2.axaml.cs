@@ -523,12 +523,13 @@ namespace PhotoCleaner.Avalonia.Views
 
         /// <summary>
         /// KeyGesture.Parse turns names such as "Enter" or "Escape" into a gesture. The command
-        /// path is resolved against the anchor's DataContext rather than the key binding's.
+        /// path is resolved against the owner's DataContext rather than the key binding's: the
+        /// owner is the binding's source (Avalonia 11.3 ignores an anchor here).
         /// </summary>
         private static KeyBinding CreateKeyBinding(Control owner, string gesture, string commandPath)
         {
             var keyBinding = new KeyBinding { Gesture = KeyGesture.Parse(gesture) };
-            BindPath(keyBinding, KeyBinding.CommandProperty, commandPath, anchor: owner);
+            keyBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext." + commandPath) { Source = owner });
             return keyBinding;
         }
 

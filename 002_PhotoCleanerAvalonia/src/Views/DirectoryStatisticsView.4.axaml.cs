@@ -1,6 +1,6 @@
 /*
- * Builds one library-folder row in code and forwards double-taps on a row to the view's data
- * context. Every binding in a row resolves against that row's own data context, except the pool
+ * Builds one library-folder row in code (the ItemTemplate of .2's library table); a double-tap on
+ * a row starts its rename (OnRowDoubleTapped, DirectoryStatisticsView.axaml.cs). Every binding in a row resolves against that row's own data context, except the pool
  * badge text, which reads from the localization manager. Flags on the row item (IsDefault,
  * IsRenaming, IsPool, IsScanning) switch parts of the row between pairs of mutually exclusive
  * states. Small helpers build icons, buttons, key bindings and statistic cells. Theme resources
@@ -16,6 +16,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Path = Avalonia.Controls.Shapes.Path;
 using PhotoCleaner.Avalonia.Services;
 
 namespace PhotoCleaner.Avalonia.Views
@@ -23,35 +24,12 @@ namespace PhotoCleaner.Avalonia.Views
     // Code-behind for DirectoryStatisticsView
     public partial class DirectoryStatisticsView : UserControl
     {
-        public DirectoryStatisticsView()
-        {
-            // Loads the XAML markup that goes with this view. Resources looked up later through
-            // FindResource come from this control and its ancestors.
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        /// <summary>
-        /// On a double-tap, calls a method named PromoteRow on the view's data context and passes
-        /// it the tapped row's item.
-        /// </summary>
-        void OnRowDoubleTapped(object? sender, TappedEventArgs e)
-        {
-            // Stops when the view has no data context or the sender has no non-null DataContext.
-            // The `{ } row` pattern only matches a non-null value and captures it.
-            if (DataContext == null || sender is not Control { DataContext: { } row }) return;
-            var type = DataContext.GetType();
-            // The method is found by name through reflection, and only public methods are found.
-            // If the data context has no such method, promote is null and the null-conditional
-            // Invoke does nothing.
-            var promote = type.GetMethod("PromoteRow");
-            promote?.Invoke(DataContext, new[] { row });
-        }
-
         // One library row: icon, name, badge and path (or the rename editor), statistics and actions
-        private Control BuildLibraryRow()
+        private Control CreateLibraryRow()
         {
             var row = new Border();
             row.Classes.Add("row");
+            row.Margin = new Thickness(0, 0, 0, 10);
             row.BindClass("default", new Binding("IsDefault"), null);
             // Listening on both Direct and Bubble means a double-tap on any child of the row, not
             // just on the Border itself, reaches the handler.
@@ -99,9 +77,10 @@ namespace PhotoCleaner.Avalonia.Views
             var folderAvatar = new Border
             {
                 CornerRadius = new CornerRadius(12),
-                Background = Resource<IBrush>("BrandGradSoft"),
                 Child = folderIcon
             };
+            // BrandGradSoft differs per theme variant, so it is bound rather than read once.
+            BindResource(folderAvatar, Border.BackgroundProperty, "BrandGradSoft");
             // The leading "!" in the binding path negates the boolean, so this is the opposite of
             // the star avatar's condition.
             folderAvatar.Bind(IsVisibleProperty, new Binding("!IsDefault"));
@@ -243,21 +222,21 @@ namespace PhotoCleaner.Avalonia.Views
         }
 
         /// <summary>
+        /// The table's rows panel; a shared-size scope so the actions column lines up across rows.
+        /// </summary>
+        private static Panel CreateRowsPanel()
+        {
+            var panel = new StackPanel();
+            Grid.SetIsSharedSizeScope(panel, true);
+            return panel;
+        }
+
+        /// <summary>
         /// Looks a resource up once, through this control's resource chain. It returns null if the
         /// key is missing or the resource is not of type T, and it does not update if the resource
         /// changes later.
         /// </summary>
         private T? Resource<T>(string key) where T : class => this.FindResource(key) as T;
-
-        /// <summary>
-        /// Binds the property to an observable of the resource, so the value updates when the
-        /// resource changes, for example on a theme switch. This differs from Resource, which reads
-        /// the value only once.
-        /// </summary>
-        private static void BindResource(Control target, AvaloniaProperty property, string key)
-        {
-            target.Bind(property, target.GetResourceObservable(key));
-        }
 
         /// <summary>
         /// Builds an icon with the StrokeIcon theme and the geometry stored under iconKey. For
@@ -285,15 +264,15 @@ namespace PhotoCleaner.Avalonia.Views
         }
 
         /// <summary>
-        /// A KeyBinding is not a visual child, so it has no data context of its own. Binding with
-        /// the anchor resolves the command path against the anchor control's data context instead.
+        /// A KeyBinding is not a visual child, so it has no data context of its own. The anchor
+        /// control is the binding's source, so the command path resolves against its data context.
         /// </summary>
         private static KeyBinding KeyCommand(Control anchor, string gesture, string command)
         {
             // The gesture string is parsed into a key gesture, for example "Escape" gives the
             // Escape key with no modifiers.
             var keyBinding = new KeyBinding { Gesture = KeyGesture.Parse(gesture) };
-            keyBinding.Bind(KeyBinding.CommandProperty, new Binding(command), anchor);
+            keyBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext." + command) { Source = anchor });
             return keyBinding;
         }
 

@@ -1,6 +1,6 @@
 /*
  * Routes row double-taps to the tapped row's view model, keeping rename logic in that view model's
- * command.
+ * command. The page is built in code: the constructor and layout are in .2, the row in .4.
  */
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -11,11 +11,6 @@ namespace PhotoCleaner.Avalonia.Views;
 
 public partial class DirectoryStatisticsView : UserControl
 {
-    public DirectoryStatisticsView()
-    {
-        InitializeComponent();
-    }
-
     private void OnRowDoubleTapped(object? sender, TappedEventArgs e)
     {
         // The row is read from the sender's DataContext, so taps on controls not bound to a

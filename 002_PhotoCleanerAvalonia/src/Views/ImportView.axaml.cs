@@ -1,12 +1,14 @@
 /*
- * Drag events over the drop zone set or clear the view model's highlight flag, and each new data
- * context marks the last result seen and copies its split columns into the progress grid,
- * repeating the copy whenever that property changes.
+ * Drag events over the drop zone set or clear the view model's highlight flag, and a drop there
+ * queues the dropped paths. Each new data context marks the last result seen and copies its split
+ * columns into the progress grid, repeating the copy whenever that property changes.
  */
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using PhotoCleaner.Avalonia.Services;
 using PhotoCleaner.Avalonia.ViewModels;
 using System;
 using System.Linq;
@@ -23,6 +25,7 @@ namespace PhotoCleaner.Avalonia.Views
             ImportDropZone.AddHandler(DragDrop.DragEnterEvent, DropZone_DragEnter);
             ImportDropZone.AddHandler(DragDrop.DragLeaveEvent, DropZone_DragLeave);
             ImportDropZone.AddHandler(DragDrop.DropEvent, DropZone_Drop);
+            LibraryList.ItemTemplate = new FuncDataTemplate<LibraryPickerItemViewModel>((_, _) => BuildLibraryOption());
             
             DataContextChanged += (_, __) =>
             {
@@ -68,6 +71,10 @@ namespace PhotoCleaner.Avalonia.Views
             {
                 // Dropping ends the drag, so the highlight clears here just as it does on leave.
                 vm.IsDropZoneHot = false;
+                vm.IsDragging = false;
+                vm.AddPaths(ImportFileClassifier.DroppedPaths(e.Data));
+                // Handled, so the window's own drop handler does not queue the same paths again.
+                e.Handled = true;
             }
         }
     }

@@ -10,12 +10,29 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using PhotoCleaner.Avalonia.Controls;
 using PhotoCleaner.Avalonia.Services;
+using PhotoCleaner.Avalonia.ViewModels;
 
 namespace PhotoCleaner.Avalonia.Views;
 
 public partial class LibraryView : UserControl
 {
     #region Templates
+
+    /// <summary>
+    /// One template per row type: the page header and group headers come from the builders in
+    /// LibraryView.axaml.g.cs, the photo and load-more rows from the templates below.
+    /// </summary>
+    private static readonly IDataTemplate RowTemplate =
+        new FuncDataTemplate<LibraryGridRowViewModel>((row, _) => row switch
+        {
+            LibraryHeaderRowViewModel => (Control)XamlClosure_14.Build_2(null!),
+            LibraryGroupHeaderRowViewModel => (Control)XamlClosure_14.Build_3(null!),
+            LibraryLoadMoreRowViewModel => LoadMoreTemplate.Build(row),
+            _ => PhotoRowTemplate.Build(row),
+        });
+
+    private static readonly ITemplate<Panel?> RowsPanelTemplate =
+        new FuncTemplate<Panel?>(() => (Panel)XamlClosure_14.Build_1(null!));
 
     /// <summary>
     /// Centered ghost button shown below the listing; its text follows the

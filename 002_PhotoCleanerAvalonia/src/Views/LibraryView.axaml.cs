@@ -63,7 +63,13 @@ public partial class LibraryView : UserControl
     public LibraryView()
     {
         InitializeComponent();
+        PhotosItems.ItemsPanel = RowsPanelTemplate;
+        PhotosItems.ItemTemplate = RowTemplate;
+        FilmstripItems.ItemsPanel = FilmstripPanelTemplate;
+        FilmstripItems.ItemTemplate = FilmstripItemTemplate;
         JumpBar.JumpFractionRequested += OnJumpFractionRequested;
+        // The bar's height changes with its rows (the custom dates), so the spacer follows it.
+        StickyFilterBar.SizeChanged += (_, _) => UpdateStickyFilterLayout();
         // LayoutUpdated already runs after a layout pass, so row activation is recomputed here
         // directly rather than posted.
         PhotosItems.LayoutUpdated += (_, _) => UpdateVisiblePhotoRows();

@@ -7,7 +7,6 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
-using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Styling;
 using PhotoCleaner.Avalonia.Services;
@@ -15,15 +14,6 @@ using PhotoCleaner.Avalonia.Services;
 namespace PhotoCleaner.Avalonia.Views {
 
     public partial class LibraryView : UserControl {
-        private static void ParsedTemplate0(LibraryView value) {
-            if (ue is not null)
-            {
-                ue(value);
-                return;
-            }
-            ul(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), value);
-        }
-
         private partial class XamlClosure_14 {
             public static object Build_1(IServiceProvider provider) {
                 return new VirtualizingStackPanel();

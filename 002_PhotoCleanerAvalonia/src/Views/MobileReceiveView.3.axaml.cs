@@ -1,55 +1,34 @@
 /*
- * Code-behind for the phone-receive screen: a tap on a library card passes that card's subfolder
- * view model to the screen view model's LibrarySelectCommand. Each library option row is built in
- * code as a Button, with every visible part bound to properties of the row's own data context.
+ * Library option rows of the phone-receive screen's library picker. Each row is built in code as a
+ * Button, with every visible part bound to properties of the row's own data context.
  * IsDefault chooses the icon and the default badge, IsPool shows the pool badge, and IsSelected
- * shows the tick. Brushes, geometries and icon themes come from static resources resolved through
- * the supplied service provider, and the text colours follow live resource lookups.
+ * shows the tick. Brushes, geometries and icon themes come from static resources looked up in
+ * the application resources, and the text colours follow live resource lookups.
  */
 using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
-using Avalonia.Input;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using PhotoCleaner.Avalonia.Services;
-using PhotoCleaner.Avalonia.ViewModels;
 using ShapePath = Avalonia.Controls.Shapes.Path;
 
 namespace PhotoCleaner.Avalonia.Views;
 
 public partial class MobileReceiveView : UserControl
 {
-    public MobileReceiveView() => InitializeComponent();
-
-    // Tap a library card → make it the active folder. Use `Tapped` (not Click):
-    // the card's child controls (cover image / text) may claim the pointer.
-    // `e.Source` is checked with a pattern because the Tapped source can be an
-    // inner element rather than the card itself.
-    private void OnCardTapped(object? sender, TappedEventArgs e)
-    {
-        // Without a MobileReceiveViewModel as the DataContext there is no command to call, so the
-        // tap is ignored.
-        if (DataContext is not MobileReceiveViewModel mv) return;
-        // The match succeeds only when the tap source is itself a Border whose DataContext is a
-        // MobileSubfolderViewModel. Any other source leaves the active folder unchanged.
-        if (e.Source is Border { DataContext: MobileSubfolderViewModel sub })
-            mv.Vm.LibrarySelectCommand.Execute(sub);
-    }
-
     private partial class XamlClosure_17
     {
         // Library option row: status icon, name with badges, path and a selection tick.
         public static object Build_2(IServiceProvider provider)
         {
-            // Looks up a static resource by key. The `as` cast yields null when the resource has
-            // another type, so the caller gets no exception.
+            // Looks up an application resource by key. The `as` cast yields null when the resource
+            // has another type, so the caller gets no exception.
             T? Res<T>(string key) where T : class =>
-                new StaticResourceExtension(key).ProvideValue(provider) as T;
+                Application.Current?.FindResource(key) as T;
 
             var option = new Button();
             option.Classes.Add("lib-option");

@@ -158,7 +158,8 @@ public partial class MobileReceiveView : UserControl
             // Enter runs the same SaveEditCommand as the check-mark button, so the keyboard and
             // the button save the same way.
             var saveOnEnter = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-            saveOnEnter.Bind(KeyBinding.CommandProperty, new Binding("SaveEditCommand"));
+            // A KeyBinding has no data context of its own, so the command is read through the box.
+            saveOnEnter.Bind(KeyBinding.CommandProperty, new Binding("DataContext.SaveEditCommand") { Source = nameBox });
             nameBox.KeyBindings.Add(saveOnEnter);
             editor.Children.Add(nameBox);
 
@@ -210,10 +211,13 @@ public partial class MobileReceiveView : UserControl
             Grid.SetColumn(syncButton, 8);
             syncButton.Classes.Add("primary");
             syncButton.Classes.Add("btn-sm");
-            // $parent[ItemsControl] walks up to the nearest ItemsControl ancestor and binds to
-            // StartSyncCommand on that ancestor's DataContext. The row's own context is not used
-            // for this. No CommandParameter is set here.
-            syncButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.StartSyncCommand"));
+            // Walks up to the nearest ItemsControl ancestor and binds to StartSyncCommand on that
+            // ancestor's DataContext. The row's own context is not used for this. No
+            // CommandParameter is set here.
+            syncButton.Bind(Button.CommandProperty, new Binding("DataContext.StartSyncCommand")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
+            });
             syncButton.Bind(Visual.IsVisibleProperty, new Binding("!IsEditing"));
             var syncContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
             var syncIcon = CreateIcon(16, "IcoRefresh");

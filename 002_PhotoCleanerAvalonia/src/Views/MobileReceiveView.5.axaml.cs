@@ -13,24 +13,11 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Media.Imaging;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Platform.Storage;
-using Avalonia.Threading;
-using Avalonia.Animation;
 using Avalonia.Styling;
-using Avalonia.Rendering;
-using System.Net.Sockets;
-using Velopack;
-using Velopack.Sources;
-using QRCoder;
-using System.Collections.Concurrent;
 using Avalonia.Controls.Primitives;
-using CommunityToolkit.Mvvm.ComponentModel;
-using System.Runtime.InteropServices;
 using Avalonia.Layout;
-using PhotoCleaner.Core;
 
 namespace PhotoCleaner.Avalonia.Views;
 

@@ -4,6 +4,7 @@
  * paused flag and the animation together.
  */
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using PhotoCleaner.Avalonia.ViewModels;
@@ -15,6 +16,13 @@ public partial class MobileReceiveView : UserControl
     public MobileReceiveView()
     {
         InitializeComponent();
+        // Library options, device rows and thumbnails are built in code (MobileReceiveView.3/.4/.5).
+        LibraryList.ItemTemplate = new FuncDataTemplate<LibraryPickerItemViewModel>((_, _) => (Control)XamlClosure_17.Build_2(null!));
+        DeviceList.ItemTemplate = new FuncDataTemplate<DeviceItemViewModel>((_, _) => (Control)XamlClosure_17.Build_4(null!));
+        LiveThumbs.ItemsPanel = CompactItemsPanelTemplate;
+        LiveThumbs.ItemTemplate = ThumbnailTemplate;
+        SummaryThumbs.ItemsPanel = LargeItemsPanelTemplate;
+        SummaryThumbs.ItemTemplate = ThumbnailTemplate;
     }
 
     void OnThumbnailClicked(object? sender, PointerReleasedEventArgs e)

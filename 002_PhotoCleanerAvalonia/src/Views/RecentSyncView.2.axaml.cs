@@ -1,9 +1,8 @@
 /*
- * Code-behind that loads the control's markup when the control is constructed.
+ * Items panel of the sessions list: sessions stacked 28 units apart.
  */
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
-using Avalonia.Markup.Xaml;
 
 namespace PhotoCleaner.Avalonia.Views;
 
@@ -15,9 +14,4 @@ public partial class RecentSyncView : UserControl
     /// </summary>
     private static readonly ITemplate<Panel?> SpacedPanelTemplate =
         new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 28 });
-
-    public RecentSyncView()
-    {
-        InitializeComponent();
-    }
 }

@@ -5,27 +5,18 @@
  * button, and the photo tiles sit below it. Brushes, themes and geometries are read once through
  * FindStatic when the view is built, while DynamicResourceExtension bindings keep following theme
  * changes. Localized texts bind to LocalizationManager.Instance instead of the DataContext, and
- * the tile panel and tile template are built on demand by Build_3 and Build_4 with the same
- * service provider.
+ * the tile panel and tiles come from the view's CreateTilesPanel and CreateTile.
  */
-using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using Avalonia.Styling;
-using System.Collections.Concurrent;
 using PhotoCleaner.Avalonia.Services;
 using PhotoCleaner.Avalonia.ViewModels;
-using PhotoCleaner.Shared.Localization.Classes;
-using static PhotoCleaner.Avalonia.Converters.AppConverters;
 namespace PhotoCleaner.Avalonia.Views;
 public partial class RecentSyncView : UserControl
 {
@@ -35,7 +26,7 @@ public partial class RecentSyncView : UserControl
         /// Each call makes a new control tree, so every group gets its own controls, and the
         /// returned object is the root StackPanel with the header first and the tiles second.
         /// </summary>
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object Build_2(RecentSyncView view)
         {
             var root = new StackPanel { Spacing = 12 };
 
@@ -177,13 +168,11 @@ public partial class RecentSyncView : UserControl
 
             var tiles = new ItemsControl();
             tiles.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
-            // The template calls Build_3 whenever the ItemsControl needs a panel, and it captures
-            // serviceProvider for that call.
-            tiles.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_3(serviceProvider));
-            // The template matches only SyncPhotoTileViewModel items, ignores the item and
-            // name-scope arguments, and relies on the ItemsControl setting each tile's DataContext
-            // to its item.
-            tiles.ItemTemplate = new FuncDataTemplate<SyncPhotoTileViewModel>((_, _) => (Control)Build_4(serviceProvider));
+            // The view builds the tile panel and the tiles (RecentSyncView.4.axaml.cs). The template
+            // matches only SyncPhotoTileViewModel items and relies on the ItemsControl setting each
+            // tile's DataContext to its item.
+            tiles.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)view.CreateTilesPanel());
+            tiles.ItemTemplate = new FuncDataTemplate<SyncPhotoTileViewModel>((_, _) => view.CreateTile());
             root.Children.Add(tiles);
 
             return root;

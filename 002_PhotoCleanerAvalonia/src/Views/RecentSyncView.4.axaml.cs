@@ -4,7 +4,7 @@
  * caption, selection and commands, but read sizes from the enclosing UserControl's DataContext.
  * Each tile is a Panel that stacks a flat open button under a round toggle button, so both stay
  * clickable. A click runs the item's OpenCommand, and a double tap routed to OnTileDoubleTapped
- * runs OpenOriginalCommand.
+ * (in RecentSyncView.axaml.cs) forces the viewer open.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -35,20 +35,20 @@ public partial class RecentSyncView : UserControl
     private Control CreateTilesPanel()
     {
         var panel = new WrapPanel();
-        panel.Bind(WrapPanel.ItemWidthProperty, new Binding("$parent[UserControl].DataContext.TileCellSize"));
-        panel.Bind(WrapPanel.ItemHeightProperty, new Binding("$parent[UserControl].DataContext.TileCellSize"));
+        panel.Bind(WrapPanel.ItemWidthProperty, ParentViewBinding("TileCellSize"));
+        panel.Bind(WrapPanel.ItemHeightProperty, ParentViewBinding("TileCellSize"));
         return panel;
     }
 
     /// <summary>
     /// The tile's DataContext is the item view model, so plain bindings resolve against the item,
-    /// while "$parent[UserControl]" bindings reach the view model that owns TileSize.
+    /// while ParentViewBinding (RecentSyncView.5) reaches the view model that owns TileSize.
     /// </summary>
     private Control CreateTile()
     {
         var cell = new Panel { Margin = new Thickness(0, 0, 8, 8) };
-        cell.Bind(WidthProperty, new Binding("$parent[UserControl].DataContext.TileSize"));
-        cell.Bind(HeightProperty, new Binding("$parent[UserControl].DataContext.TileSize"));
+        cell.Bind(WidthProperty, ParentViewBinding("TileSize"));
+        cell.Bind(HeightProperty, ParentViewBinding("TileSize"));
 
         var openButton = new Button
         {
@@ -62,16 +62,16 @@ public partial class RecentSyncView : UserControl
         // The handler is attached directly to this button, so the sender in OnTileDoubleTapped is
         // the open button carrying the item's DataContext.
         openButton.AddHandler(InputElement.DoubleTappedEvent, OnTileDoubleTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        openButton.Bind(WidthProperty, new Binding("$parent[UserControl].DataContext.TileSize"));
-        openButton.Bind(HeightProperty, new Binding("$parent[UserControl].DataContext.TileSize"));
+        openButton.Bind(WidthProperty, ParentViewBinding("TileSize"));
+        openButton.Bind(HeightProperty, ParentViewBinding("TileSize"));
 
         var tile = new Border();
         tile.Classes.Add("photo-tile");
         // The "sel" class is added while IsSelected is true and removed when it is false, which
         // lets styles mark selected tiles.
         tile.BindClass("sel", new Binding("IsSelected"), null);
-        tile.Bind(WidthProperty, new Binding("$parent[UserControl].DataContext.TileSize"));
-        tile.Bind(HeightProperty, new Binding("$parent[UserControl].DataContext.TileSize"));
+        tile.Bind(WidthProperty, ParentViewBinding("TileSize"));
+        tile.Bind(HeightProperty, ParentViewBinding("TileSize"));
 
         var grid = new Grid();
 
@@ -170,15 +170,5 @@ public partial class RecentSyncView : UserControl
         cell.Children.Add(toggleButton);
 
         return cell;
-    }
-
-    private void OnTileDoubleTapped(object? sender, TappedEventArgs e)
-    {
-        // Returns early when the event's source is a Button or ToggleButton.
-        if (e.Source is ToggleButton || e.Source is Button) return;
-        // Runs only when the sender's DataContext is a PhotoTileViewModel, and then passes a null
-        // command parameter.
-        if (sender is Control c && c.DataContext is PhotoCleaner.Shared.ViewModels.PhotoTileViewModel vm)
-            vm.OpenOriginalCommand.Execute(null);
     }
 }

@@ -18,9 +18,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Velopack;
 using PhotoCleaner.Avalonia.ViewModels;
-using PhotoCleaner.Desktop.Common;
 
 namespace PhotoCleaner.Avalonia.Views;
 

@@ -9,6 +9,7 @@
  */
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -61,6 +62,12 @@ public partial class RecentSyncView : UserControl
         // Must run first, because ViewerImage and the other named controls used below are assigned
         // here.
         InitializeComponent();
+
+        // Session groups (header and tiles) and the viewer's filmstrip are built in code.
+        SessionsList.ItemsPanel = SpacedPanelTemplate;
+        SessionsList.ItemTemplate = new FuncDataTemplate<SyncSessionViewModel>((_, _) => (Control)XamlClosure_18.Build_2(this));
+        Filmstrip.ItemsPanel = new FuncTemplate<Panel?>(BuildRecentItemsPanel);
+        Filmstrip.ItemTemplate = new FuncDataTemplate<SyncedPhotoViewModel>((_, _) => BuildRecentPhotoTile());
 
         // viewer 影像換了就把 zoom 歸零（否則帶著上一張的縮放狀態）
         ViewerImage.PropertyChanged += (_, e) =>

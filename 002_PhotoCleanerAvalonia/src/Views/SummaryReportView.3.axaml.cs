@@ -3,8 +3,9 @@
  * panel. Build_7 stacks a full-size tile button and a small round select button in one Panel cell.
  * The tile holds the photo, a caption strip with the file name, and two status badges that
  * CreateStatusBadge makes. Every binding gives only a property path, so all of them resolve
- * against the DataContext the root receives. ApplyStaticResource resolves static resource keys
- * through the passed serviceProvider.
+ * against the DataContext the root receives. ApplyStaticResource resolves resource keys through the
+ * application's resources (a serviceProvider, when given, first). BuildVerificationTile is the item
+ * template of the verification panel's tiles (VerificationPanel).
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -20,9 +21,12 @@ namespace PhotoCleaner.Avalonia.Views;
 
 public partial class SummaryReportView : UserControl
 {
+    /// <summary>One verification tile (VerificationTileViewModel), built in code.</summary>
+    internal static Control BuildVerificationTile() => (Control)XamlClosure_20.Build_7(null);
+
     private partial class XamlClosure_20
     {
-        public static object Build_7(global::System.IServiceProvider serviceProvider)
+        public static object Build_7(global::System.IServiceProvider? serviceProvider)
         {
             // Panel children share one cell, and later children are drawn on top. Because
             // selectButton is added after tileButton, it overlays the tile's top-left corner. The
@@ -136,7 +140,7 @@ public partial class SummaryReportView : UserControl
         /// Each call returns a new Border. It is used once per status, with the visibility path,
         /// icon data key and stroke colour key as the only differences.
         /// </summary>
-        private static Border CreateStatusBadge(string visibilityPath, string iconKey, string strokeKey, global::System.IServiceProvider serviceProvider)
+        private static Border CreateStatusBadge(string visibilityPath, string iconKey, string strokeKey, global::System.IServiceProvider? serviceProvider)
         {
             var badge = new Border();
             badge.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
@@ -170,9 +174,11 @@ public partial class SummaryReportView : UserControl
         /// The key is looked up once, when the tile is built. If the resource supplies an IBinding,
         /// it is bound. Otherwise the value is set directly.
         /// </summary>
-        private static void ApplyStaticResource(AvaloniaObject target, AvaloniaProperty property, string key, global::System.IServiceProvider serviceProvider)
+        private static void ApplyStaticResource(AvaloniaObject target, AvaloniaProperty property, string key, global::System.IServiceProvider? serviceProvider)
         {
-            var value = new StaticResourceExtension(key).ProvideValue(serviceProvider);
+            var value = serviceProvider is not null
+                ? new StaticResourceExtension(key).ProvideValue(serviceProvider)
+                : Application.Current?.FindResource(key);
             if (value is IBinding binding)
                 target.Bind(property, binding);
             else
