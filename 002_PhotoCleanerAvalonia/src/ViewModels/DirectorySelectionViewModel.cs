@@ -405,7 +405,7 @@ public class DirectorySelectionViewModel : BaseViewModel
     // ConfirmDialog overlay state (output target)
     public bool IsConfirmDialogVisible { get => _isConfirmDialogVisible; set => SetProperty(ref _isConfirmDialogVisible, value); }
     public bool IsConfirmDialogFirstUse { get => _isConfirmDialogFirstUse; set => SetProperty(ref _isConfirmDialogFirstUse, value); }
-    public string ConfirmChosenName { get => _confirmChosenName; set => SetProperty(ref _confirmChosenName, value); }
+    public string ConfirmChosenName { get => _confirmChosenName; set { if (SetProperty(ref _confirmChosenName, value)) OnPropertyChanged(nameof(ConfirmChangeMessage)); } }
     public string ConfirmChosenPath { get => _confirmChosenPath; set => SetProperty(ref _confirmChosenPath, value); }
     public string ConfirmCurrentName { get => _confirmCurrentName; set => SetProperty(ref _confirmCurrentName, value); }
     public string ConfirmCurrentPath { get => _confirmCurrentPath; set => SetProperty(ref _confirmCurrentPath, value); }

@@ -415,7 +415,7 @@ namespace PhotoCleaner.Avalonia.Views
                         FieldLabel("Loc.AboutPublisher"),
                         new TextBlock
                         {
-                            Text = "rendaRen",
+                            Text = "Selletix",
                             FontSize = 18,
                             FontWeight = FontWeight.ExtraBold,
                             [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("TextCol"),

@@ -1,6 +1,6 @@
 /*
  * Switches the report's middle grid between side-by-side and stacked layouts as the width crosses
- * 1000, records Shift on every pointer press for the verification list, sets the quality bar's
+ * 1000 (the library card alone when the run has no year bars), records Shift on every pointer press for the verification list, sets the quality bar's
  * three column widths from the view model, and renders the run's markdown report (parsed with
  * Markdig) into plain text blocks: headings, paragraphs, lists, quotes, code and tables.
  */
@@ -24,10 +24,9 @@ namespace PhotoCleaner.Avalonia.Views;
 public partial class SummaryReportView : UserControl
 {
     private const double NarrowBreakpoint = 1000;
-    /// <summary>
-    /// Starts false, so widths above 1000 leave the markup's own layout untouched.
-    /// </summary>
     private bool _narrow;
+    /// <summary>The mid grid's layout: 0 side by side (the markup's), 1 stacked, 2 library card alone.</summary>
+    private int _midLayout;
     private SummaryReportViewModel? _vm;
 
     private static readonly MarkdownPipeline Pipeline = new MarkdownPipelineBuilder().UsePipeTables().Build();
@@ -56,6 +55,7 @@ public partial class SummaryReportView : UserControl
         vm.PropertyChanged += OnViewModelPropertyChanged;
         UpdateQualityBar();
         RenderReport();
+        LayoutMidGrid();
     }
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -69,6 +69,9 @@ public partial class SummaryReportView : UserControl
                 break;
             case nameof(SummaryReportViewModel.ReportMarkdown):
                 RenderReport();
+                break;
+            case nameof(SummaryReportViewModel.HasYearBars):
+                LayoutMidGrid();
                 break;
         }
     }
@@ -241,21 +244,28 @@ public partial class SummaryReportView : UserControl
 
     private void OnSizeChanged(object? sender, SizeChangedEventArgs e)
     {
-        var narrow = e.NewSize.Width <= NarrowBreakpoint;
-        // Rebuilds only when crossing the breakpoint.
-        if (narrow == _narrow) return;
-        _narrow = narrow;
+        _narrow = e.NewSize.Width <= NarrowBreakpoint;
+        LayoutMidGrid();
+    }
 
-        ReportMidGrid.ColumnDefinitions = narrow
-            ? new ColumnDefinitions("*")
-            : new ColumnDefinitions("*,16,400");
+    /// <summary>
+    /// Side by side when wide and the run has year bars; the chart card stacks below the library
+    /// card under 1000 px (at width 900 it moves to column 0, row 2, below a 16-pixel spacer);
+    /// without year bars the library card takes the whole width.
+    /// </summary>
+    private void LayoutMidGrid()
+    {
+        var layout = _narrow ? 1 : _vm?.HasYearBars == true ? 0 : 2;
+        if (layout == _midLayout) return;
+        _midLayout = layout;
 
-        ReportMidGrid.RowDefinitions = narrow
+        ReportMidGrid.ColumnDefinitions = layout == 0
+            ? new ColumnDefinitions("*,16,400")
+            : new ColumnDefinitions("*");
+        ReportMidGrid.RowDefinitions = layout == 1
             ? new RowDefinitions("Auto,16,Auto")
             : new RowDefinitions("Auto");
-
-        // At width 900, the chart moves to column 0, row 2, below a 16-pixel spacer.
-        Grid.SetColumn(ReportChartCard, narrow ? 0 : 2);
-        Grid.SetRow(ReportChartCard, narrow ? 2 : 0);
+        Grid.SetColumn(ReportChartCard, layout == 0 ? 2 : 0);
+        Grid.SetRow(ReportChartCard, layout == 1 ? 2 : 0);
     }
 }
