@@ -1671,6 +1671,7 @@ public class DirectorySelectionViewModel : BaseViewModel
         Phase2Completed = Phase3Completed = Phase1Completed = false;
 
         ResetSyncState();
+        SetSyncEndpoints();
 
         // Validate input
         if (string.IsNullOrWhiteSpace(InputDirectory))
@@ -1793,13 +1794,7 @@ public class DirectorySelectionViewModel : BaseViewModel
             _lastActualTotalFiles = 0;
             _lastPhase = 0;
             ResetSyncState();
-            // The source label prefers the registered library name and falls back to a name
-            // derived from the path; the target reuses OutputDisplayName.
-            var sourceLibraryName = _libraryService.FindByPath(InputDirectory)?.Name;
-            SyncSourceName = !string.IsNullOrEmpty(sourceLibraryName) ? sourceLibraryName : LibraryPickerItemViewModel.GetDisplayName(InputDirectory);
-            SyncSourcePath = InputDirectory;
-            SyncTargetName = OutputDisplayName;
-            SyncTargetPath = OutputDirectory;
+            SetSyncEndpoints();
             StartSyncTimer();
 
             // Save directory configuration
@@ -1833,6 +1828,21 @@ public class DirectorySelectionViewModel : BaseViewModel
             _dialogService.ShowError($"An error occurred: {ex.Message}", "Error");
             ResetProcessingState();
         }
+    }
+
+    /// <summary>
+    /// The run screen's source and target labels, set as soon as a run starts so the dialogs that
+    /// come before it never show the previous run's. The source label prefers the registered
+    /// library name and falls back to a name derived from the path; the target reuses
+    /// OutputDisplayName.
+    /// </summary>
+    private void SetSyncEndpoints()
+    {
+        var sourceLibraryName = string.IsNullOrWhiteSpace(InputDirectory) ? null : _libraryService.FindByPath(InputDirectory)?.Name;
+        SyncSourceName = !string.IsNullOrEmpty(sourceLibraryName) ? sourceLibraryName : LibraryPickerItemViewModel.GetDisplayName(InputDirectory);
+        SyncSourcePath = InputDirectory;
+        SyncTargetName = OutputDisplayName;
+        SyncTargetPath = OutputDirectory;
     }
 
     /// <summary>
