@@ -57,6 +57,7 @@ var files = Directory.EnumerateFiles(args[1]).Order()
     .Where(f => photos.Contains(Path.GetExtension(f).ToLowerInvariant()) || videos.Contains(Path.GetExtension(f).ToLowerInvariant()))
     .Select(f => new BatchMediaInfo(AssetId(f), Path.GetFileName(f), videos.Contains(Path.GetExtension(f).ToLowerInvariant())))
     .Where(f => !imported.Contains(f.AssetId))
+    .DistinctBy(f => f.AssetId) // identical files share one id: each id is sent once a batch
     .ToList();
 
 if (files.Count > 0)

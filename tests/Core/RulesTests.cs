@@ -1,6 +1,6 @@
 /*
  * The rules the jobs rest on: URL placeholders, month folders, dates in file names, the trial end
- * of an entitlement token and a cancelled organize run.
+ * of an entitlement token and a cancelled organize run (before it starts and while it copies).
  */
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
@@ -96,6 +96,29 @@ public class RulesTests
 
         Assert.True(completed?.Canceled);
         Assert.False(Directory.Exists(target) && Directory.EnumerateFiles(target, "a.jpg", SearchOption.AllDirectories).Any());
+        Assert.Equal(0, host.Get<IHistoryService>().GetHistoryCount());
+    }
+
+    [Fact]
+    public async Task Stop_while_files_are_copied_ends_the_run_as_cancelled()
+    {
+        using var host = new CoreHost();
+        var source = host.Path("source");
+        for (var i = 0; i < 6; i++)
+            TestMedia.Jpeg(Path.Combine(source, $"p{i}.jpg"), SKColors.Red, new DateTime(2021, 6, 15 + i));
+        var processor = host.Get<ICleanProcessor>();
+        ProcessingCompletedEventArgs? completed = null;
+        processor.ProcessingCompleted += (_, e) => completed = e;
+        processor.ProgressChanged += (_, e) =>
+        {
+            if (e.CurrentBatch == 3 && e.ActualFilesProcessed >= 1) processor.Cancel();
+        };
+
+        await processor.RunAsync(source, host.Path("library"), DuplicateHandling.Skip, true,
+            CopyVerificationLevel.SizeOnly, ImportMediaFilter.All, CancellationToken.None);
+
+        Assert.True(completed?.Canceled);
+        Assert.Empty(completed!.History.ErrorFiles);
         Assert.Equal(0, host.Get<IHistoryService>().GetHistoryCount());
     }
 }

@@ -1,7 +1,7 @@
 /*
  * The agent snapshot, through the services as AddDesktopCommonServices registers them: a device
- * paired and a file received the way the receiver records them show up in it, and each change
- * raises StatusesChanged.
+ * paired and a file received the way the receiver records them show up in it, each change
+ * raises StatusesChanged, and forgetting the device drops it with its transfer history.
  */
 using PhotoCleaner.Desktop.DependencyInjection;
 using PhotoCleaner.Desktop.Services;
@@ -39,5 +39,11 @@ public class AgentStatusTests
         Assert.True(snapshot.DestinationFreeBytes > 0);
         Assert.True(snapshot.IsPaused);
         Assert.False(snapshot.IsRunning);
+
+        var history = host.Get<IMobileHistoryService>();
+        await history.RecordImportAsync("phone-1", "asset-1", "a.jpg", DateTime.Today);
+        await agent.ForgetDeviceAsync("phone-1");
+        Assert.Empty((await agent.GetSnapshotAsync()).PairedDevices);
+        Assert.Empty(history.GetImportedAssetIds("phone-1"));
     }
 }

@@ -54,6 +54,7 @@ public class MobileReceiveTests
 
         var path = Path.Combine(rig.Host.Path("phones", "Trip"), "2021", "06", "15", "a.jpg");
         Assert.Equal(photo, File.ReadAllBytes(path));
+        Assert.Equal(new DateTime(2021, 6, 15, 10, 30, 0), File.GetLastWriteTime(path));
         Assert.Equal(thumb, File.ReadAllBytes(InternalFolderHelper.GetThumbnailPath(path)));
         Assert.Equal(path, received?.FilePath);
         Assert.Contains("asset-1", rig.Host.Get<IMobileHistoryService>().GetImportedAssetIds(Rig.DeviceId));

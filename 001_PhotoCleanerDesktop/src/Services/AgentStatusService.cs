@@ -21,16 +21,18 @@ public sealed class AgentStatusService : IAgentStatusService
     private readonly IDeviceRegistryService _registry;
     private readonly IRecentSyncService _recentSync;
     private readonly ILibraryService _libraries;
+    private readonly IMobileHistoryService _mobileHistory;
 
     public event EventHandler? StatusesChanged;
 
     public AgentStatusService(IDirectoryConfigService config, IDeviceRegistryService registry,
-        IRecentSyncService recentSync, ILibraryService libraries)
+        IRecentSyncService recentSync, ILibraryService libraries, IMobileHistoryService mobileHistory)
     {
         _config = config;
         _registry = registry;
         _recentSync = recentSync;
         _libraries = libraries;
+        _mobileHistory = mobileHistory;
         // The registry has no change event; the forget below raises its own.
         _config.ConfigurationChanged += OnSourceChanged;
         _recentSync.Changed += OnSourceChanged;
@@ -79,6 +81,8 @@ public sealed class AgentStatusService : IAgentStatusService
 
     public async Task ForgetDeviceAsync(string deviceId, CancellationToken cancellationToken = default)
     {
+        // As the Mobile page forgets a device: its transfer history first, then its record.
+        await _mobileHistory.DeleteHistoryAsync(deviceId);
         await _registry.DeleteDeviceAsync(deviceId);
         OnSourceChanged(this, EventArgs.Empty);
     }

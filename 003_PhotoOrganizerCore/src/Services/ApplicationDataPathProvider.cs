@@ -24,7 +24,7 @@ public sealed class ApplicationDataPathProvider : IApplicationDataPathProvider
     /// </summary>
     public ApplicationDataPathProvider()
     {
-        var localApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var localApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         ApplicationDataDirectory = Path.Combine(localApplicationData, CompanyNameValue, ApplicationNameValue);
         // The old path drops the company level, so it is the application folder directly under the
         // local folder.

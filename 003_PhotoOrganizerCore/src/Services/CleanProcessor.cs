@@ -201,8 +201,10 @@ public class CleanProcessor : ICleanProcessor
             _featureGateService?.Check(ProductFeature.OrganizeQuota, totalPhotosOrganized.ToString());
         }
         // Byte-for-byte verification on a destination organize is a Pro feature.
-        if (verificationLevel == CopyVerificationLevel.Full)
+        if (verificationLevel != CopyVerificationLevel.None)
         {
+            // Any level other than None counts as byte-for-byte verification for the gate,
+            // whatever the specific level is.
             _featureGateService?.Check(ProductFeature.ByteForByteVerification, "true");
         }
 
@@ -1069,7 +1071,7 @@ public class CleanProcessor : ICleanProcessor
             });
 
             // From here on the delays carry the linked token. A cancellation now surfaces as an
-            // exception into the general catch, not as a cancelled completion.
+            // exception, which the catch below ends as a cancelled completion.
             await Task.Delay(10, _cancellationTokenSource.Token);
             
             OnProgressChanged(new ProgressEventArgs 
@@ -1363,6 +1365,13 @@ public class CleanProcessor : ICleanProcessor
             OnProcessingCompleted(new ProcessingCompletedEventArgs(history, false));
             // A successful run raises completion exactly once, after every write above.
             return;
+        }
+        catch (OperationCanceledException) when (_cancellationTokenSource!.IsCancellationRequested)
+        {
+            // The run's own cancellation (Stop during the copy phase, where the organizer's
+            // Task.WhenAll rethrows it) ends the run as cancelled, as in the scan phase.
+            history.EndTime = DateTime.Now;
+            OnProcessingCompleted(new ProcessingCompletedEventArgs(history, true));
         }
         catch (Exception ex)
         {

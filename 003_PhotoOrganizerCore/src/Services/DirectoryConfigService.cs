@@ -87,7 +87,7 @@ namespace PhotoOrganizer.Core.Services
             // location (resolved via IApplicationDataPathProvider).
             _configDirectory = configDirectory
                                ?? pathProvider?.ApplicationDataDirectory
-                               ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "rendaRen", "Pixfolia");
+                               ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "rendaRen", "Pixfolia");
 
             // Created up front because the save that ends LoadConfiguration, and every later save,
             // writes into this directory.

@@ -79,7 +79,7 @@ public class ReferralService : IReferralService
             ? storageDirectory
             : pathProvider?.ApplicationDataDirectory
               ?? Path.Combine(
-                  Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                  Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                   "rendaRen", "Pixfolia");
         // The directory is created eagerly so later reads, writes and the legacy migration never
         // fail on a missing folder.
