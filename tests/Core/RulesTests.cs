@@ -1,6 +1,7 @@
 /*
  * The rules the jobs rest on: URL placeholders, month folders, dates in file names, the trial end
- * of an entitlement token and a cancelled organize run (before it starts and while it copies).
+ * of an entitlement token, the byte-for-byte gate and a cancelled organize run (before it starts
+ * and while it copies).
  */
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
@@ -78,6 +79,22 @@ public class RulesTests
         await users.SaveUserDataAsync(new UserData { Token = Token(DateTimeOffset.UtcNow.AddDays(1)) });
         await entitlement.RefreshAsync();
         Assert.Equal(ProductTier.Pro, entitlement.Current.Tier);
+    }
+
+    [Fact]
+    public async Task Only_a_full_verification_run_goes_through_the_byte_for_byte_gate()
+    {
+        using var host = new CoreHost();
+        TestMedia.Jpeg(host.Path("source", "a.jpg"), SKColors.Red, new DateTime(2021, 6, 15));
+        var gate = host.Get<IFeatureGateService>();
+
+        await host.Get<ICleanProcessor>().RunAsync(host.Path("source"), host.Path("size-only"), DuplicateHandling.Skip,
+            false, CopyVerificationLevel.SizeOnly, ImportMediaFilter.All, CancellationToken.None);
+        Assert.DoesNotContain(gate.DrainHits(), h => h.StartsWith(nameof(ProductFeature.ByteForByteVerification)));
+
+        await host.Get<ICleanProcessor>().RunAsync(host.Path("source"), host.Path("full"), DuplicateHandling.Skip,
+            false, CopyVerificationLevel.Full, ImportMediaFilter.All, CancellationToken.None);
+        Assert.Single(gate.DrainHits(), h => h.StartsWith(nameof(ProductFeature.ByteForByteVerification)));
     }
 
     [Fact]

@@ -5,7 +5,6 @@ namespace PhotoOrganizer.Core.Models;
 
 public enum CopyVerificationLevel
 {
-    None = -1, // no check; the entitlement gate in CleanProcessor compares against it
     SizeOnly = 0,
     Full = 1,
 }

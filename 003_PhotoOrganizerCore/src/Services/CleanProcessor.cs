@@ -201,9 +201,9 @@ public class CleanProcessor : ICleanProcessor
             _featureGateService?.Check(ProductFeature.OrganizeQuota, totalPhotosOrganized.ToString());
         }
         // Byte-for-byte verification on a destination organize is a Pro feature.
-        if (verificationLevel != CopyVerificationLevel.None)
+        if (verificationLevel != CopyVerificationLevel.SizeOnly)
         {
-            // Any level other than None counts as byte-for-byte verification for the gate,
+            // Any level other than SizeOnly counts as byte-for-byte verification for the gate,
             // whatever the specific level is.
             _featureGateService?.Check(ProductFeature.ByteForByteVerification, "true");
         }
