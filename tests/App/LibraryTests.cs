@@ -35,6 +35,7 @@ public class LibraryTests
         main.NavigateToCommand.Execute("Library");
         Dispatcher.UIThread.RunJobs();
         var vm = (LibraryViewModel)main.CurrentViewModel;
+        Until(() => !vm.IsFiltering);   // the page's own first query ends before A is picked
         vm.SelectLibraryByPath(a);
         Until(() => Shown(vm).Count == 5);
         return (host, sp, main, vm, a, b);
