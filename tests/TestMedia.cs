@@ -1,9 +1,10 @@
 /*
  * Test data: small JPEG files, with or without an EXIF DateTimeOriginal, and a video file whose
- * date is only in its name; plus a Core service provider whose application data lives in a fresh
- * temporary folder.
+ * date is only in its name; a Core service provider whose application data lives in a fresh
+ * temporary folder; and a wait that runs the UI dispatcher until a condition holds.
  */
 using System.Text;
+using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using PhotoOrganizer.Core.Extensions;
 using SkiaSharp;
@@ -80,5 +81,20 @@ public sealed class CoreHost : IDisposable
     {
         Services.Dispose();
         try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
+
+public static class Ui
+{
+    /// <summary>Runs the UI dispatcher until the condition holds; fails once the seconds have passed.</summary>
+    public static void Until(Func<bool> done, int seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
     }
 }

@@ -21,13 +21,6 @@ namespace Selletix.Tests.App;
 
 public class ImportTests
 {
-    private static void Pump(Func<bool> until)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!until() && DateTime.UtcNow < end) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(15); }
-        Assert.True(until());
-    }
-
     /// <summary>A folder with two photos, a video, a note and a hidden file.</summary>
     private static string Folder(CoreHost host, string name)
     {
@@ -53,20 +46,20 @@ public class ImportTests
         return args;
     }
 
-    private static (ImportViewModel vm, string library) Queue(CoreHost host, ServiceProvider sp, string folder)
+    private static ImportViewModel Queue(CoreHost host, ServiceProvider sp, string folder)
     {
         var vm = sp.GetRequiredService<ImportViewModel>();
         var lib = sp.GetRequiredService<ILibraryService>().AddOrGet(host.Path("library"), out _);
         vm.TargetLibraryId = lib.Id;
         vm.AddPaths([folder]);
-        Pump(() => !vm.HasPending);
-        return (vm, lib.DirectoryPath);
+        Ui.Until(() => !vm.HasPending);
+        return vm;
     }
 
     private static void Run(ImportViewModel vm, Action? inDialog = null)
     {
         vm.StartCommand.Execute(null);
-        Pump(() => vm.IsMediaFilterDialogVisible);
+        Ui.Until(() => vm.IsMediaFilterDialogVisible);
         inDialog?.Invoke();
         vm.FilterDlgConfirmCommand.Execute(null);
     }
@@ -91,7 +84,7 @@ public class ImportTests
         Dispatcher.UIThread.RunJobs();
         Assert.IsType<ImportViewModel>(main.CurrentViewModel);
         var vm = main.ImportViewModel;
-        Pump(() => !vm.HasPending);
+        Ui.Until(() => !vm.HasPending);
 
         var rows = vm.Sources.ToDictionary(s => s.Kind);
         Assert.Equal((2, 1, 1), (rows[ImportSourceKind.Folder].PhotoCount, rows[ImportSourceKind.Folder].VideoCount, rows[ImportSourceKind.Folder].SkippedCount));
@@ -115,7 +108,7 @@ public class ImportTests
         var zone = window.GetVisualDescendants().OfType<ImportView>().Single().FindControl<Border>("ImportDropZone")!;
 
         await Drag(window, DragDrop.DropEvent, zone, Folder(host, "card"));
-        Pump(() => !main.ImportViewModel.HasPending);
+        Ui.Until(() => !main.ImportViewModel.HasPending);
         Assert.Single(main.ImportViewModel.Sources);
         window.Close();
     }
@@ -129,9 +122,9 @@ public class ImportTests
         var vm = main.ImportViewModel;
         Assert.False(vm.StartCommand.CanExecute(null)); // nothing queued yet
 
-        var (_, library) = Queue(host, sp, Folder(host, "card"));
+        Queue(host, sp, Folder(host, "card"));
         Run(vm);
-        Pump(() => vm.IsDone);
+        Ui.Until(() => vm.IsDone);
 
         Assert.Equal("3", vm.DoneCount);
         Assert.False(vm.RunStopped);
@@ -152,10 +145,10 @@ public class ImportTests
     {
         using var host = new CoreHost();
         using var sp = ShellTests.BuildAppServices();
-        var (vm, _) = Queue(host, sp, Folder(host, "card"));
+        var vm = Queue(host, sp, Folder(host, "card"));
         vm.SetModeMoveCommand.Execute(null);
         Run(vm, () => vm.DlgFilterPhoto = true);
-        Pump(() => vm.IsDone);
+        Ui.Until(() => vm.IsDone);
 
         Assert.Equal("2", vm.DoneCount);
         Assert.False(File.Exists(host.Path("card", "a.jpg")));
@@ -171,11 +164,11 @@ public class ImportTests
         var dir = host.Path("many");
         for (var i = 0; i < 80; i++)
             TestMedia.Jpeg(Path.Combine(dir, $"p{i}.jpg"), new SKColor((byte)i, 40, 90), new DateTime(2022, 1, 1).AddDays(i));
-        var (vm, _) = Queue(host, sp, dir);
+        var vm = Queue(host, sp, dir);
         Run(vm);
-        Pump(() => vm.IsRunning);
+        Ui.Until(() => vm.IsRunning);
         vm.StopCommand.Execute(null);
-        Pump(() => vm.IsDone);
+        Ui.Until(() => vm.IsDone);
 
         Assert.True(vm.RunStopped);
         Assert.True(int.Parse(vm.DoneCount) < 80);

@@ -35,9 +35,9 @@ public class LibraryTests
         main.NavigateToCommand.Execute("Library");
         Dispatcher.UIThread.RunJobs();
         var vm = (LibraryViewModel)main.CurrentViewModel;
-        Until(() => !vm.IsFiltering);   // the page's own first query ends before A is picked
+        Ui.Until(() => !vm.IsFiltering);   // the page's own first query ends before A is picked
         vm.SelectLibraryByPath(a);
-        Until(() => Shown(vm).Count == 5);
+        Ui.Until(() => Shown(vm).Count == 5);
         return (host, sp, main, vm, a, b);
     }
 
@@ -46,17 +46,6 @@ public class LibraryTests
 
     private static int Copies(string library) =>
         Directory.EnumerateFiles(library, "*.jpg", SearchOption.AllDirectories).Count(f => !f.Contains(".thumbs"));
-
-    private static void Until(Func<bool> done)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
-        }
-    }
 
     [AvaloniaFact]
     public void The_grid_shows_month_groups_and_filters_by_media_and_period()
@@ -72,14 +61,14 @@ public class LibraryTests
         Assert.Equal("b2.jpg", Shown(vm)[1].FileName);   // newest first, after the June video
 
         vm.SelectMediaTypeCommand.Execute("video");
-        Until(() => Shown(vm).Count == 1);
+        Ui.Until(() => Shown(vm).Count == 1);
         Assert.True(Shown(vm)[0].IsVideo);
 
         vm.SelectMediaTypeCommand.Execute("all");
         vm.SelectPeriodCommand.Execute("custom");
         vm.CustomFrom = new DateTimeOffset(2023, 1, 1, 0, 0, 0, TimeSpan.Zero);
         vm.CustomTo = new DateTimeOffset(2023, 12, 31, 0, 0, 0, TimeSpan.Zero);
-        Until(() => Shown(vm).Count == 2);
+        Ui.Until(() => Shown(vm).Count == 2);
         Assert.All(Shown(vm), p => Assert.Equal(2023, p.Taken.Year));
         window.Close();
     }
@@ -94,15 +83,15 @@ public class LibraryTests
         Assert.True(vm.ConfirmVisible);
         vm.DeleteFromDisk = false;
         vm.ConfirmDeleteCommand.Execute(null);
-        Until(() => Shown(vm).Count == 4);
+        Ui.Until(() => Shown(vm).Count == 4);
         Assert.True(File.Exists(Path.Combine(a, "b1.jpg")));
 
         vm.SelectMediaTypeCommand.Execute("deleted");
-        Until(() => Shown(vm).Count == 1);
+        Ui.Until(() => Shown(vm).Count == 1);
         vm.ToggleSelectionCommand.Execute(Shown(vm)[0]);
         vm.RestoreSelectionCommand.Execute(null);
         vm.SelectMediaTypeCommand.Execute("all");
-        Until(() => Shown(vm).Count == 5);
+        Ui.Until(() => Shown(vm).Count == 5);
 
         // From disk: the file already gone stays listed, the other one leaves disk and grid.
         File.Delete(Path.Combine(a, "a1.jpg"));
@@ -110,7 +99,7 @@ public class LibraryTests
         vm.RequestDeleteSelectionCommand.Execute(null);
         vm.DeleteFromDisk = true;
         vm.ConfirmDeleteCommand.Execute(null);
-        Until(() => Shown(vm).Count == 4);
+        Ui.Until(() => Shown(vm).Count == 4);
         Assert.Contains(Shown(vm), p => p.FileName == "a1.jpg");
         Assert.False(File.Exists(Path.Combine(a, "a2.jpg")));
     }
@@ -126,17 +115,17 @@ public class LibraryTests
         Assert.True(vm.TransferPickerVisible);
         var target = Assert.Single(vm.TransferTargetLibraries);   // the source library is left out
         vm.PickTransferLibraryCommand.Execute(target);
-        Until(() => !vm.IsTransferring && !vm.HasAnySelection);
+        Ui.Until(() => !vm.IsTransferring && !vm.HasAnySelection);
         Assert.Equal(2, Copies(b));
         Assert.Equal(5, Shown(vm).Count);
 
         vm.ToggleSelectionCommand.Execute(Shown(vm).First(p => p.FileName == "a2.jpg"));
         vm.OpenMovePickerCommand.Execute(null);
         vm.PickTransferLibraryCommand.Execute(vm.TransferTargetLibraries[0]);
-        Until(() => vm.ConfirmVisible);
+        Ui.Until(() => vm.ConfirmVisible);
         vm.DeleteFromDisk = false;
         vm.ConfirmDeleteCommand.Execute(null);
-        Until(() => Shown(vm).Count == 4);
+        Ui.Until(() => Shown(vm).Count == 4);
         Assert.Equal(3, Copies(b));
     }
 

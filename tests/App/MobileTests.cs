@@ -34,13 +34,6 @@ public class MobileTests
         return services.BuildServiceProvider();
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < end) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
-        Assert.True(done());
-    }
-
     /// <summary>Lays the page out in a window, building its code-made rows and tiles.</summary>
     private static void Show(Control page)
     {
@@ -71,33 +64,22 @@ public class MobileTests
         try
         {
             await http.PostAsJsonAsync("pair", new PairRequest(token, "phone-7", "Pixel"));
-            await Until(() => vm.PairingCode.Length == 4);
+            Ui.Until(() => vm.PairingCode.Length == 4);
             var wrong = ((int.Parse(vm.PairingCode) + 1) % 10000).ToString("0000");
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsJsonAsync("pair/confirm", new ConfirmRequest(token, wrong))).StatusCode);
             var confirm = await http.PostAsJsonAsync("pair/confirm", new ConfirmRequest(token, vm.PairingCode));
             var jwt = (await confirm.Content.ReadFromJsonAsync<ConfirmResponse>())!.Jwt;
-            await Until(() => vm.KnownDevices.Any(d => d.DisplayName == "Kitchen phone"));
+            Ui.Until(() => vm.KnownDevices.Any(d => d.DisplayName == "Kitchen phone"));
             Show(new MobileReceiveView { DataContext = vm });
 
             var key = RequestSignature.DeriveDeviceSecret(Convert.FromBase64String(qr.RootElement.GetProperty("secret").GetString()!), "phone-7");
-            Task<HttpResponseMessage> Send(HttpMethod method, string path, byte[] body)
-            {
-                path += (path.Contains('?') ? "&" : "?") + "bsha=" + RequestSignature.Sha256Hex(body);
-                var parts = path.Split('?', 2);
-                var (ts, nonce) = (DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Guid.NewGuid().ToString("N"));
-                var sig = RequestSignature.Compute(key, method.Method, parts[0], RequestSignature.CanonicalQuery(parts[1]), ts, nonce);
-                var request = new HttpRequestMessage(method, path) { Content = new ByteArrayContent(body) };
-                request.Headers.Authorization = new("Bearer", jwt);
-                request.Headers.Add(RequestSignature.TimestampHeader, ts.ToString());
-                request.Headers.Add(RequestSignature.NonceHeader, nonce);
-                request.Headers.Add(RequestSignature.SignatureHeader, RequestSignature.ToHex(sig));
-                return http.SendAsync(request);
-            }
+            Task<HttpResponseMessage> Send(HttpMethod method, string path, byte[] body) =>
+                http.SendAsync(Desktop.MobileReceiveTests.Signed(key, jwt, method, path, body));
             await Send(HttpMethod.Post, "/batch", JsonSerializer.SerializeToUtf8Bytes(new BatchRequest(library.Id, [new("a1", "a.jpg", false), new("a2", "b.jpg", false)])));
-            await Until(() => vm.IsSyncing && vm.ReceivedPhotos.Count == 2);
+            Ui.Until(() => vm.IsSyncing && vm.ReceivedPhotos.Count == 2);
             var photo = File.ReadAllBytes(TestMedia.Jpeg(host.Path("phone", "a.jpg"), SKColors.Red));
             Assert.Equal(HttpStatusCode.NoContent, (await Send(HttpMethod.Put, "/upload?asset=a1&taken=2022-03-04T10:00:00&thumb=0", photo)).StatusCode);
-            await Until(() => vm.ReceivedPhotoCount == 1);
+            Ui.Until(() => vm.ReceivedPhotoCount == 1);
             Assert.Equal("1 / 2", vm.ProgressCountFormatted);
             Assert.Equal(Path.Combine("2022", "03", "04").Replace(Path.DirectorySeparatorChar.ToString(), " › "), vm.SavedToDetail);
 
@@ -121,27 +103,25 @@ public class MobileTests
         recent.Record(a, "a.jpg", "", "phone-7", 100);
         recent.Record(v, Path.GetFileName(v), "", "phone-7", 100);
         var vm = sp.GetRequiredService<RecentSyncViewModel>();
-        await Until(() => vm.Sessions.Count == 1 && vm.Sessions[0].Items.Count == 2);
+        Ui.Until(() => vm.Sessions.Count == 1 && vm.Sessions[0].Items.Count == 2);
         Assert.Contains("Kitchen phone", vm.Sessions[0].SourceLabel);
         Show(new RecentSyncView { DataContext = vm });
 
         vm.SelectMediaTypeCommand.Execute("video");
-        await Until(() => vm.Sessions.Count == 1 && vm.Sessions[0].Items.Count == 1);
+        Ui.Until(() => vm.Sessions.Count == 1 && vm.Sessions[0].Items.Count == 1);
         Assert.True(vm.Sessions[0].Items[0].Photo.IsVideo);
     }
 
     [AvaloniaFact]
     public async Task The_beta_sign_up_sends_the_address_in_the_page_language()
     {
-        using var listener = new HttpListener();
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        var server = new PagesTests.Server();
         using var host = new CoreHost();
-        using var sp = Services(s => s.PostConfigure<ApiEndpointsOptions>(o => o.NotifySignup = ResolvedUrl.FromResolved($"http://127.0.0.1:{port}/api/notify")));
+        using var sp = Services(s =>
+        {
+            s.PostConfigure<ApiEndpointsOptions>(o => o.NotifySignup = ResolvedUrl.FromResolved("http://stand-in.test/api/notify"));
+            s.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => server));
+        });
         var vm = sp.GetRequiredService<MobileComingSoonViewModel>();
         Show(new MobileComingSoonView { DataContext = vm });
         var language = LocalizationManager.Instance.Language;
@@ -149,17 +129,9 @@ public class MobileTests
         try
         {
             vm.BetaEmail = "ana@example.org";
-            var served = Task.Run(async () =>
-            {
-                var context = await listener.GetContextAsync();
-                var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                context.Response.StatusCode = 200;
-                context.Response.Close();
-                return JsonDocument.Parse(body).RootElement;
-            });
             vm.NotifyCommand.Execute(null);
-            await Until(() => vm.IsSubmitted);
-            var sent = await served;
+            Ui.Until(() => vm.IsSubmitted);
+            var sent = JsonDocument.Parse(server.Bodies.Single()).RootElement;
             Assert.Equal(("ana@example.org", "de", "mobile"),
                 (sent.GetProperty("email").GetString(), sent.GetProperty("language").GetString(), sent.GetProperty("app").GetString()));
         }

@@ -11,6 +11,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Platform;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using PhotoCleaner.Avalonia;
 using PhotoCleaner.Avalonia.Controls;
@@ -62,15 +63,9 @@ public sealed class OrganizeTests : IDisposable
     }
 
     /// <summary>Runs the dispatcher until the condition holds (the run posts its events to it).</summary>
-    private static async Task Until(Func<bool> condition, int seconds = 30)
+    private static void Until(Func<bool> condition, int seconds = 30)
     {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
+        Ui.Until(condition, seconds);
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -95,7 +90,7 @@ public sealed class OrganizeTests : IDisposable
     private static async Task Start(DirectorySelectionViewModel organize)
     {
         organize.ProcessPhotosCommand.Execute(null);
-        await Until(() => organize.IsMediaFilterDialogVisible);
+        Until(() => organize.IsMediaFilterDialogVisible);
         organize.DlgFilterAll = true;
         organize.FilterDlgConfirmCommand.Execute(null);
     }
@@ -110,10 +105,10 @@ public sealed class OrganizeTests : IDisposable
         Assert.Equal(library, organize.OutputDirectory);
         Assert.True(organize.IsProcessButtonEnabled);
         // A new library is indexed in the background; a person starts after it.
-        await Until(() => !_main.ScanStatus.IsActive);
+        Until(() => !_main.ScanStatus.IsActive);
         await Start(organize);
-        await Until(() => _main.CurrentViewModel is SummaryReportViewModel { HasHistory: true });
-        await Until(() => !_main.ScanStatus.IsActive);
+        Until(() => _main.CurrentViewModel is SummaryReportViewModel { HasHistory: true });
+        Until(() => !_main.ScanStatus.IsActive);
         return (SummaryReportViewModel)_main.CurrentViewModel;
     }
 
@@ -143,7 +138,7 @@ public sealed class OrganizeTests : IDisposable
         Assert.Equal(source, organize.InputDirectory);
         Assert.Equal(library, organize.OutputDirectory);
         await Start(organize);
-        await Until(() => _main.CurrentViewModel is SummaryReportViewModel r && r.DuplicateCount == 4);
+        Until(() => _main.CurrentViewModel is SummaryReportViewModel r && r.DuplicateCount == 4);
         Assert.True(report.HasDupes);
         report.ShowDuplicatesCommand.Execute(null);
         Assert.True(report.IsDialogVisible);
@@ -161,7 +156,7 @@ public sealed class OrganizeTests : IDisposable
         Assert.Equal(LocalizationManager.Instance.OrgSelectSource, organize.StartHintText);
 
         organize.ProcessPhotosCommand.Execute(null);
-        await Until(() => !organize.ProcessPhotosCommand.IsRunning);
+        Until(() => !organize.ProcessPhotosCommand.IsRunning);
         Assert.False(organize.IsProcessing);
         Assert.False(organize.IsSyncScreenVisible);
         Assert.Equal(0, _sp.GetRequiredService<IHistoryService>().GetHistoryCount());
@@ -181,7 +176,7 @@ public sealed class OrganizeTests : IDisposable
         var organize = Organize(source, _host.Path("Library"));
         organize.ConfirmNoCommand.Execute(null);
         await Start(organize);
-        await Until(() => organize.SyncProcessedCount > 0);
+        Until(() => organize.SyncProcessedCount > 0);
 
         organize.PauseProcessCommand.Execute(null);
         Assert.True(organize.IsResumeVisible && !organize.IsPauseVisible);
@@ -196,7 +191,7 @@ public sealed class OrganizeTests : IDisposable
         organize.ResumeProcessCommand.Execute(null);
         Assert.False(organize.IsResumeVisible);
         organize.CancelProcessCommand.Execute(null);
-        await Until(() => organize.IsStoppedView);
+        Until(() => organize.IsStoppedView);
         Assert.True(organize.IsSyncScreenVisible);
         Assert.False(organize.IsProcessing);
         Assert.IsType<DirectorySelectionViewModel>(_main.CurrentViewModel);
@@ -218,7 +213,7 @@ public sealed class OrganizeTests : IDisposable
         Assert.True(verification.IsPanelVisible && verification.ShowOptions);
         Assert.Equal(source, verification.SourceDirectory);
         verification.StartCommand.Execute(null);
-        await Until(() => verification.ShowResults);
+        Until(() => verification.ShowResults);
         Assert.Equal(4, verification.Tiles.Count);
         Assert.All(verification.Tiles, t => Assert.True(t.IsOk));
 
@@ -231,7 +226,7 @@ public sealed class OrganizeTests : IDisposable
         verification.RequestDeleteSourcesCommand.Execute(null);
         Assert.True(verification.IsDeleteConfirmVisible);
         verification.ConfirmDeleteCommand.Execute(null);
-        await Until(() => verification.Tiles.Count == 0);
+        Until(() => verification.Tiles.Count == 0);
         Assert.Empty(Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories));
         // The freedesktop home trash under $XDG_DATA_HOME.
         var trash = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "Trash");
@@ -245,17 +240,17 @@ public sealed class OrganizeTests : IDisposable
         var source = Photos();
         await OrganizeIntoNewLibrary(source, _host.Path("Library"));
         var history = Open<HistoryViewModel>("History");
-        await Until(() => history.HistoryItems.Count == 1);
+        Until(() => history.HistoryItems.Count == 1);
         Assert.Equal(1, history.TotalHistoryCount);
 
         history.OpenHistory(history.HistoryItems[0]);
-        await Until(() => _main.CurrentViewModel is SummaryReportViewModel);
+        Until(() => _main.CurrentViewModel is SummaryReportViewModel);
         var report = (SummaryReportViewModel)_main.CurrentViewModel;
         Assert.Equal(source, report.SourceDirectory);
         Assert.Equal(4, report.ClassifiedCount);
 
         history = Open<HistoryViewModel>("History");
-        await Until(() => history.HistoryItems.Count == 1);
+        Until(() => history.HistoryItems.Count == 1);
         history.HistoryItems[0].IsSelected = true;
         history.DeleteSelectedCommand.Execute(null);
         Assert.True(history.IsConfirmDeleteVisible);
@@ -269,7 +264,7 @@ public sealed class OrganizeTests : IDisposable
     {
         await OrganizeIntoNewLibrary(Photos(), _host.Path("Library"));
         var libraries = Open<DirectoryStatisticsViewModel>("DirectoryStats");
-        await Until(() => libraries.Rows.Count == 1 && !libraries.IsLoading);
+        Until(() => libraries.Rows.Count == 1 && !libraries.IsLoading);
         var row = libraries.Rows[0];
         Assert.Equal("4", row.TotalPhotosText);
 
@@ -286,13 +281,13 @@ public sealed class OrganizeTests : IDisposable
         libraries.NewLibraryName = "Pool";
         libraries.NewLibraryPool = true;
         libraries.SubmitNewDirectoryCommand.Execute(null);
-        await Until(() => libraries.Rows.Count == 2);
+        Until(() => libraries.Rows.Count == 2);
         var pool = libraries.Rows.Single(r => r.DisplayName == "Pool");
         Assert.True(pool.IsPool);
 
         pool.SetDefaultCommand.Execute(null);
         Assert.Equal(_host.Path("Pool"), service.DefaultLibrary!.DirectoryPath);
-        await Until(() => libraries.Rows.Single(r => r.DisplayName == "Pool").IsDefault);
+        Until(() => libraries.Rows.Single(r => r.DisplayName == "Pool").IsDefault);
     }
 
     [AvaloniaFact]
@@ -300,7 +295,7 @@ public sealed class OrganizeTests : IDisposable
     {
         await OrganizeIntoNewLibrary(Photos(), _host.Path("Library"));
         var home = Open<HomeViewModel>("Home");
-        await Until(() => home.TotalPhotosProcessed == "4" && home.TotalLibraries == "1");
+        Until(() => home.TotalPhotosProcessed == "4" && home.TotalLibraries == "1");
         Assert.Equal("2019-2021", home.YearRange);
 
         home.NavigateToDirectorySelectionCommand.Execute(null);
@@ -333,10 +328,10 @@ public sealed class OrganizeTests : IDisposable
         // library already has: with no window the prompt answers Cancel, so no run is recorded.
         var organize = Open<DirectorySelectionViewModel>("Organize");
         organize.ProcessPhotosCommand.Execute(null);
-        await Until(() => organize.IsMediaFilterDialogVisible);
+        Until(() => organize.IsMediaFilterDialogVisible);
         Assert.True(organize.DlgFilterPhoto);
         organize.FilterDlgConfirmCommand.Execute(null);
-        await Until(() => !organize.ProcessPhotosCommand.IsRunning);
+        Until(() => !organize.ProcessPhotosCommand.IsRunning);
         Assert.False(organize.IsSyncScreenVisible);
         Assert.Equal(1, _sp.GetRequiredService<IHistoryService>().GetHistoryCount());
     }
@@ -351,7 +346,7 @@ public sealed class OrganizeTests : IDisposable
         var window = new Window { Content = explainer, Width = 1000, Height = 700 };
         window.Show();
         var player = explainer.FindControl<SkottieView>("Player")!;
-        await Until(() => player.FrameCount > 0, 20);
+        Until(() => player.FrameCount > 0, 20);
         Assert.Equal("avares://Selletix/Assets/Lottie/Organize/selletix-organize_de.json", player.Source);
         Assert.True(player.FrameCount >= 900, "the frames its steps seek to");
 
@@ -371,17 +366,11 @@ public sealed class OrganizeTests : IDisposable
         foreach (var page in new[] { "Organize", "Report", "History", "DirectoryStats", "Home" })
         {
             _main.NavigateToCommand.Execute(page);
-            await Until(() => window.GetVisualDescendantsOfType<UserControl>().Any(v => ReferenceEquals(v.DataContext, _main.CurrentViewModel)));
+            Until(() => window.GetVisualDescendants().OfType<UserControl>().Any(v => ReferenceEquals(v.DataContext, _main.CurrentViewModel)));
         }
         report.OpenVerificationCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
-        Assert.Contains(window.GetVisualDescendantsOfType<VerificationPanel>(), p => p.IsVisible);
+        Assert.Contains(window.GetVisualDescendants().OfType<VerificationPanel>(), p => p.IsVisible);
         window.Close();
     }
-}
-
-internal static class VisualTreeTestExtensions
-{
-    public static IEnumerable<T> GetVisualDescendantsOfType<T>(this Avalonia.Visual visual) =>
-        Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(visual).OfType<T>();
 }

@@ -54,13 +54,6 @@ public sealed class PagesTests : IDisposable
             new JwtSecurityToken(claims: [new Claim("sub", "u-test")], notBefore: now, expires: now.AddDays(7))));
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < end) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
-        Assert.True(done());
-    }
-
     private static Task Run(System.Windows.Input.ICommand command, object? arg = null) =>
         ((IAsyncRelayCommand)command).ExecuteAsync(arg);
 
@@ -70,7 +63,7 @@ public sealed class PagesTests : IDisposable
         _sp.GetRequiredService<ILocalMessagesService>().NotifyUpdateAvailable("9.9.0");
         var vm = _sp.GetRequiredService<MessagesViewModel>();
         vm.OnNavigatedTo();
-        await Until(() => vm.TotalCount == 3);
+        Ui.Until(() => vm.TotalCount == 3);
         Assert.Equal([Loc.MsgGroupToday, Loc.MsgGroupEarlier], vm.Groups.Select(g => g.Label));
         var items = vm.Groups.SelectMany(g => g.Items).ToList();
         Assert.Contains(items, i => !i.IsOnline && i.Title == string.Format(Loc.MsgUpdateTitleFormat, "9.9.0"));
@@ -110,7 +103,7 @@ public sealed class PagesTests : IDisposable
         Assert.Equal((Loc.LicErrNotFound, true), (vm.LicenseMessage, vm.IsLicenseError));
         Assert.Contains("PIX-ABCDE-FGHJK-LMNPQ-RSTUV", _server.Bodies.Last());
 
-        await Until(() => vm.HasOffers);
+        Ui.Until(() => vm.HasOffers);
         await Run(vm.Offers[0].BuyCommand);
         var url = (Uri)_launcher.Calls.Last().Args[0]!;
         Assert.Contains("offer=spring-sale", url.Query);
@@ -144,7 +137,7 @@ public sealed class PagesTests : IDisposable
         download.SelectOsCommand.Execute("mac");
         download.NotifyEmail = "ana@example.org";
         download.NotifyCommand.Execute(null);
-        await Until(() => download.IsSubmitted);
+        Ui.Until(() => download.IsSubmitted);
         Assert.Contains("\"os\":\"macos\"", _server.Bodies.Single());
 
         await _sp.GetRequiredService<IDeviceRegistryService>().RegisterOrUpdateAsync("dev-1", "Kitchen phone");
@@ -152,11 +145,11 @@ public sealed class PagesTests : IDisposable
         var view = new AgentInstalledView { DataContext = vm };
         var window = new Window { Content = view, Width = 1200, Height = 900 };
         window.Show();
-        await Until(() => vm.HasDevices);
+        Ui.Until(() => vm.HasDevices);
         Dispatcher.UIThread.RunJobs();
         var forget = view.GetVisualDescendants().OfType<Button>().Single(b => b.DataContext is AgentDeviceItemViewModel);
         forget.Command!.Execute(null);
-        await Until(() => !vm.HasDevices);
+        Ui.Until(() => !vm.HasDevices);
         Assert.Empty(_sp.GetRequiredService<IDeviceRegistryService>().GetAllDevices());
         window.Close();
     }
@@ -168,7 +161,7 @@ public sealed class PagesTests : IDisposable
     }
 
     /// <summary>The stand-in's answers by path; records each request's path and body.</summary>
-    private sealed class Server : HttpMessageHandler
+    internal sealed class Server : HttpMessageHandler
     {
         public List<string> Paths { get; } = new();
         public List<string> Bodies { get; } = new();

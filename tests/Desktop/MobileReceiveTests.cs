@@ -80,6 +80,22 @@ public class MobileReceiveTests
 
     private static byte[] Json(object value) => JsonSerializer.SerializeToUtf8Bytes(value);
 
+    /// <summary>A phone's request signed as RequestSignature checks: a body adds its hash to the query first.</summary>
+    internal static HttpRequestMessage Signed(byte[] key, string jwt, HttpMethod method, string pathAndQuery, byte[]? body, string? nonce = null)
+    {
+        if (body is not null) pathAndQuery += (pathAndQuery.Contains('?') ? "&" : "?") + "bsha=" + RequestSignature.Sha256Hex(body);
+        var parts = pathAndQuery.Split('?', 2);
+        var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        nonce ??= Guid.NewGuid().ToString("N");
+        var sig = RequestSignature.Compute(key, method.Method, parts[0], RequestSignature.CanonicalQuery(parts.ElementAtOrDefault(1)), ts, nonce);
+        var request = new HttpRequestMessage(method, pathAndQuery) { Content = body is null ? null : new ByteArrayContent(body) };
+        request.Headers.Authorization = new("Bearer", jwt);
+        request.Headers.Add(RequestSignature.TimestampHeader, ts.ToString());
+        request.Headers.Add(RequestSignature.NonceHeader, nonce);
+        request.Headers.Add(RequestSignature.SignatureHeader, RequestSignature.ToHex(sig));
+        return request;
+    }
+
     /// <summary>A started receiver with a desktop that accepts every device, and the phone's side.</summary>
     private sealed class Rig : IDisposable
     {
@@ -113,21 +129,8 @@ public class MobileReceiveTests
             _jwt = (await confirm.Content.ReadFromJsonAsync<ConfirmResponse>())!.Jwt;
         }
 
-        /// <summary>Signed as RequestSignature checks: a body adds its hash to the query first.</summary>
-        public HttpRequestMessage Signed(HttpMethod method, string pathAndQuery, byte[]? body, string? nonce)
-        {
-            if (body is not null) pathAndQuery += (pathAndQuery.Contains('?') ? "&" : "?") + "bsha=" + RequestSignature.Sha256Hex(body);
-            var parts = pathAndQuery.Split('?', 2);
-            var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            nonce ??= Guid.NewGuid().ToString("N");
-            var sig = RequestSignature.Compute(Key, method.Method, parts[0], RequestSignature.CanonicalQuery(parts.ElementAtOrDefault(1)), ts, nonce);
-            var request = new HttpRequestMessage(method, pathAndQuery) { Content = body is null ? null : new ByteArrayContent(body) };
-            request.Headers.Authorization = new("Bearer", _jwt);
-            request.Headers.Add(RequestSignature.TimestampHeader, ts.ToString());
-            request.Headers.Add(RequestSignature.NonceHeader, nonce);
-            request.Headers.Add(RequestSignature.SignatureHeader, RequestSignature.ToHex(sig));
-            return request;
-        }
+        public HttpRequestMessage Signed(HttpMethod method, string pathAndQuery, byte[]? body, string? nonce) =>
+            MobileReceiveTests.Signed(Key, _jwt, method, pathAndQuery, body, nonce);
 
         public Task<HttpResponseMessage> Send(HttpMethod method, string pathAndQuery, byte[]? body = null, string? nonce = null) =>
             Http.SendAsync(Signed(method, pathAndQuery, body, nonce));
