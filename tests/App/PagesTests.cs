@@ -103,7 +103,10 @@ public sealed class PagesTests : IDisposable
         Assert.Equal((Loc.LicErrNotFound, true), (vm.LicenseMessage, vm.IsLicenseError));
         Assert.Contains("PIX-ABCDE-FGHJK-LMNPQ-RSTUV", _server.Bodies.Last());
 
+        var window = new Window { Content = new AboutView { DataContext = vm } };
+        window.Show();   // the page asks for the offers when it is shown
         Ui.Until(() => vm.HasOffers);
+        window.Close();
         await Run(vm.Offers[0].BuyCommand);
         var url = (Uri)_launcher.Calls.Last().Args[0]!;
         Assert.Contains("offer=spring-sale", url.Query);

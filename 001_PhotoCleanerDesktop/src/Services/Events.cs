@@ -21,7 +21,7 @@ public sealed record LibraryDto(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("path")] string Path,
     [property: JsonPropertyName("isDefault")] bool IsDefault,
-    [property: JsonPropertyName("layout")] string Layout = "byDate")
+    [property: JsonPropertyName("layout")] string Layout = LibraryDto.LayoutByDate)
 {
     // Valeurs exposées en JSON, conformes à la spec (« byDate » | « pool »).
     // « flat » est accepté en entrée (clients existants) et normalisé en pool.

@@ -68,9 +68,14 @@ public static class RecycleBinHelper
         if (existing.Count == 0)
             return true;
 
-        // On other platforms move each path to the Trash one at a time.
+        // On other platforms move each path to the Trash one at a time; one failure does not stop
+        // the rest.
         if (!OperatingSystem.IsWindows())
-            return existing.All(Delete);
+        {
+            var ok = true;
+            foreach (var path in existing) ok &= Delete(path);
+            return ok;
+        }
 
         // pFrom is a double-null-terminated list of paths.
         return WindowsRecycle(string.Concat(existing.Select(p => p + "\0")) + "\0");
@@ -117,10 +122,9 @@ public static class RecycleBinHelper
     {
         try
         {
-            // The home trash is $XDG_DATA_HOME/Trash, or ~/.local/share/Trash when it is unset.
-            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            if (string.IsNullOrWhiteSpace(dataHome) || !Path.IsPathRooted(dataHome))
-                dataHome = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
+            // The home trash is $XDG_DATA_HOME/Trash, or ~/.local/share/Trash when it is unset:
+            // .NET's LocalApplicationData on Linux.
+            var dataHome = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
             var trash = Path.Combine(dataHome, "Trash", "files");
             var info = Path.Combine(dataHome, "Trash", "info");
             Directory.CreateDirectory(trash);

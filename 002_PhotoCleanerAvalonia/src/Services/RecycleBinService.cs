@@ -14,12 +14,7 @@ public sealed class RecycleBinService : IRecycleBinService
         var existing = paths.Where(Exists).ToList();
         if (existing.Count == 0) return existing;
 
-        // One shell operation on Windows; elsewhere each path on its own, so one failure does not
-        // stop the rest.
-        if (OperatingSystem.IsWindows())
-            RecycleBinHelper.DeleteMany(existing);
-        else
-            foreach (var path in existing) RecycleBinHelper.Delete(path);
+        RecycleBinHelper.DeleteMany(existing);
 
         return existing.Where(p => !Exists(p)).ToList();
     }

@@ -78,8 +78,6 @@ public class AboutViewModel : BaseViewModel
             OnPropertyChanged(nameof(ActivateLicenseLabel));
             _ = LoadOffersAsync();
         };
-
-        _ = LoadOffersAsync();
     }
 
     public string AppVersion { get; }

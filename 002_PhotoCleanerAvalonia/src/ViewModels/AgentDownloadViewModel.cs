@@ -32,7 +32,7 @@ public class AgentDownloadViewModel : BaseViewModel
 
         SelectOsCommand = new RelayCommand<string?>(SelectOs);
         _notifyCommand = new AsyncRelayCommand(SubmitAsync,
-            () => !IsBusy && !IsSubmitted && LooksLikeEmail(NotifyEmail));
+            () => !IsBusy && !IsSubmitted && MobileComingSoonViewModel.LooksLikeEmail(NotifyEmail));
 
         // The pill text is built from localized words, so a language switch re-announces it.
         Loc.PropertyChanged += (_, _) => OnPropertyChanged(nameof(ComingSoonPill));
@@ -105,13 +105,5 @@ public class AgentDownloadViewModel : BaseViewModel
             IsBusy = false;
             _notifyCommand.NotifyCanExecuteChanged();
         }
-    }
-
-    /// <summary>Light client-side shape check; the endpoint enforces the real one.</summary>
-    private static bool LooksLikeEmail(string? value)
-    {
-        value = value?.Trim() ?? string.Empty;
-        int at = value.IndexOf('@');
-        return at > 0 && value.IndexOf('.', at) > at + 1 && !value.EndsWith('.');
     }
 }

@@ -153,7 +153,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
         }
 
         /// <summary>Light client-side shape check; the endpoint enforces the real one.</summary>
-        private static bool LooksLikeEmail(string? value)
+        internal static bool LooksLikeEmail(string? value)
         {
             value = value?.Trim() ?? string.Empty;
             int at = value.IndexOf('@');
