@@ -27,6 +27,7 @@ public sealed class MobileSessionTokenService : IMobileSessionTokenService
     private const int PairingCodeLength = 4;
     private const int JwtExpirationDays = 30;
     private const int PairingSessionExpirationMinutes = 5;
+    private const int MaxPairingCodeAttempts = 5;
     private const int SigningKeyLength = 32;
     private const string SigningKeyFileName = "mobile-signing.key";
 
@@ -130,6 +131,9 @@ public sealed class MobileSessionTokenService : IMobileSessionTokenService
 
         if (!string.Equals(session.PairingCode, pairingCode, StringComparison.Ordinal))
         {
+            // A few mistyped codes are allowed; after that the session ends, so the code cannot be guessed.
+            if (session.RecordFailedAttempt() >= MaxPairingCodeAttempts)
+                _pairingSessions.TryRemove(sessionToken, out _);
             _logger.LogWarning("Pairing code validation failed: code mismatch");
             return null;
         }
@@ -374,6 +378,10 @@ public sealed class MobileSessionTokenService : IMobileSessionTokenService
         public bool IsExpired => DateTime.UtcNow > ExpiresAt;
 
         public void SetPairingCode(string pairingCode) => PairingCode = pairingCode;
+
+        private int _failedAttempts;
+
+        public int RecordFailedAttempt() => Interlocked.Increment(ref _failedAttempts);
 
         public void SetDeviceId(string deviceId, string? deviceName = null)
         {
