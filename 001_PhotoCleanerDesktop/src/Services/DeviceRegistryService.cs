@@ -42,7 +42,9 @@ public sealed class DeviceRegistryService : IDeviceRegistryService, IPairedDevic
     private readonly string _filePath;
     /// <summary>
     /// One semaphore guards both dictionaries and both files; SemaphoreSlim is not reentrant, so
-    /// code holding it calls only private helpers, never another locked public method.
+    /// code holding it calls only private helpers, never another locked public method. The readers
+    /// wait for it synchronously, so while it is held the file writes run on the thread pool and no
+    /// await resumes on the caller's thread, which may be the UI thread blocked in such a read.
     /// </summary>
     private readonly SemaphoreSlim _lock = new(1, 1);
     /// <summary>
@@ -70,25 +72,49 @@ public sealed class DeviceRegistryService : IDeviceRegistryService, IPairedDevic
 
     public IReadOnlyList<DeviceInfo> GetAllDevices()
     {
-        EnsureCache();
-        var list = new List<DeviceInfo>();
-        // Copies into a new list sorted with the most recently seen device first, so callers never
-        // hold the live dictionary's values.
-        list.AddRange(_cache!.Values.OrderByDescending(d => d.LastSeenAt));
-        return list;
+        _lock.Wait();
+        try
+        {
+            EnsureCache();
+            var list = new List<DeviceInfo>();
+            // Copies into a new list sorted with the most recently seen device first, so callers never
+            // hold the live dictionary's values.
+            list.AddRange(_cache!.Values.OrderByDescending(d => d.LastSeenAt));
+            return list;
+        }
+        finally
+        {
+            _lock.Release();
+        }
     }
 
     public int GetPairedDeviceCount()
     {
-        EnsureCache();
-        return _cache!.Count;
+        _lock.Wait();
+        try
+        {
+            EnsureCache();
+            return _cache!.Count;
+        }
+        finally
+        {
+            _lock.Release();
+        }
     }
 
     public string GetDisplayName(string deviceId)
     {
-        EnsureCache();
-        if (_cache!.TryGetValue(deviceId, out var info) && !string.IsNullOrWhiteSpace(info.Name))
-            return info.Name;
+        _lock.Wait();
+        try
+        {
+            EnsureCache();
+            if (_cache!.TryGetValue(deviceId, out var info) && !string.IsNullOrWhiteSpace(info.Name))
+                return info.Name;
+        }
+        finally
+        {
+            _lock.Release();
+        }
         // Same fallback as DeviceInfo.DisplayName, and it also covers ids that are not registered.
         return $"Mobile {(deviceId.Length >= 8 ? deviceId[..8] : deviceId)}";
     }
@@ -117,10 +143,10 @@ public sealed class DeviceRegistryService : IDeviceRegistryService, IPairedDevic
                 // A new device needs only one more record, so it is appended and the full rewrite
                 // is skipped; the finally block still releases the lock after this return.
                 _cache[deviceId] = new DeviceInfo(deviceId, deviceName ?? "", now, now, mobileOs);
-                await _pcdt.AppendEntryAsync(_filePath, BuildEntry(_cache[deviceId]), 2);
+                await Task.Run(() => _pcdt.AppendEntryAsync(_filePath, BuildEntry(_cache[deviceId]), 2)).ConfigureAwait(false);
                 return;
             }
-            await RewriteAsync();
+            await RewriteAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -142,7 +168,7 @@ public sealed class DeviceRegistryService : IDeviceRegistryService, IPairedDevic
             // Naming an unknown id creates its entry, with first and last seen both set to now.
             var existing = _cache!.GetValueOrDefault(deviceId) ?? new DeviceInfo(deviceId, name, now, now);
             _cache[deviceId] = existing with { Name = name, LastSeenAt = now };
-            await RewriteAsync();
+            await RewriteAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -170,8 +196,8 @@ public sealed class DeviceRegistryService : IDeviceRegistryService, IPairedDevic
             _logger.LogInformation("Removed device {DeviceId} from registry", deviceId);
             // The registry file is rewritten even when only the secret was present, in which case
             // the unchanged dictionary is written back.
-            await RewriteAsync();
-            if (secretRemoved) await RewriteSecretsAsync();
+            await RewriteAsync().ConfigureAwait(false);
+            if (secretRemoved) await RewriteSecretsAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -213,7 +239,7 @@ public sealed class DeviceRegistryService : IDeviceRegistryService, IPairedDevic
         {
             EnsureSecrets();
             _secrets![deviceId] = secret;
-            await RewriteSecretsAsync();
+            await RewriteSecretsAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -281,15 +307,16 @@ public sealed class DeviceRegistryService : IDeviceRegistryService, IPairedDevic
     private void EnsureCache()
     {
         if (_cache != null) return;
-        _cache = new Dictionary<string, DeviceInfo>();
+        var cache = new Dictionary<string, DeviceInfo>();
         // Records with an empty id are skipped, and a later record with the same id replaces an
         // earlier one.
         foreach (var entry in _pcdt.ReadEntries(_filePath, 160))
         {
             var d = ParseEntry(entry);
             if (!string.IsNullOrEmpty(d.DeviceId))
-                _cache[d.DeviceId] = d;
+                cache[d.DeviceId] = d;
         }
+        _cache = cache;
     }
 
     private void EnsureSecrets()
@@ -315,7 +342,7 @@ public sealed class DeviceRegistryService : IDeviceRegistryService, IPairedDevic
         // Callers must have run EnsureCache first, because the file is replaced with exactly the
         // records in the dictionary.
         var entries = _cache!.Values.Select(BuildEntry);
-        await _pcdt.WriteAllEntriesAsync(_filePath, entries, 2);
+        await Task.Run(() => _pcdt.WriteAllEntriesAsync(_filePath, entries, 2)).ConfigureAwait(false);
     }
 
     private async Task RewriteSecretsAsync()
@@ -328,6 +355,6 @@ public sealed class DeviceRegistryService : IDeviceRegistryService, IPairedDevic
             kv.Value.AsSpan(0, Math.Min(kv.Value.Length, 32)).CopyTo(raw.AsSpan(64));
             return raw;
         });
-        await _pcdt.WriteAllEntriesAsync(_secretsPath, entries, 4);
+        await Task.Run(() => _pcdt.WriteAllEntriesAsync(_secretsPath, entries, 4)).ConfigureAwait(false);
     }
 }
