@@ -65,6 +65,7 @@ public sealed class SystemSleepInhibitor : ISystemSleepInhibitor
             }
             finally
             {
+                _caffeinate?.Dispose();
                 _caffeinate = null;
             }
         }
