@@ -25,6 +25,7 @@ public partial class LibraryFilmstripItemControl : UserControl
     /// that were activated.
     /// </summary>
     private bool _active;
+    private LibraryViewModel? _activeOwner;
 
     static LibraryFilmstripItemControl() =>
         OwnerProperty.Changed.AddClassHandler<LibraryFilmstripItemControl>(
@@ -62,19 +63,25 @@ public partial class LibraryFilmstripItemControl : UserControl
     {
         if (ReferenceEquals(_photo, next))
         {
+            if (_photo != null && _active && !ReferenceEquals(_activeOwner, Owner))
+            {
+                _activeOwner?.DeactivateFilmstripPhoto(_photo);
+                _active = false;
+            }
             // The same photo is activated again if it never was, for instance because Owner was
             // null, or if its image is still missing.
             if (_photo != null && Owner != null && (!_active || _photo.Image is null))
             {
                 Owner.ActivateFilmstripPhoto(_photo);
                 _active = true;
+                _activeOwner = Owner;
             }
             return;
         }
 
         if (_photo != null && _active)
         {
-            Owner?.DeactivateFilmstripPhoto(_photo);
+            _activeOwner?.DeactivateFilmstripPhoto(_photo);
             _active = false;
         }
 
@@ -83,6 +90,7 @@ public partial class LibraryFilmstripItemControl : UserControl
         {
             Owner.ActivateFilmstripPhoto(_photo);
             _active = true;
+            _activeOwner = Owner;
         }
     }
 }
