@@ -18,6 +18,7 @@ public partial class LibraryPhotoRowControl : UserControl
 
         DataContextChanged += (_, _) => ReplaceRow(DataContext as LibraryPhotoRowViewModel);
         DetachedFromVisualTree += (_, _) => ReplaceRow(null);
+        AttachedToVisualTree += (_, _) => ReplaceRow(DataContext as LibraryPhotoRowViewModel);
     }
 
     private void ReplaceRow(LibraryPhotoRowViewModel? next)
