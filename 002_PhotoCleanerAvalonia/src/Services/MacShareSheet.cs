@@ -49,6 +49,12 @@ internal static class MacShareSheet
     private static extern NSRect SendRectReturn(IntPtr receiver, IntPtr selector);
 
     /// <summary>
+    /// On x86_64 a rect this large is returned through a hidden pointer, which needs the stret entry point.
+    /// </summary>
+    [DllImport("/usr/lib/libobjc.dylib", EntryPoint = "objc_msgSend_stret")]
+    private static extern NSRect SendRectReturnStret(IntPtr receiver, IntPtr selector);
+
+    /// <summary>
     /// Holds the picker made by alloc/initWithItems:, which the code owns, so it stays alive while
     /// on screen; it is released only when the next share replaces it.
     /// </summary>
@@ -106,7 +112,9 @@ internal static class MacShareSheet
             // A 400×300 fallback is used when the object cannot answer bounds, which can happen
             // when the window itself is returned instead of a content view.
             NSRect bounds = RespondsTo(view, "bounds")
-                ? SendRectReturn(view, MacObjC.Sel("bounds"))
+                ? (RuntimeInformation.ProcessArchitecture == Architecture.X64
+                    ? SendRectReturnStret(view, MacObjC.Sel("bounds"))
+                    : SendRectReturn(view, MacObjC.Sel("bounds")))
                 : new NSRect { Width = 400, Height = 300 };
             // This is a 1×1 rect at the horizontal centre of the bottom edge; for a view 800 wide,
             // X is 400.
