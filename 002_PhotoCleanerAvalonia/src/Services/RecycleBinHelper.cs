@@ -152,7 +152,7 @@ public static class RecycleBinHelper
             // the local deletion time; an exception here returns false even though the item has
             // already moved.
             File.WriteAllText(Path.Combine(info, infoName),
-                $"[Trash Info]\nPath={Uri.EscapeDataString(Path.GetFullPath(path))}\n" +
+                $"[Trash Info]\nPath={string.Join("/", Path.GetFullPath(path).Split('/').Select(Uri.EscapeDataString))}\n" +
                 $"DeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n");
             return true;
         }
