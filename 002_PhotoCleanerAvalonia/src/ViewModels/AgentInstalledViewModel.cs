@@ -344,6 +344,10 @@ public class AgentInstalledViewModel : BaseViewModel
 
             // The rows are rebuilt from scratch on every refresh, so no row object outlives a
             // refresh. Each new device row receives ForgetDeviceAsync as its forget action.
+            foreach (var row in Transfers)
+            {
+                row.Detach();
+            }
             Transfers.Clear();
             foreach (var record in snapshot.RecentTransfers)
             {
@@ -413,7 +417,21 @@ public class AgentInstalledViewModel : BaseViewModel
         }
         // All three current values are always sent, so the agent receives the whole combination
         // and not just the toggle that changed.
-        _ = _statusService.SetBehaviourAsync(StartWithSession, NotifyOnArrival, SortOnArrival);
+        _ = SaveBehaviourAsync(StartWithSession, NotifyOnArrival, SortOnArrival);
+    }
+
+    private async Task SaveBehaviourAsync(bool startWithSession, bool notifyOnArrival, bool sortOnArrival)
+    {
+        try
+        {
+            await _statusService.SetBehaviourAsync(startWithSession, notifyOnArrival, sortOnArrival);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Failed to persist the agent behaviour settings.");
+            // Reload the agent's values so the toggles show what it actually holds.
+            await RefreshAsync();
+        }
     }
 
     private void OpenDestination()
@@ -547,14 +565,18 @@ public class AgentInstalledViewModel : BaseViewModel
 public sealed class AgentTransferItemViewModel : BaseViewModel
 {
     private readonly AgentTransferRecord _record;
+    private readonly System.ComponentModel.PropertyChangedEventHandler _languageChanged;
 
     public AgentTransferItemViewModel(AgentTransferRecord record)
     {
         _record = record;
         // Each row subscribes to language changes so that its texts are translated again. Its
         // texts are computed on every read, so raising them is enough.
-        LocalizationManager.Instance.PropertyChanged += (_, _) => RaiseLabelsChanged();
+        _languageChanged = (_, _) => RaiseLabelsChanged();
+        LocalizationManager.Instance.PropertyChanged += _languageChanged;
     }
+
+    internal void Detach() => LocalizationManager.Instance.PropertyChanged -= _languageChanged;
 
     /// <summary>The transfer's title; falls back to a generic import label when none was sent.</summary>
     public string Title => string.IsNullOrWhiteSpace(_record.Title) ? Loc.AgentIImport : _record.Title;
