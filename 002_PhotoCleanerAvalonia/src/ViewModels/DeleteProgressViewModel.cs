@@ -32,6 +32,7 @@ public sealed class DeleteProgressViewModel : BaseViewModel
     /// oldest entry, not the entry of the run that ended.
     /// </summary>
     private readonly List<int> _inFlightTotals = [];
+    private readonly object _publishGate = new();
     private int _processed;
     private bool _isActive;
     private string _statusText = string.Empty;
@@ -86,12 +87,14 @@ public sealed class DeleteProgressViewModel : BaseViewModel
     {
         lock (_gate)
         {
+            int finishedTotal = 0;
             if (_inFlightTotals.Count > 0)
             {
+                finishedTotal = _inFlightTotals[0];
                 _inFlightTotals.RemoveAt(0);
             }
             // For example, with runs of 10 and 5 files and 12 processed, End drops the 10 and
-            // processed becomes min(12, 5) = 5. Once no run is open, the count resets to 0 for the
+            // processed becomes min(12 - 10, 5) = 2. Once no run is open, the count resets to 0 for the
             // next batch.
             if (_inFlightTotals.Count == 0)
             {
@@ -101,7 +104,7 @@ public sealed class DeleteProgressViewModel : BaseViewModel
             {
                 // Overlapping runs: clamp to what the remaining runs can account for, so the
                 // bar never momentarily reads as more done than it should.
-                _processed = Math.Min(_processed, _inFlightTotals.Sum());
+                _processed = Math.Min(Math.Max(0, _processed - finishedTotal), _inFlightTotals.Sum());
             }
         }
         Refresh();
@@ -109,21 +112,24 @@ public sealed class DeleteProgressViewModel : BaseViewModel
 
     private void Refresh()
     {
-        int processed;
-        int total;
-        bool active;
-        lock (_gate)
+        lock (_publishGate)
         {
-            processed = _processed;
-            total = _inFlightTotals.Sum();
-            // A single one-file run stays hidden because its total is 1. Two overlapping one-file
-            // runs total 2 and are shown.
-            active = _inFlightTotals.Count > 0 && total >= MinFilesToShow;
+            int processed;
+            int total;
+            bool active;
+            lock (_gate)
+            {
+                processed = _processed;
+                total = _inFlightTotals.Sum();
+                // A single one-file run stays hidden because its total is 1. Two overlapping one-file
+                // runs total 2 and are shown.
+                active = _inFlightTotals.Count > 0 && total >= MinFilesToShow;
+            }
+            IsActive = active;
+            Processed = processed;
+            Total = total;
+            // The text is blank whenever the bar is hidden.
+            StatusText = active ? string.Format(LocalizationManager.Instance.DelProgressFormat, processed, total) : string.Empty;
         }
-        IsActive = active;
-        Processed = processed;
-        Total = total;
-        // The text is blank whenever the bar is hidden.
-        StatusText = active ? string.Format(LocalizationManager.Instance.DelProgressFormat, processed, total) : string.Empty;
     }
 }
