@@ -613,6 +613,10 @@ namespace PhotoCleaner.Avalonia.ViewModels
                 // refills Rows during the loop.
                 foreach (var row in Rows.ToList())
                 {
+                    // A row already being rescanned on its own is left to that scan.
+                    if (row.IsScanning)
+                        continue;
+
                     row.IsScanning = true;
                     try
                     {
