@@ -33,8 +33,10 @@ namespace PhotoCleaner.Avalonia.ViewModels
             get
             {
                 var duration = _history.EndTime - _history.StartTime;
-                // Only the Minutes and Seconds parts of the TimeSpan are shown, zero-padded, so a
-                // run of 2 min 5 s reads 02:05.
+                // Minutes and Seconds are shown zero-padded, so a run of 2 min 5 s reads 02:05;
+                // runs of an hour or more are prefixed with the whole hours.
+                if (duration.TotalHours >= 1)
+                    return $"{(int)duration.TotalHours:00}:{duration.Minutes:00}:{duration.Seconds:00}";
                 return $"{duration.Minutes:00}:{duration.Seconds:00}";
             }
         }
@@ -55,10 +57,10 @@ namespace PhotoCleaner.Avalonia.ViewModels
         /// <summary>
         /// Trailing slashes or backslashes are trimmed first so GetFileName returns the last folder
         /// name, e.g. D:\Photos\Trips\ gives Trips. The full path is used if GetFileName yields
-        /// null.
+        /// null or an empty string.
         /// </summary>
-        public string SourceDirectoryName => Path.GetFileName(_history.SourceDirectory.TrimEnd('\\', '/')) ?? _history.SourceDirectory;
-        public string DestinationDirectoryName => Path.GetFileName(_history.DestinationDirectory.TrimEnd('\\', '/')) ?? _history.DestinationDirectory;
+        public string SourceDirectoryName => string.IsNullOrEmpty(Path.GetFileName(_history.SourceDirectory.TrimEnd('\\', '/'))) ? _history.SourceDirectory : Path.GetFileName(_history.SourceDirectory.TrimEnd('\\', '/'));
+        public string DestinationDirectoryName => string.IsNullOrEmpty(Path.GetFileName(_history.DestinationDirectory.TrimEnd('\\', '/'))) ? _history.DestinationDirectory : Path.GetFileName(_history.DestinationDirectory.TrimEnd('\\', '/'));
         public bool IsMobileSource => _history.IsMobileSource;
         public string MobileDeviceName => _history.MobileDeviceName;
 
