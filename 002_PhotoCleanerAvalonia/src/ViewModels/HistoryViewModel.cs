@@ -287,7 +287,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
             }
             finally
             {
-                _isLoadingMore = false;
+                if (version == _loadVersion) _isLoadingMore = false;
                 (LoadMoreCommand as RelayCommand)?.NotifyCanExecuteChanged();
             }
         }
@@ -411,6 +411,9 @@ namespace PhotoCleaner.Avalonia.ViewModels
                     {
                         HistoryItems.Remove(item);
                         _historyService.DeleteHistory(item.OriginalHistory);
+                        _currentOffset--;
+                        TotalHistoryCount--;
+                        if (item.OriginalHistory == _selectedHistoryData) SelectedHistory = null;
                     }
                     catch (Exception)
                     {
@@ -451,6 +454,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
             int currentCount = HistoryItems.Count;
             if (currentCount > 0)
                 _lastLoadedCount = currentCount + 1; // +1 to show the newly added item
+            HistoryItems.Clear();
             RefreshHistories();
         }
     }
