@@ -236,7 +236,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
         /// the decimals and millions keep one.
         /// </summary>
         private static string FormatCount(long value) =>
-            value >= 1_000_000
+            value >= 999_500
                 ? $"{value / 1_000_000.0:F1}M"
                 : value >= 1_000
                     ? $"{value / 1_000.0:F0}K"
