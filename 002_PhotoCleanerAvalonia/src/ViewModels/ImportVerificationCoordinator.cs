@@ -59,7 +59,17 @@ public sealed class ImportVerificationCoordinator : BaseViewModel
         RequestDeleteSourcesCommand = new RelayCommand(() => IsDeleteConfirmVisible = true, () => SelectedCount > 0 && !IsDeleting);
         CancelDeleteCommand = new RelayCommand(() => IsDeleteConfirmVisible = false);
         // No CanExecute here; DeleteSelectedSourcesAsync returns at once when nothing is selected.
-        ConfirmDeleteCommand = new RelayCommand(async () => await DeleteSelectedSourcesAsync());
+        ConfirmDeleteCommand = new RelayCommand(async () =>
+        {
+            try
+            {
+                await DeleteSelectedSourcesAsync();
+            }
+            catch (Exception ex)
+            {
+                SummaryText = string.Format(Loc.Get("verifFailedFormat"), ex.Message);
+            }
+        });
         ClearSelectionCommand = new RelayCommand(ClearSelection, () => SelectedCount > 0);
 
         // HasTiles is computed from Count, so every add, remove or clear must raise it.
@@ -303,6 +313,7 @@ public sealed class ImportVerificationCoordinator : BaseViewModel
             tile.PropertyChanged -= OnTilePropertyChanged;
         }
         Tiles.Clear();
+        OnTilePropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(VerificationTileViewModel.IsSelected)));
         _selectionAnchor = null;
         ProcessedCount = 0;
         TotalCount = 0;
@@ -328,6 +339,7 @@ public sealed class ImportVerificationCoordinator : BaseViewModel
             tile.PropertyChanged -= OnTilePropertyChanged;
         }
         Tiles.Clear();
+        OnTilePropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(VerificationTileViewModel.IsSelected)));
         ProcessedCount = 0;
         TotalCount = 0;
         ErrorCount = 0;
@@ -377,7 +389,7 @@ public sealed class ImportVerificationCoordinator : BaseViewModel
                     IsComplete = true;
                 });
             }
-        }, token);
+        }, CancellationToken.None);
     }
 
     /// <summary>
@@ -528,6 +540,7 @@ public sealed class ImportVerificationCoordinator : BaseViewModel
                 tile.PropertyChanged -= OnTilePropertyChanged;
                 Tiles.Remove(tile);
             }
+            OnTilePropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(VerificationTileViewModel.IsSelected)));
         }
         finally
         {
