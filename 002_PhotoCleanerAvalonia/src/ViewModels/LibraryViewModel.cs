@@ -1494,6 +1494,8 @@ public class LibraryViewModel : BaseViewModel, IGridSelectionViewModel
             ? match
             : PhotoCleaner.Avalonia.Services.LocalizationManager.Instance.LibFilterAll;
         SetProperty(ref _libraryFilter, targetFilter, nameof(LibraryFilter));
+        OnPropertyChanged(nameof(HasLibraryFolder));
+        LibraryPicker.SelectedEntry = SelectedFilterLibrary;
 
         if (_period != "all")
         {
@@ -1507,6 +1509,7 @@ public class LibraryViewModel : BaseViewModel, IGridSelectionViewModel
             _mediaTypeFilter = "all";
             OnPropertyChanged(nameof(IsMediaAll)); OnPropertyChanged(nameof(IsMediaPhoto)); OnPropertyChanged(nameof(IsMediaVideo));
             OnPropertyChanged(nameof(IsMediaDeleted));
+            OnPropertyChanged(nameof(ShowLiveActions)); OnPropertyChanged(nameof(ShowRestore));
         }
 
         await RefreshAsync();
@@ -1995,6 +1998,7 @@ public class LibraryViewModel : BaseViewModel, IGridSelectionViewModel
         var warm = allCached
             ? GatherFiltered(libraries, fromUtc, toUtc)
             : await Task.Run(() => GatherFiltered(libraries, fromUtc, toUtc));
+        if (generation != _queryGeneration) return;  // a newer query started
 
         var gathered = SortOldestFirst
             ? warm.OrderBy(x => x.Entry.TakenDateUtc).ThenBy(x => x.Entry.FilePath, StringComparer.OrdinalIgnoreCase).ToList()
