@@ -274,7 +274,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
 
             // Drop VMs for messages that left the backlog (cleared elsewhere), then let the
             // survivors refresh their state.
-            var liveIds = new HashSet<string>(_messageService.Messages.Select(m => m.Id), StringComparer.OrdinalIgnoreCase);
+            var liveIds = new HashSet<string>(_messageService.Messages.Select(m => m.Id), StringComparer.Ordinal);
             // ToList takes a copy of the keys first, because removing entries while enumerating
             // the dictionary would throw.
             foreach (var removedId in _itemById.Keys.Where(id => !liveIds.Contains(id)).ToList())
