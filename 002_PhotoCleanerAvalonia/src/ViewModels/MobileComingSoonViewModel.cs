@@ -182,8 +182,14 @@ namespace PhotoCleaner.Avalonia.ViewModels
         /// <summary>
         /// The asset is opened and decoded on first access; later reads return the cached bitmap.
         /// </summary>
-        public Bitmap Image => _image ??= new Bitmap(AssetLoader.Open(new Uri(
-            "avares://Selletix/Assets/MobileShots/" + _assetFile)));
+        public Bitmap Image => _image ??= LoadBitmap(_assetFile);
+
+        private static Bitmap LoadBitmap(string assetFile)
+        {
+            using var stream = AssetLoader.Open(new Uri(
+                "avares://Selletix/Assets/MobileShots/" + assetFile));
+            return new Bitmap(stream);
+        }
 
         /// <summary>
         /// Evaluated on every read, so it follows the current culture.
