@@ -896,10 +896,11 @@ public class MobileReceiveViewModel : BaseViewModel
             _directoryConfigService.SaveConfiguration();
 
             _serverCts = new CancellationTokenSource();
-            // StartAsync runs unawaited on a pool thread; the fixed 150 ms pause comes before
-            // LocalIpAddress and Port are read, and nothing else waits for the server.
-            _ = Task.Run(() => _service.StartAsync(_serverCts.Token));
+            // StartAsync runs on a pool thread; the fixed 150 ms pause comes before LocalIpAddress
+            // and Port are read, and a server that failed by then is reported below.
+            var serverTask = Task.Run(() => _service.StartAsync(_serverCts.Token));
             await Task.Delay(150);
+            if (serverTask.IsFaulted) await serverTask;
 
             ServerAddress = $"{_service.LocalIpAddress}:{_service.Port}";
             var payload = _service.BuildQrPayload();
@@ -1411,7 +1412,7 @@ public class MobileReceiveViewModel : BaseViewModel
             // this path before OutputDirectory.
             SessionLibraryName = info.LibraryName;
             SessionLibraryPath = info.LibraryPath;
-            StatusMessage = $"{EstimatedTotal} {Loc.MobilePhotosReceived}";
+            StatusMessage = $"{ReceivedCount} {Loc.MobilePhotosReceived}";
             OnPropertyChanged(nameof(HasReceivedPhotos));
             OnPropertyChanged(nameof(TotalCount));
             OnPropertyChanged(nameof(ReceivedCount));
@@ -1455,7 +1456,7 @@ public class MobileReceiveViewModel : BaseViewModel
                 var displayName = string.IsNullOrEmpty(info.DeviceId) ? "Unknown" : _deviceRegistry.GetDisplayName(info.DeviceId);
                 // Without an asset id the item is keyed by the transfer id's text, so later
                 // progress events with an asset id will not match it.
-                var item = new ReceivedPhotoItem(info.AssetId ?? info.TransferId.ToString(), info.FileName, displayName, info.IsVideo, info.TransferId);
+                var item = new ReceivedPhotoItem(string.IsNullOrEmpty(info.AssetId) ? info.TransferId.ToString() : info.AssetId, info.FileName, displayName, info.IsVideo, info.TransferId);
                 item.StartTransfer();
                 _receivedPhotosByAssetId[item.AssetId] = item;
                 ReceivedPhotos.Insert(0, item);
@@ -1503,7 +1504,8 @@ public class MobileReceiveViewModel : BaseViewModel
             var displayName = string.IsNullOrEmpty(info.DeviceId) ? "Unknown" : _deviceRegistry.GetDisplayName(info.DeviceId);
 
             ReceivedPhotoItem item;
-            if (!string.IsNullOrEmpty(info.AssetId) && _receivedPhotosByAssetId.TryGetValue(info.AssetId, out var existingPlaceholder))
+            var key = string.IsNullOrEmpty(info.AssetId) ? info.TransferId.ToString() : info.AssetId;
+            if (_receivedPhotosByAssetId.TryGetValue(key, out var existingPlaceholder))
             {
                 item = existingPlaceholder;
                 item.Complete(info.FilePath, info.ReceivedAt, info.ThumbPath);
@@ -1516,11 +1518,11 @@ public class MobileReceiveViewModel : BaseViewModel
                 // Fallback: no known AssetId
                 item = new ReceivedPhotoItem(info.FileName, info.FilePath, info.ReceivedAt, displayName, info.ThumbPath)
                 {
-                    AssetId = info.AssetId ?? string.Empty,
+                    AssetId = key,
                     TransferId = info.TransferId,
                 };
-                // A fallback item is keyed by its asset id, or an empty string when it has none,
-                // and adds one to the estimate.
+                // A fallback item is keyed by its asset id, or its transfer id's text when it has
+                // none, and adds one to the estimate.
                 _receivedPhotosByAssetId[item.AssetId] = item;
                 ReceivedPhotos.Insert(0, item);
                 EstimatedTotal++;
