@@ -6,6 +6,7 @@
  * navigates.
  */
 using System;
+using System.ComponentModel;
 using System.Globalization;
 using System.Net.Mime;
 using System.Windows.Input;
@@ -32,7 +33,18 @@ public sealed class OfferItemViewModel : BaseViewModel
         });
 
         // Keep the "valid until" caption in the active UI language.
-        Loc.PropertyChanged += (_, _) => OnPropertyChanged(nameof(ExpiresText));
+        // The service holds this card only weakly, so a discarded card can be collected.
+        var loc = Loc;
+        var weakSelf = new WeakReference<OfferItemViewModel>(this);
+        PropertyChangedEventHandler? handler = null;
+        handler = (_, _) =>
+        {
+            if (weakSelf.TryGetTarget(out var self))
+                self.OnPropertyChanged(nameof(ExpiresText));
+            else
+                loc.PropertyChanged -= handler;
+        };
+        loc.PropertyChanged += handler;
     }
 
     public string Title => _offer.Title;
