@@ -606,7 +606,7 @@ public class RecentSyncViewModel : BaseViewModel, IGridSelectionViewModel
         }
     }
 
-    /// <summary>Ctrl+wheel over the grid: delta &gt; 0 zooms in (bigger tiles), &lt; 0 zooms out.</summary>
+    /// <summary>Ctrl+wheel over the grid: delta &lt; 0 zooms in (fewer columns, bigger tiles), &gt; 0 zooms out.</summary>
     public void ZoomGrid(int delta)
     {
         // Zooming does nothing until a real width has set the default density.
@@ -877,6 +877,7 @@ public class RecentSyncViewModel : BaseViewModel, IGridSelectionViewModel
         // Cleared before ApplyTransferFilter below, so the lists are built as if no text had been
         // typed.
         _transferFilterText = string.Empty;
+        OnPropertyChanged(nameof(TransferFilterText));
 
         TransferTargetLibraries.Clear();
         // The first three remaining libraries become one-click shortcuts; ApplyTransferFilter then
