@@ -49,6 +49,9 @@ namespace PhotoCleaner.Avalonia.ViewModels
                     var s = _configService.GetApplicationSettings();
                     s.HandleDuplicates = value;
                     _configService.SaveApplicationSettings(s);
+                    OnPropertyChanged(nameof(DuplicateAsk));
+                    OnPropertyChanged(nameof(DuplicateSkip));
+                    OnPropertyChanged(nameof(DuplicateOverwrite));
                 }
             }
         }
@@ -63,6 +66,8 @@ namespace PhotoCleaner.Avalonia.ViewModels
                     var s = _configService.GetApplicationSettings();
                     s.CopyVerification = value;
                     _configService.SaveApplicationSettings(s);
+                    OnPropertyChanged(nameof(VerifySize));
+                    OnPropertyChanged(nameof(VerifyFull));
                 }
             }
         }
