@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -43,11 +44,22 @@ namespace PhotoCleaner.Avalonia.ViewModels
             BadgeBrush = CreateBadgeBrush(channel);
             // Name and Hint read localized strings, so any change on the localization manager
             // re-announces them.
-            LocalizationManager.Instance.PropertyChanged += (_, _) =>
+            // The handler holds the tile weakly and removes itself once the tile is gone.
+            var weakSelf = new WeakReference<ShareChannelItemViewModel>(this);
+            PropertyChangedEventHandler? handler = null;
+            handler = (_, _) =>
             {
-                OnPropertyChanged(nameof(Name));
-                OnPropertyChanged(nameof(Hint));
+                if (weakSelf.TryGetTarget(out var self))
+                {
+                    self.OnPropertyChanged(nameof(Name));
+                    self.OnPropertyChanged(nameof(Hint));
+                }
+                else
+                {
+                    LocalizationManager.Instance.PropertyChanged -= handler;
+                }
             };
+            LocalizationManager.Instance.PropertyChanged += handler;
         }
 
         public ShareChannel Channel => _channel;
