@@ -200,7 +200,7 @@ public class SummaryReportViewModel : BaseViewModel
             if (_currentHistory == null || IsPoolLibrary) return string.Empty;
             // Takes the first non-duplicate entry in list order, so the example always describes a
             // file that was actually placed.
-            var representative = _currentHistory.OrganizedFiles.FirstOrDefault(f => !f.IsDuplicate);
+            var representative = _currentHistory.OrganizedFiles?.FirstOrDefault(f => !f.IsDuplicate);
             if (representative == null) return string.Empty;
             // DescribeDestination returns a pair; only its first part, the folder description, is
             // used here. RebuildYearBars uses the second part, the year.
@@ -509,11 +509,11 @@ public class SummaryReportViewModel : BaseViewModel
         // The path is rebuilt as the destination folder plus the source file name. Files missing
         // from disk are filtered out before Take, so absent files never use up a slot.
         var paths = _currentHistory.OrganizedFiles
-            .Where(f => !f.IsDuplicate)
+            ?.Where(f => !f.IsDuplicate)
             .Select(f => Path.Combine(f.DestinationFolder, Path.GetFileName(f.SourcePath)))
             .Where(File.Exists)
             .Take(MaxLibraryThumbs)
-            .ToList();
+            .ToList() ?? new List<string>();
         foreach (var path in paths)
         {
             var item = new ReportThumbnailViewModel(path);
