@@ -133,8 +133,13 @@ public class SyncedPhotoViewModel : BaseViewModel
         get => _width;
         private set
         {
-            // ResolutionText depends on both dimensions, so a change to either one re-raises it.
-            if (SetProperty(ref _width, value)) OnPropertyChanged(nameof(ResolutionText));
+            // ResolutionText and HasDimensions depend on both dimensions, so a change to either
+            // one re-raises them.
+            if (SetProperty(ref _width, value))
+            {
+                OnPropertyChanged(nameof(ResolutionText));
+                OnPropertyChanged(nameof(HasDimensions));
+            }
         }
     }
 
@@ -143,7 +148,11 @@ public class SyncedPhotoViewModel : BaseViewModel
         get => _height;
         private set
         {
-            if (SetProperty(ref _height, value)) OnPropertyChanged(nameof(ResolutionText));
+            if (SetProperty(ref _height, value))
+            {
+                OnPropertyChanged(nameof(ResolutionText));
+                OnPropertyChanged(nameof(HasDimensions));
+            }
         }
     }
 
