@@ -30,7 +30,7 @@ public partial class ImportView : UserControl
         option.Bind(Button.CommandProperty, new Binding("SelectCommand"));
 
         // Columns are a 32-pixel icon slot, a 10-pixel gap, a star column that takes all remaining
-        // width for the text, and a 10-pixel slot for the tick.
+        // width for the text, and an auto-sized slot for the tick.
         var grid = new Grid
         {
             ColumnDefinitions =
@@ -38,7 +38,7 @@ public partial class ImportView : UserControl
                 new ColumnDefinition(new GridLength(32, GridUnitType.Pixel)),
                 new ColumnDefinition(new GridLength(10, GridUnitType.Pixel)),
                 new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
-                new ColumnDefinition(new GridLength(10, GridUnitType.Pixel))
+                new ColumnDefinition(GridLength.Auto)
             }
         };
         option.Content = grid;
