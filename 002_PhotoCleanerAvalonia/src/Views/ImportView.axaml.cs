@@ -11,6 +11,7 @@ using Avalonia.Controls.Templates;
 using PhotoCleaner.Avalonia.Services;
 using PhotoCleaner.Avalonia.ViewModels;
 using System;
+using System.ComponentModel;
 using System.Linq;
 
 namespace PhotoCleaner.Avalonia.Views
@@ -29,6 +30,7 @@ namespace PhotoCleaner.Avalonia.Views
             
             DataContextChanged += (_, __) =>
             {
+                Unobserve();
                 if (DataContext is ImportViewModel vm)
                 {
                     vm.MarkResultSeen();
@@ -36,15 +38,45 @@ namespace PhotoCleaner.Avalonia.Views
                     // change.
                     SplitBarGrid.ColumnDefinitions = vm.SplitColumns;
                     
-                    vm.PropertyChanged += (_, e) => 
-                    {
-                        if (e.PropertyName == nameof(vm.SplitColumns))
-                        {
-                            SplitBarGrid.ColumnDefinitions = vm.SplitColumns;
-                        }
-                    };
+                    Observe(vm);
                 }
             };
+
+            AttachedToVisualTree += (_, __) =>
+            {
+                if (DataContext is ImportViewModel vm)
+                {
+                    SplitBarGrid.ColumnDefinitions = vm.SplitColumns;
+                    Observe(vm);
+                }
+            };
+            DetachedFromVisualTree += (_, __) => Unobserve();
+        }
+
+        private ImportViewModel? _observedVm;
+
+        private void Observe(ImportViewModel vm)
+        {
+            Unobserve();
+            _observedVm = vm;
+            vm.PropertyChanged += Vm_PropertyChanged;
+        }
+
+        private void Unobserve()
+        {
+            if (_observedVm != null)
+            {
+                _observedVm.PropertyChanged -= Vm_PropertyChanged;
+                _observedVm = null;
+            }
+        }
+
+        private void Vm_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        {
+            if (sender is ImportViewModel vm && e.PropertyName == nameof(vm.SplitColumns))
+            {
+                SplitBarGrid.ColumnDefinitions = vm.SplitColumns;
+            }
         }
 
         private void DropZone_DragEnter(object? sender, DragEventArgs e)
