@@ -241,14 +241,23 @@ public partial class LibraryView : UserControl
         }
 
         var position = e.GetPosition(image);
-        // Up-scroll multiplies by 1.15 and down-scroll divides, clamped to 1–4; the origin is set
-        // to the pointer's relative position, so a pointer at (200,100) on a 400×400 image gives
-        // origin (0.5,0.25) and that spot stays fixed while scaling.
+        // Up-scroll multiplies by 1.15 and down-scroll divides, clamped to 1–4; the origin is chosen
+        // so the spot under the pointer keeps its on-screen place while scaling. From 1x, a pointer
+        // at (200,100) on a 400×400 image gives origin (0.5,0.25).
+        var previous = _zoom;
         _zoom = Math.Clamp(_zoom * (e.Delta.Y > 0 ? ZoomStep : 1d / ZoomStep), MinZoom, MaxZoom);
-        image.RenderTransformOrigin = new RelativePoint(
-            position.X / image.Bounds.Width,
-            position.Y / image.Bounds.Height,
-            RelativeUnit.Relative);
+        if (_zoom > MinZoom)
+        {
+            var origin = previous > MinZoom
+                ? image.RenderTransformOrigin.ToPixels(image.Bounds.Size)
+                : position;
+            var screenX = origin.X + (position.X - origin.X) * previous;
+            var screenY = origin.Y + (position.Y - origin.Y) * previous;
+            image.RenderTransformOrigin = new RelativePoint(
+                (screenX - position.X * _zoom) / (1d - _zoom) / image.Bounds.Width,
+                (screenY - position.Y * _zoom) / (1d - _zoom) / image.Bounds.Height,
+                RelativeUnit.Relative);
+        }
         // At the minimum scale the transform is removed rather than left as an identity scale.
         image.RenderTransform = _zoom <= MinZoom ? null : new ScaleTransform(_zoom, _zoom);
         e.Handled = true;
