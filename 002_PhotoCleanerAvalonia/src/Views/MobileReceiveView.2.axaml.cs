@@ -1,7 +1,7 @@
 /*
  * Shows a QR code that carries this PC's address, port and MAC so a phone can find it, and keeps
- * status texts in line with the receiver's events and a repeating reachability probe. On attach,
- * the receiver's events are wired to the UI thread, the QR code is built (which also starts the
+ * status texts in line with the receiver's events and a repeating reachability probe. On the first
+ * attach, the receiver's events are wired to the UI thread; on each attach, the QR code is built (which also starts the
  * beacon), the discovery server starts, and probing begins. Probing pings the last MAC a connected
  * phone reported, resolved to an IP; before any phone reports, it sweeps the local subnet instead.
  * On detach, the beacon stops and the shared HttpClient is disposed.
@@ -28,7 +28,9 @@ public partial class MobileReceiveView : UserControl
     /// <summary>
     /// Every probe uses this client, so each ping waits at most 5 seconds.
     /// </summary>
-    private readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(5) };
+    private HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(5) };
+    private bool _handlersWired;
+    private int _probeGeneration;
     /// <summary>
     /// Only HandleMobileConnected sets this; once it is non-null, probing switches from the subnet
     /// sweep to this one device.
@@ -45,13 +47,21 @@ public partial class MobileReceiveView : UserControl
     private void OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
     {
         var dispatcher = Dispatcher.UIThread;
-        // Each handler updates controls, so it is posted to the UI dispatcher rather than run
-        // directly.
-        _receiver.Received += o => dispatcher.Post(() => OnCompleted(o, null));
-        _receiver.ReceivedFromMobileApp += o => dispatcher.Post(() => OnCompleted(o, null));
-        _receiver.ReceiveCompleted += o => dispatcher.Post(() => OnCompleted(null, o));
-        _receiver.StatusChanged += s => dispatcher.Post(() => SetStatus(s));
-        _receiver.ConnectedMobileChanged += (name, mac) => dispatcher.Post(() => HandleMobileConnected(name, mac));
+        if (_handlersWired)
+        {
+            _httpClient = new() { Timeout = TimeSpan.FromSeconds(5) };
+        }
+        else
+        {
+            _handlersWired = true;
+            // Each handler updates controls, so it is posted to the UI dispatcher rather than run
+            // directly.
+            _receiver.Received += o => dispatcher.Post(() => OnCompleted(o, null));
+            _receiver.ReceivedFromMobileApp += o => dispatcher.Post(() => OnCompleted(o, null));
+            _receiver.ReceiveCompleted += o => dispatcher.Post(() => OnCompleted(null, o));
+            _receiver.StatusChanged += s => dispatcher.Post(() => SetStatus(s));
+            _receiver.ConnectedMobileChanged += (name, mac) => dispatcher.Post(() => HandleMobileConnected(name, mac));
+        }
 
         // The beacon starts only if BuildQrCode finds an address; the discovery server and probe
         // loop start either way.
@@ -63,6 +73,7 @@ public partial class MobileReceiveView : UserControl
     private void OnDetached(object? sender, VisualTreeAttachmentEventArgs e)
     {
         _receiver.StopBeacon();
+        _probeGeneration++;
         _httpClient.Dispose();
     }
 
@@ -128,14 +139,15 @@ public partial class MobileReceiveView : UserControl
 
     /// <summary>
     /// The first probe comes after 1.5 seconds, then one every 5 seconds while the control stays
-    /// visible.
+    /// visible and attached.
     /// </summary>
     private async void StartProbeLoop()
     {
+        var generation = ++_probeGeneration;
         await Task.Delay(1500);
         await ProbeConnection();
 
-        while (IsVisible)
+        while (IsVisible && generation == _probeGeneration)
         {
             await Task.Delay(5000);
             await ProbeConnection();
