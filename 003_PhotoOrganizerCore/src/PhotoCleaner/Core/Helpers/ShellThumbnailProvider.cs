@@ -244,16 +244,16 @@ public static class ShellThumbnailProvider
     private static byte[]? ReadDibBits(nint hBitmap, out int width, out int height)
     {
         width = height = 0;
-        // Offsets below follow the 32-byte BITMAP with an 8-byte pointer: width at 4, height at 8,
-        // stride at 12, bits per pixel at 18, bits pointer at 24.
-        var dib = new byte[32]; // sizeof(BITMAP)
+        // Offsets below follow the 104-byte DIBSECTION with an 8-byte pointer: width at 4,
+        // stride at 12, bits per pixel at 18, bits pointer at 24, signed biHeight at 40.
+        var dib = new byte[104]; // sizeof(DIBSECTION)
         if (GetObject(hBitmap, dib.Length, dib) == 0)
         {
             return null;
         }
 
         width = BinaryPrimitives.ReadInt32LittleEndian(dib.AsSpan(4));
-        var signedHeight = BinaryPrimitives.ReadInt32LittleEndian(dib.AsSpan(8));
+        var signedHeight = BinaryPrimitives.ReadInt32LittleEndian(dib.AsSpan(40));
         var widthBytes = BinaryPrimitives.ReadInt32LittleEndian(dib.AsSpan(12));
         var bpp = BinaryPrimitives.ReadInt16LittleEndian(dib.AsSpan(18));
         var bits = BinaryPrimitives.ReadInt64LittleEndian(dib.AsSpan(24));
