@@ -24,6 +24,9 @@ public class AuthenticationService : IAuthenticationService
     /// at most once per instance.
     /// </summary>
     private bool _isInitialized;
+    private readonly TaskCompletionSource<bool> _initDone = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private bool _tokenChanged;
+    private Task _storeWrites = Task.CompletedTask;
 
     public AuthenticationService(IUserDataService userDataService)
     {
@@ -36,24 +39,45 @@ public class AuthenticationService : IAuthenticationService
     /// </summary>
     private async Task EnsureInitializedAsync()
     {
-        if (_isInitialized) return;
+        if (_isInitialized)
+        {
+            await _initDone.Task.ConfigureAwait(false);
+            return;
+        }
 
+        bool loadHere;
         lock (_lock)
         {
-            if (_isInitialized) return;
             // The flag is checked again under the lock, so only one caller starts the load.
+            loadHere = !_isInitialized;
             _isInitialized = true;
         }
 
-        var userData = await _userDataService.LoadUserDataAsync();
-        // With no stored data both fields stay null, so the token counts as invalid.
-        if (userData != null)
+        if (!loadHere)
         {
-            lock (_lock)
+            await _initDone.Task.ConfigureAwait(false);
+            return;
+        }
+
+        try
+        {
+            var userData = await _userDataService.LoadUserDataAsync();
+            // With no stored data both fields stay null, so the token counts as invalid.
+            if (userData != null)
             {
-                _token = userData.Token;
-                _tokenExpiration = userData.TokenExpiration;
+                lock (_lock)
+                {
+                    if (!_tokenChanged)
+                    {
+                        _token = userData.Token;
+                        _tokenExpiration = userData.TokenExpiration;
+                    }
+                }
             }
+        }
+        finally
+        {
+            _initDone.TrySetResult(true);
         }
     }
 
@@ -104,25 +128,26 @@ public class AuthenticationService : IAuthenticationService
             // If the expiry cannot be read it is stored as null, so IsTokenValid rejects the token
             // at once even though it was saved.
             _tokenExpiration = expiration;
-        }
+            _tokenChanged = true;
 
-        // Sauvegarder asynchrone en arrière-plan
-        _ = Task.Run(async () =>
-        {
-            try
+            // Sauvegarder asynchrone en arrière-plan
+            _storeWrites = _storeWrites.ContinueWith(async _ =>
             {
-                // The current record is loaded and only its token fields are changed, so other
-                // stored user data is kept; a missing record is replaced by a new one.
-                var userData = await _userDataService.LoadUserDataAsync() ?? new UserData();
-                userData.Token = token;
-                userData.TokenExpiration = expiration;
-                await _userDataService.SaveUserDataAsync(userData);
-            }
-            catch
-            {
-                // Ignorer les erreurs
-            }
-        });
+                try
+                {
+                    // The current record is loaded and only its token fields are changed, so other
+                    // stored user data is kept; a missing record is replaced by a new one.
+                    var userData = await _userDataService.LoadUserDataAsync() ?? new UserData();
+                    userData.Token = token;
+                    userData.TokenExpiration = expiration;
+                    await _userDataService.SaveUserDataAsync(userData);
+                }
+                catch
+                {
+                    // Ignorer les erreurs
+                }
+            }, TaskScheduler.Default).Unwrap();
+        }
     }
 
     /// <inheritdoc />
@@ -149,20 +174,21 @@ public class AuthenticationService : IAuthenticationService
         {
             _token = null;
             _tokenExpiration = null;
-        }
+            _tokenChanged = true;
 
-        // Nettoyer les données utilisateur en background
-        _ = Task.Run(async () =>
-        {
-            try
+            // Nettoyer les données utilisateur en background
+            _storeWrites = _storeWrites.ContinueWith(async _ =>
             {
-                await _userDataService.ClearUserDataAsync();
-            }
-            catch
-            {
-                // Ignorer les erreurs
-            }
-        });
+                try
+                {
+                    await _userDataService.ClearUserDataAsync();
+                }
+                catch
+                {
+                    // Ignorer les erreurs
+                }
+            }, TaskScheduler.Default).Unwrap();
+        }
     }
 
     /// <summary>
