@@ -623,7 +623,7 @@ public class CleanProcessor : ICleanProcessor
                         
                         // Use async progress updates to avoid blocking the parallel loop
                         // Progress starts at 10% (after duplicate detection) and goes to 70%
-                        using var progressCts = new CancellationTokenSource();
+                        using var progressCts = CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token);
                         // Drives a reporter task that emits the 10–70% figure every 200 ms during
                         // the blocking parallel loop. It reads filesAnalyzedCount, which the
                         // detection pass has already advanced to the end of this batch.
