@@ -119,6 +119,7 @@ public class DateBasedDirectoryOrganizer : IDirectoryOrganizer
                 // The source file name is kept unchanged, and FileMode.Create below overwrites any
                 // file of the same name already in that day folder.
                 var destFile = Path.Combine(newFullPath, mediaFile.FileName);
+                var copied = false;
 
                 try
                 {
@@ -148,6 +149,7 @@ public class DateBasedDirectoryOrganizer : IDirectoryOrganizer
                         // instead of surfacing during dispose.
                         await destStream.FlushAsync(cancellationToken);
                     }
+                    copied = true;
 
                     // Make sure the destination file's timestamps match the "date taken"
                     // so the new structure is consistent with EXIF.
@@ -205,6 +207,10 @@ public class DateBasedDirectoryOrganizer : IDirectoryOrganizer
                     {
                         history.ErrorFiles.Add(
                             $"Copy error for {mediaFile.SourcePath}: content mismatch (byte-by-byte verification failed)");
+                    }
+                    else if (copied)
+                    {
+                        history.ProcessedFiles.Add(mediaFile.SourcePath);
                     }
                 }
                 catch (Exception ex)
@@ -352,7 +358,22 @@ public class DateBasedDirectoryOrganizer : IDirectoryOrganizer
             {
                 // Waiting before Task.Run limits how many tasks are in flight, not just how many
                 // copy at once. Each task releases its slot in its finally block.
-                await semaphore.WaitAsync(cancellationToken);
+                try
+                {
+                    await semaphore.WaitAsync(cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    // Started copies end before the semaphore is disposed below.
+                    try
+                    {
+                        await Task.WhenAll(copyTasks);
+                    }
+                    catch
+                    {
+                    }
+                    throw;
+                }
                 copyTasks.Add(Task.Run(async () =>
                 {
                     try
@@ -381,10 +402,14 @@ public class DateBasedDirectoryOrganizer : IDirectoryOrganizer
                                 var sourceInfo = new FileInfo(photoFile.SourcePath);
                                 var destInfo = new FileInfo(destFile);
 
-                                // Equal size and equal UTC last-write time are taken to mean the
+                                // Equal size and the UTC last-write time a copy would have set
+                                // (the capture date, or else the source's) are taken to mean the
                                 // file is already in place. It is not copied again, but its
                                 // thumbnail is still queued.
-                                if (sourceInfo.Length == destInfo.Length && sourceInfo.LastWriteTimeUtc == destInfo.LastWriteTimeUtc)
+                                if (sourceInfo.Length == destInfo.Length &&
+                                    (photoFile.DateTaken.HasValue
+                                        ? destInfo.LastWriteTimeUtc == photoFile.DateTaken.Value.ToUniversalTime()
+                                        : sourceInfo.LastWriteTimeUtc == destInfo.LastWriteTimeUtc))
                                 {
                                     QueueThumbnail(destFile);
                                     photoFile.IsDuplicate = true;
@@ -646,6 +671,7 @@ public class DateBasedDirectoryOrganizer : IDirectoryOrganizer
                     if (existingSize != sourceSize)
                         continue;
 
+                    plannedDestinationSizes[candidatePath] = sourceSize;
                     copyAssignments.Add((photoFile, candidatePath, candidateName, IsDiskDuplicate: true, SkipCopy: false));
                     break;
                 }
