@@ -202,10 +202,18 @@ namespace PhotoOrganizer.Core.Services
                     {
                         ApplyConfigData(configData);
                         // Migrate: write the new .pxf next to it and remove the old one.
-                        SaveConfiguration();
-                        // Deleted after the new file is saved, so the next start finds the current
-                        // file first.
-                        File.Delete(legacyPcdataConfigPath);
+                        if (TryWriteConfiguration())
+                        {
+                            // Deleted after the new file is saved, so the next start finds the current
+                            // file first.
+                            try
+                            {
+                                File.Delete(legacyPcdataConfigPath);
+                            }
+                            catch (Exception)
+                            {
+                            }
+                        }
                         return;
                     }
                 }
@@ -225,13 +233,21 @@ namespace PhotoOrganizer.Core.Services
                     ApplyConfigData(configData);
                     
                     // Migrate configuration to config.pxf
-                    SaveConfiguration();
-                    File.Delete(_legacyConfigFilePath);
+                    if (TryWriteConfiguration())
+                    {
+                        try
+                        {
+                            File.Delete(_legacyConfigFilePath);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
                 }
             }
             catch (Exception)
             {
-                // Any exception lands here, such as malformed JSON or a failed delete. It keeps
+                // Any exception lands here, such as malformed JSON or a failed read. It keeps
                 // any directories already applied and resets only the settings.
                 _appSettings = new AppSettings();
             }
@@ -307,6 +323,24 @@ namespace PhotoOrganizer.Core.Services
             // Null fields in the stored data become empty strings and a plain AppSettings, so the
             // directory properties are non-null after a load.
             _appSettings = configData.AppSettings ?? new AppSettings();
+        }
+
+        private bool TryWriteConfiguration()
+        {
+            try
+            {
+                _rootPcdtFileService.Write(_configFilePath, 3, new ConfigurationData
+                {
+                    InputDirectory = _inputDirectory,
+                    OutputDirectory = _outputDirectory,
+                    AppSettings = _appSettings
+                });
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         private void OnConfigurationChanged()
