@@ -61,6 +61,7 @@ public sealed class EngagementApiService : IEngagementApiService
     public async Task CallEngagementApiAsync()
     {
 
+        var hitsPending = false;
         try
         {
             var apiUrl = ResolveEngagementApiUrl();
@@ -89,6 +90,7 @@ public sealed class EngagementApiService : IEngagementApiService
 
             // Drain the pending feature gate hits and read the durable mobile-transfer counter.
             var featureGateHits = _featureGateService?.DrainHits() ?? Array.Empty<string>();
+            hitsPending = true;
             var mobilePhotosTransferred = _statisticsService.GetTotalMobilePhotosTransferred();
             var pairedDevices = _pairedDevices?.GetPairedDeviceCount();
 
@@ -123,6 +125,7 @@ public sealed class EngagementApiService : IEngagementApiService
             request.Content = new StringContent(engagementData, Encoding.UTF8, "application/json");
 
             var response = await httpClient.SendAsync(request);
+            hitsPending = false;
             if (response.IsSuccessStatusCode)
             {
                 // Save confirmed RegistryKey and token from response
@@ -169,7 +172,8 @@ public sealed class EngagementApiService : IEngagementApiService
         catch (Exception ex)
         {
             // Engagement was not confirmed — the drained feature gate hits are re-queued for the next attempt.
-            _featureGateService?.RestoreLastDrain();
+            if (hitsPending)
+                _featureGateService?.RestoreLastDrain();
 
             _logger.LogWarning(ex, "Engagement API call failed");
             // Don't throw - this is background processing
