@@ -155,6 +155,10 @@ public class FileWatcherService : IFileWatcherService
     {
         // Small delay to ensure file is accessible
         Thread.Sleep(500);
+        if (!ReferenceEquals(sender, Volatile.Read(ref _fileWatcher)))
+        {
+            return;
+        }
         // Runs on the watcher's callback thread after the pause. One save can raise several
         // Changed events, and each one reads the file again.
         CheckFileReady(e.FullPath);
