@@ -354,7 +354,7 @@ namespace PhotoOrganizer.Core.Services
                                 SourceDirectory = root.TryGetProperty("SourceDirectory", out var sourceElement) ? sourceElement.GetString() ?? string.Empty : string.Empty,
                                 DestinationDirectory = root.TryGetProperty("DestinationDirectory", out var destElement) ? destElement.GetString() ?? string.Empty : string.Empty,
                                 PhotoCount = root.TryGetProperty("PhotoCount", out var photoCountElement) ? photoCountElement.GetInt32() : 0,
-                                VideoCount = root.TryGetProperty("TotalVideosInRun", out var videoCountElement) ? videoCountElement.GetInt32() : 0,
+                                VideoCount = root.TryGetProperty("TotalVideosInRun", out var videoCountElement) ? videoCountElement.GetInt32() : (root.TryGetProperty("VideoCount", out var legacyVideoCountElement) ? legacyVideoCountElement.GetInt32() : 0),
                                 TotalPhotosInRun = root.TryGetProperty("TotalPhotosInRun", out var totalPhotosElement) ? totalPhotosElement.GetInt32() : (root.TryGetProperty("PhotoCount", out var photoFallback) ? photoFallback.GetInt32() : 0),
                                 TotalVideosInRun = root.TryGetProperty("TotalVideosInRun", out var totalVideosElement) ? totalVideosElement.GetInt32() : (root.TryGetProperty("VideoCount", out var videoFallback) ? videoFallback.GetInt32() : 0),
                                 DuplicateCount = root.TryGetProperty("DuplicateCount", out var duplicateCountElement) ? duplicateCountElement.GetInt32() : 0,
@@ -683,10 +683,20 @@ namespace PhotoOrganizer.Core.Services
         private ProcessingHistory? TryReadRunHistory(string directory)
         {
             var historyFile = Path.Combine(directory, RUN_HISTORY_FILE);
-            // Exceptions from reading the current or pcdata file are not caught here and reach the
-            // caller.
+            // An unreadable current file yields null; exceptions from reading the pcdata file are
+            // not caught here and reach the caller.
             if (File.Exists(historyFile))
-                return _rootPcdtFileService.Read<ProcessingHistory>(historyFile, 6);
+            {
+                try
+                {
+                    return _rootPcdtFileService.Read<ProcessingHistory>(historyFile, 6);
+                }
+                catch
+                {
+                    // Ignorer les fichiers corrompus
+                    return null;
+                }
+            }
 
             var pcdtHistoryFile = Path.Combine(directory, LEGACY_RUN_HISTORY_PCDATA);
             if (File.Exists(pcdtHistoryFile))
