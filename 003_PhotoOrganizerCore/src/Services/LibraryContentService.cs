@@ -153,11 +153,19 @@ public class LibraryContentService : ILibraryContentService
     /// because the Lazy is keyed by the library path alone.
     /// </summary>
     private Dictionary<string, LibraryContentEntry> CacheFor(string libraryDirectoryPath, string indexDir)
-        => _indexCache.GetOrAdd(libraryDirectoryPath, _ => new Lazy<Dictionary<string, LibraryContentEntry>>(
+    {
+        var lazy = _indexCache.GetOrAdd(libraryDirectoryPath, _ => new Lazy<Dictionary<string, LibraryContentEntry>>(
             () => EnumerateIndexEntries(indexDir)
                 .GroupBy(e => NormalizeIndexPath(e.FilePath), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => PickWinningVariant(g), StringComparer.OrdinalIgnoreCase),
-            LazyThreadSafetyMode.ExecutionAndPublication)).Value;
+            LazyThreadSafetyMode.ExecutionAndPublication));
+        try { return lazy.Value; }
+        catch
+        {
+            _indexCache.TryRemove(KeyValuePair.Create(libraryDirectoryPath, lazy));
+            throw;
+        }
+    }
 
     /// <summary>
     /// Returns a map only if one has already been built; it never starts a load, so the mirror
@@ -572,11 +580,8 @@ public class LibraryContentService : ILibraryContentService
             return;
         }
 
-        _ = Task.Run(() =>
-        {
-            try { ApplyCacheDeleted(lazy.Value, entries, deleted); }
-            catch { /* next access rebuilds the cache from the shards, which carry the flag */ }
-        });
+        try { ApplyCacheDeleted(lazy.Value, entries, deleted); }
+        catch { /* next access rebuilds the cache from the shards, which carry the flag */ }
     }
 
     /// <summary>
@@ -1324,6 +1329,8 @@ public class LibraryContentService : ILibraryContentService
             }
         }
 
+        var wasLive = new HashSet<LibraryContentEntry>(loaded.SelectMany(s => s.Shard.Entries).Where(e => !e.Deleted));
+
         // Group across physical shard files (same normalized path = same key); the
         // winner is chosen by PickWinningVariant, a soft-deleted variant merges the group to Deleted.
         var winners = loaded.SelectMany(s => s.Shard.Entries)
@@ -1340,8 +1347,8 @@ public class LibraryContentService : ILibraryContentService
 
         foreach (var (file, shard) in loaded)
         {
-            // Only shards that actually lost rows are written again.
-            if (shard.Entries.RemoveAll(hasDuplicates.Contains) > 0)
+            // Only shards that lost rows or hold a winner that took the merged deletion are written again.
+            if (shard.Entries.RemoveAll(hasDuplicates.Contains) > 0 || shard.Entries.Any(e => e.Deleted && wasLive.Contains(e)))
                 WriteShard(file, shard);
         }
 
@@ -1506,6 +1513,9 @@ public class LibraryContentService : ILibraryContentService
         if (restored.Count == 0)
             return 0;
 
+        // Mirror the cleared flag into the live cache.
+        SetCacheDeleted(libraryDirectoryPath, restored, deleted: false);
+
         Changed?.Invoke(this, EventArgs.Empty);
         _statsSync?.ApplyDelta(new LibraryContentDelta
         {
@@ -1516,8 +1526,6 @@ public class LibraryContentService : ILibraryContentService
                 .Distinct().ToList()
         });
 
-        // Mirror the cleared flag into the live cache.
-        SetCacheDeleted(libraryDirectoryPath, restored, deleted: false);
         return restored.Count;
     }
 
