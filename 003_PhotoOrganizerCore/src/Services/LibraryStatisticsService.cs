@@ -1,8 +1,9 @@
 /*
  * Stores one statistics file per library under the application data libraries folder, named from
  * the library id. Each write method loads the current statistics, or a fresh record when the file
- * is missing or unreadable, changes them and saves them straight back, so no state is held between
- * calls. Save stamps the current machine as last modifier and, the first time, as creator.
+ * is missing, changes them and saves them straight back, so no state is held between calls. A write
+ * method does nothing when an existing file cannot be read. Save stamps the current machine as last
+ * modifier and, the first time, as creator.
  */
 using System;
 using System.Collections.Generic;
@@ -39,8 +40,12 @@ namespace PhotoOrganizer.Core.Services
         private string GetFilePath(string libraryId) =>
             PhotoCleaner.Core.Helpers.PxfFileMigration.EnsurePxfPath(Path.Combine(_librariesDir, libraryId + FileSuffix));
 
-        public LibraryStatistics LoadLibraryStatistics(string libraryId)
+        public LibraryStatistics LoadLibraryStatistics(string libraryId) => LoadLibraryStatistics(libraryId, out _);
+
+        // readFailed reports that an existing file could not be read, so write methods leave it alone.
+        private LibraryStatistics LoadLibraryStatistics(string libraryId, out bool readFailed)
         {
+            readFailed = false;
             var filePath = GetFilePath(libraryId);
             if (File.Exists(filePath))
             {
@@ -55,6 +60,7 @@ namespace PhotoOrganizer.Core.Services
                 }
                 catch (Exception)
                 {
+                    readFailed = true;
                     // fall through to empty statistics
                 }
             }
@@ -71,7 +77,9 @@ namespace PhotoOrganizer.Core.Services
 
         public void RecordRun(LibraryEntry library, ProcessingHistory history)
         {
-            var stats = LoadLibraryStatistics(library.Id);
+            var stats = LoadLibraryStatistics(library.Id, out var readFailed);
+            if (readFailed)
+                return;
             stats.Name = library.Name;
             stats.TotalRuns++;
             stats.TotalProcessingTimeSeconds += history.ProcessingTimeSeconds;
@@ -87,7 +95,9 @@ namespace PhotoOrganizer.Core.Services
         public void ApplyContentDelta(LibraryEntry library, long photosDelta, long videosDelta,
             IEnumerable<int> yearsToAdd, IEnumerable<int> yearsToRemove)
         {
-            var stats = LoadLibraryStatistics(library.Id);
+            var stats = LoadLibraryStatistics(library.Id, out var readFailed);
+            if (readFailed)
+                return;
             stats.Name = library.Name;
             // Counts are clamped at zero: 5 photos with a delta of -8 stores 0, not -3.
             stats.TotalPhotosProcessed = Math.Max(0, stats.TotalPhotosProcessed + photosDelta);
@@ -100,7 +110,9 @@ namespace PhotoOrganizer.Core.Services
 
         public void UpdateContentStatistics(LibraryEntry library, long totalPhotos, long totalVideos, IEnumerable<int> years)
         {
-            var stats = LoadLibraryStatistics(library.Id);
+            var stats = LoadLibraryStatistics(library.Id, out var readFailed);
+            if (readFailed)
+                return;
             stats.Name = library.Name;
             // Unlike ApplyContentDelta, this replaces the totals and years outright, with no
             // clamping.
