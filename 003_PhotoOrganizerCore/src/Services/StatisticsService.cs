@@ -117,7 +117,10 @@ public class StatisticsService : IStatisticsService
                 // Migration writes the .pxf file before deleting the legacy one, so later loads
                 // take the first branch.
                 SaveStatistics(_cachedStatistics);
-                File.Delete(legacyPcdataStatisticsFilePath);
+                if (File.Exists(_statisticsFilePath))
+                {
+                    File.Delete(legacyPcdataStatisticsFilePath);
+                }
                 return _cachedStatistics;
             }
             catch (Exception)
@@ -138,7 +141,10 @@ public class StatisticsService : IStatisticsService
                 _cachedStatistics = JsonSerializer.Deserialize<GlobalStatistics>(json, new JsonSerializerOptions
                 { PropertyNameCaseInsensitive = true }) ?? CreateDefaultStatistics();
                 SaveStatistics(_cachedStatistics);
-                File.Delete(_legacyStatisticsFilePath);
+                if (File.Exists(_statisticsFilePath))
+                {
+                    File.Delete(_legacyStatisticsFilePath);
+                }
                 return _cachedStatistics;
             }
             catch (Exception)
@@ -279,7 +285,7 @@ public class StatisticsService : IStatisticsService
     public void RestoreStatisticsFromFile(long totalPhotosFromRegistry)
     {
         // Builds a new object from the loaded statistics, taking the photo total from the
-        // argument; the video count and mobile transfer count are not copied.
+        // argument; the remaining totals are copied from the loaded statistics.
         try
         {
             // Load statistics from file if available
@@ -289,6 +295,8 @@ public class StatisticsService : IStatisticsService
             var restoredStats = new GlobalStatistics
             {
                 TotalPhotosProcessed = totalPhotosFromRegistry,
+                TotalVideosProcessed = stats.TotalVideosProcessed,
+                TotalMobilePhotosTransferred = stats.TotalMobilePhotosTransferred,
                 TotalRuns = stats.TotalRuns,
                 TotalProcessingTimeSeconds = stats.TotalProcessingTimeSeconds,
                 TotalErrors = stats.TotalErrors,
