@@ -110,7 +110,7 @@ public sealed class UpdateService : IUpdateService
             }
 
             // Get update information
-            var jsonResponse = await _httpClient.GetStringAsync(_updateUrl);
+            var jsonResponse = await _httpClient.GetStringAsync(_updateUrl, cancellationToken);
             var updateInfo = JsonSerializer.Deserialize<UpdateInfo>(jsonResponse, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
@@ -152,7 +152,7 @@ public sealed class UpdateService : IUpdateService
                     });
                     
                     // Wait a moment for the installer to start
-                    await Task.Delay(3000);
+                    await Task.Delay(3000, cancellationToken);
                     
                     // True here means the installer was opened, not that the update finished.
                     progress?.Report(new UpdateProgress { Stage = UpdateStage.Complete, Percentage = 100, Message = "Update installer opened. Please follow the prompts." });
@@ -183,9 +183,9 @@ public sealed class UpdateService : IUpdateService
     public async Task<bool> CheckForUpdatesAsync(bool showMessages = true)
     {
         var info = await GetLatestVersionAsync();
-        // The result reflects only whether latest-version info was retrieved; versions are not
-        // compared here.
-        return info != null;
+        // The result is true only when latest-version info was retrieved and its version is
+        // newer than the running build.
+        return info != null && IsNewerVersion(info.Version, _appVersionService.GetInformationalVersion());
     }
 
     /// <summary>
