@@ -25,6 +25,7 @@ namespace PhotoCleaner.Shared.Configuration
             // Values are read through the given configuration, so a plain IConfiguration supplies
             // raw templates and the next step must resolve them.
             BindProperties(configuration, result);
+            BindResolvedUrls(configuration, result, urlResolver);
             
             // Resolve URLs in all string properties
             ResolveUrlsInObject(result, urlResolver);
@@ -44,6 +45,7 @@ namespace PhotoCleaner.Shared.Configuration
         {
             var result = new T();
             BindProperties(configuration, result);
+            BindResolvedUrls(configuration, result, urlResolver);
             
             // Resolve URLs in all string properties
             ResolveUrlsInObject(result, urlResolver);
@@ -52,7 +54,7 @@ namespace PhotoCleaner.Shared.Configuration
         }
 
         /// <summary>
-        /// Copies configuration values into writable string and ResolvedUrl properties
+        /// Copies configuration values into writable string properties
         /// </summary>
         /// <param name="configuration">The configuration to read from</param>
         /// <param name="instance">The object to fill</param>
@@ -69,14 +71,31 @@ namespace PhotoCleaner.Shared.Configuration
                 // Missing keys leave the default from the constructor of T unchanged.
                 if (configValue == null) continue;
 
-                // Only string and ResolvedUrl are bound. Other types, including numbers and nested
-                // objects, stay at their defaults.
-                if (property.PropertyType == typeof(string) || property.PropertyType == typeof(ResolvedUrl))
+                // Only string is bound here; ResolvedUrl is bound by BindResolvedUrls. Other types,
+                // including numbers and nested objects, stay at their defaults.
+                if (property.PropertyType == typeof(string))
                 {
-                    // Setting a string into a ResolvedUrl property relies on that type accepting a
-                    // string at runtime. Otherwise SetValue throws.
                     property.SetValue(instance, configValue);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Copies configuration values into writable ResolvedUrl properties
+        /// </summary>
+        /// <param name="configuration">The configuration to read from</param>
+        /// <param name="instance">The object to fill</param>
+        /// <param name="urlResolver">URL resolver instance</param>
+        private static void BindResolvedUrls(IConfiguration configuration, object instance, IUrlResolver urlResolver)
+        {
+            var properties = instance.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+                .Where(p => p.CanRead && p.CanWrite && p.PropertyType == typeof(ResolvedUrl));
+
+            foreach (var property in properties)
+            {
+                var configValue = configuration[property.Name];
+                if (configValue == null) continue;
+                property.SetValue(instance, ResolvedUrl.FromTemplate(configValue, urlResolver));
             }
         }
 
