@@ -111,7 +111,7 @@ public class ReferralService : IReferralService
                     Code = userData.ReferralCode,
                     MachineGuid = userData.MachineGuid ?? GetMachineGuid(),
                     GeneratedAt = userData.LastUpdated,
-                    Nickname = string.Empty
+                    Nickname = userData.Nickname ?? string.Empty
                 };
             }
 
