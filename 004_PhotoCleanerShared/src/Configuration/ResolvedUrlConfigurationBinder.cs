@@ -32,7 +32,7 @@ namespace PhotoCleaner.Shared.Configuration
             var instance = new T();
             
             // First, bind all string properties
-            BindProperties(configuration, instance);
+            BindProperties(configuration, instance, urlResolver);
             
             // Then, resolve all ResolvedUrl properties
             ResolveUrlsInObject(instance, urlResolver);
@@ -55,7 +55,7 @@ namespace PhotoCleaner.Shared.Configuration
                     var instance = new T();
                     
                     // First, bind all string properties
-                    BindProperties(configuration, instance);
+                    BindProperties(configuration, instance, urlResolver);
                     
                     // Then, resolve all ResolvedUrl properties
                     ResolveUrlsInObject(instance, urlResolver);
@@ -63,7 +63,7 @@ namespace PhotoCleaner.Shared.Configuration
                     return instance;
                 }
 
-        private static void BindProperties(IConfiguration configuration, object instance)
+        private static void BindProperties(IConfiguration configuration, object instance, IUrlResolver urlResolver)
         {
             // Only the top level is bound: each public read-write property name is looked up as a
             // direct key of this configuration, so nested objects and collections are not filled
@@ -85,9 +85,9 @@ namespace PhotoCleaner.Shared.Configuration
                     }
                     else if (property.PropertyType == typeof(ResolvedUrl))
                     {
-                        // For ResolvedUrl properties, we need to handle them specially
-                        // We'll store the raw string first, then resolve it
-                        property.SetValue(instance, value);
+                        // A string cannot be stored in a ResolvedUrl property, so the template is
+                        // resolved here
+                        property.SetValue(instance, ResolvedUrl.FromTemplate(value, urlResolver));
                     }
                 }
             }
