@@ -28,7 +28,9 @@ public class CoreJobsTests
         var source = host.Path("source");
         var target = host.Path("library");
         TestMedia.Jpeg(Path.Combine(source, "a.jpg"), SKColors.Red, June15);
-        TestMedia.Jpeg(Path.Combine(source, "sub", "b.jpg"), SKColors.Blue, June15.AddYears(1));
+        var b1 = TestMedia.Jpeg(Path.Combine(source, "sub", "b.jpg"), SKColors.Blue, June15.AddYears(1));
+        // The organizer flags a repeat inside the source; it counts as a source duplicate only.
+        File.Copy(b1, Directory.CreateDirectory(Path.Combine(source, "again")).FullName + "/b.jpg");
         TestMedia.Video(source, new DateTime(2020, 1, 2, 3, 4, 5));
         // Already in the library: with Skip it stays as it is.
         var existing = TestMedia.Jpeg(Path.Combine(target, "2021", "x", "a.jpg"), SKColors.Green);
@@ -50,8 +52,11 @@ public class CoreJobsTests
         Assert.True(File.Exists(existing));
         foreach (var report in new[] { "structure.md", "mapping.md", "summary.md", "mapping.csv" })
             Assert.NotEmpty(Directory.EnumerateFiles(target, report, SearchOption.AllDirectories));
-        Assert.Equal(1, host.Get<IHistoryService>().GetHistoryCount());
+        var histories = host.Get<IHistoryService>();
+        Assert.Equal(1, histories.GetHistoryCount());
         Assert.True(host.Get<IStatisticsService>().GetTotalMediaProcessed() >= 2);
+        var run = Assert.Single(await histories.LoadAllHistoriesAsync());
+        Assert.Equal((0, 1), (run.DuplicateCount, run.SourceDuplicateCount));
     }
 
     [Fact]
