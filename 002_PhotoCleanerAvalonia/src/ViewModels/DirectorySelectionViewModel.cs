@@ -1202,9 +1202,9 @@ public class DirectorySelectionViewModel : BaseViewModel
         // reports a positive average; after that it is not recomputed during the run.
         if (_estimatedTotalSeconds <= 0 && _lastActualTotalFiles > 0)
         {
-            var avgMs = _statisticsService.GetAverageProcessingTimePerPhoto();
-            if (avgMs > 0)
-                _estimatedTotalSeconds = _lastActualTotalFiles * avgMs;
+            var avgSeconds = _statisticsService.GetAverageProcessingTimePerPhoto();
+            if (avgSeconds > 0)
+                _estimatedTotalSeconds = _lastActualTotalFiles * avgSeconds;
         }
 
         // Only copy-phase events that name a source file add to the feed and the counters; all
