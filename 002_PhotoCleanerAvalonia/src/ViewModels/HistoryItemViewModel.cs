@@ -59,8 +59,8 @@ namespace PhotoCleaner.Avalonia.ViewModels
         /// name, e.g. D:\Photos\Trips\ gives Trips. The full path is used if GetFileName yields
         /// null or an empty string.
         /// </summary>
-        public string SourceDirectoryName => string.IsNullOrEmpty(Path.GetFileName(_history.SourceDirectory.TrimEnd('\\', '/'))) ? _history.SourceDirectory : Path.GetFileName(_history.SourceDirectory.TrimEnd('\\', '/'));
-        public string DestinationDirectoryName => string.IsNullOrEmpty(Path.GetFileName(_history.DestinationDirectory.TrimEnd('\\', '/'))) ? _history.DestinationDirectory : Path.GetFileName(_history.DestinationDirectory.TrimEnd('\\', '/'));
+        public string SourceDirectoryName => Path.GetFileName(_history.SourceDirectory.TrimEnd('\\', '/')) is { Length: > 0 } name ? name : _history.SourceDirectory;
+        public string DestinationDirectoryName => Path.GetFileName(_history.DestinationDirectory.TrimEnd('\\', '/')) is { Length: > 0 } name ? name : _history.DestinationDirectory;
         public bool IsMobileSource => _history.IsMobileSource;
         public string MobileDeviceName => _history.MobileDeviceName;
 

@@ -153,21 +153,8 @@ namespace PhotoOrganizer.Core.Services
 
         public void SaveConfiguration()
         {
-            var configData = new ConfigurationData
-            {
-                InputDirectory = InputDirectory,
-                OutputDirectory = OutputDirectory,
-                AppSettings = _appSettings
-            };
-
-            try
-            {
-                // Write errors are swallowed, so callers get no signal that nothing was stored.
-                _rootPcdtFileService.Write(_configFilePath, 3, configData);
-            }
-            catch (Exception)
-            {
-            }
+            // Write errors are swallowed, so callers get no signal that nothing was stored.
+            TryWriteConfiguration();
         }
 
         public void LoadConfiguration()
@@ -325,6 +312,9 @@ namespace PhotoOrganizer.Core.Services
             _appSettings = configData.AppSettings ?? new AppSettings();
         }
 
+        /// <summary>
+        /// Writes the current state; false when the write failed, so a migration keeps its older file.
+        /// </summary>
         private bool TryWriteConfiguration()
         {
             try
