@@ -1,7 +1,7 @@
 /*
  * The rules the jobs rest on: URL placeholders, month folders, dates in file names, the trial end
- * of an entitlement token, the byte-for-byte gate and a cancelled organize run (before it starts
- * and while it copies).
+ * of an entitlement token, the byte-for-byte gate, a same-name photo on one day, and a cancelled
+ * organize run (before it starts and while it copies).
  */
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
@@ -95,6 +95,24 @@ public class RulesTests
         await host.Get<ICleanProcessor>().RunAsync(host.Path("source"), host.Path("full"), DuplicateHandling.Skip,
             false, CopyVerificationLevel.Full, ImportMediaFilter.All, CancellationToken.None);
         Assert.Single(gate.DrainHits(), h => h.StartsWith(nameof(ProductFeature.ByteForByteVerification)));
+    }
+
+    [Fact]
+    public async Task A_sequential_organize_that_skips_keeps_the_photo_already_in_the_day_folder()
+    {
+        using var host = new CoreHost();
+        var day = new DateTime(2021, 6, 15, 10, 0, 0);
+        var first = host.Path("one", "p.jpg"); var second = host.Path("two", "p.jpg");
+        TestMedia.Jpeg(first, SKColors.Red, day);
+        TestMedia.Jpeg(second, SKColors.Blue, day);
+        var history = new ProcessingHistory { DestinationDirectory = host.Path("library") };
+
+        await host.Get<IDirectoryOrganizer>().OrganizeMediaAsync(
+            new[] { new MediaFile(first, "p.jpg", day, MediaType.Photo), new MediaFile(second, "p.jpg", day, MediaType.Photo) },
+            history, CancellationToken.None);
+
+        var copy = Assert.Single(Directory.GetFiles(history.DestinationDirectory, "p.jpg", SearchOption.AllDirectories));
+        Assert.Equal(File.ReadAllBytes(first), File.ReadAllBytes(copy));
     }
 
     [Fact]

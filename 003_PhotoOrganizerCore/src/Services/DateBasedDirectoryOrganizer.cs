@@ -116,10 +116,19 @@ public class DateBasedDirectoryOrganizer : IDirectoryOrganizer
                 // nothing if they already exist.
                 Directory.CreateDirectory(newFullPath);
 
-                // The source file name is kept unchanged, and FileMode.Create below overwrites any
-                // file of the same name already in that day folder.
+                // The source file name is kept unchanged. A file of the same name already in that
+                // day folder is replaced (FileMode.Create below) only with Overwrite; Skip and Ask
+                // leave it untouched, as the other overloads do.
                 var destFile = Path.Combine(newFullPath, mediaFile.FileName);
                 var copied = false;
+                if (duplicateHandling != DuplicateHandling.Overwrite && File.Exists(destFile))
+                {
+                    history.ProcessedFiles.Add(mediaFile.SourcePath);
+                    current++;
+                    if (onProgress != null)
+                        await onProgress(current, total, mediaFile.FileName);
+                    continue;
+                }
 
                 try
                 {
