@@ -1,6 +1,7 @@
 /*
- * The Library page as the program builds it: browsing and filtering an indexed library, deleting
- * and restoring, copying and moving to another library, and the slideshow started from the viewer.
+ * The Library page as the program builds it: browsing and filtering an indexed library, a filter
+ * change while a library is first scanned, deleting and restoring, copying and moving to another
+ * library, and the slideshow started from the viewer.
  */
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -71,6 +72,29 @@ public class LibraryTests
         Ui.Until(() => Shown(vm).Count == 2);
         Assert.All(Shown(vm), p => Assert.Equal(2023, p.Taken.Year));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_filter_change_during_a_first_scan_shows_what_the_scan_indexed_once_it_ends()
+    {
+        using var host = new CoreHost();
+        var a = host.Path("A");
+        TestMedia.Jpeg(Path.Combine(a, "a1.jpg"), SKColors.Red, new DateTime(2023, 3, 1, 10, 0, 0));
+        TestMedia.Jpeg(Path.Combine(a, "a2.jpg"), SKColors.Green, new DateTime(2023, 9, 1, 10, 0, 0));
+        using var sp = ShellTests.BuildAppServices();
+        sp.GetRequiredService<ILibraryService>().AddOrGet(a, out _);
+        var scans = sp.GetRequiredService<LibraryScanStatusViewModel>();
+        scans.TogglePauseCommand.Execute(null);   // the scan waits at its first file
+        var main = sp.GetRequiredService<MainViewModel>();
+        main.NavigateToCommand.Execute("Library");
+        Dispatcher.UIThread.RunJobs();
+        var vm = (LibraryViewModel)main.CurrentViewModel;
+        Ui.Until(() => scans.IsActive && !vm.IsFiltering);
+
+        vm.SelectMediaTypeCommand.Execute("photo");
+        Ui.Until(() => !vm.IsFiltering);
+        scans.TogglePauseCommand.Execute(null);
+        Ui.Until(() => Shown(vm).Count == 2);
     }
 
     [AvaloniaFact]

@@ -1945,9 +1945,10 @@ public class LibraryViewModel : BaseViewModel, IGridSelectionViewModel
     // a scan already in flight are still accepted after this refresh.
     private async Task RefreshAsync(bool preserveScanGeneration = false)
     {
-        // Page reactivation passes true so a scan already in flight keeps merging; any other
-        // refresh takes a new generation. For example, at generation 4 a filter change makes it 5,
-        // and batches from scans started under 4 are dropped. IsFiltering is cleared only by the
+        // Page reactivation and a scan that outlived its query pass true so a scan already in
+        // flight keeps merging; any other refresh takes a new generation. For example, at
+        // generation 4 a filter change makes it 5, and batches from scans started under 4 are
+        // dropped; such a scan runs the query again when it ends. IsFiltering is cleared only by the
         // refresh that still owns the latest generation.
         var generation = preserveScanGeneration ? _queryGeneration : ++_queryGeneration;
         IsFiltering = true;
@@ -2111,6 +2112,12 @@ public class LibraryViewModel : BaseViewModel, IGridSelectionViewModel
             _backgroundScanGate.Release();
             _scanningLibraries.Remove(library.DirectoryPath);
             if (_scanningLibraries.Count == 0) IsScanning = false;
+            // A query that started during this scan dropped its batches and did not restart it,
+            // so it is run again over what the scan indexed (on return when the page is away).
+            if (generation != _queryGeneration)
+            {
+                if (_pageActive) _ = RefreshAsync(preserveScanGeneration: true); else _scanBacklog = true;
+            }
         }
     }
 
