@@ -1,7 +1,8 @@
 /*
  * The Mobile pages as the program builds them: receiving from a phone (listen, pair with the code,
- * name the device, a live upload, stop and the summary), the Recent page's sessions of what
- * arrived, and the coming-soon page's beta sign-up in the page's language.
+ * name the device, a live upload, stop and the summary), the prompt to change the default library,
+ * the Recent page's sessions of what arrived, and the coming-soon page's beta sign-up in the page's
+ * language.
  */
 using System.Net;
 using System.Net.Http.Json;
@@ -9,6 +10,7 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using PhotoCleaner.Avalonia.Services;
@@ -89,6 +91,31 @@ public class MobileTests
             Assert.Single(vm.ReceivedPhotos);
         }
         finally { vm.CancelSyncCommand.Execute(null); }
+    }
+
+    [AvaloniaFact]
+    public void Picking_another_library_asks_to_change_the_default_and_names_the_pick()
+    {
+        using var host = new CoreHost();
+        using var sp = Services();
+        var libraries = sp.GetRequiredService<ILibraryService>();
+        var a = libraries.AddOrGet(host.Path("A"), out _);
+        var b = libraries.AddOrGet(host.Path("Holidays"), out _);
+        libraries.SetDefault(a.Id);
+        libraries.MarkDefaultPromptAnswered();
+        libraries.AskToChangeDefault = true;
+        var vm = sp.GetRequiredService<MobileReceiveViewModel>();
+        vm.OutputDirectory = a.DirectoryPath;
+        var page = new MobileReceiveView { DataContext = vm };
+        var window = new Window { Content = page, Width = 1200, Height = 900 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        vm.LibraryOptions.First(o => o.Id == b.Id).SelectCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(vm.IsConfirmDialogVisible);
+        Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == vm.ConfirmChangeMessage && t.Text.Contains(b.Name));
+        window.Close();
     }
 
     [AvaloniaFact]

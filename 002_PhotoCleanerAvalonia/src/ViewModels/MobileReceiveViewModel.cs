@@ -613,7 +613,7 @@ public class MobileReceiveViewModel : BaseViewModel
     public bool IsConfirmDialogFirstUse { get => _isConfirmDialogFirstUse; set => SetProperty(ref _isConfirmDialogFirstUse, value); }
 
     private string _confirmChosenName = string.Empty;
-    public string ConfirmChosenName { get => _confirmChosenName; set => SetProperty(ref _confirmChosenName, value); }
+    public string ConfirmChosenName { get => _confirmChosenName; set { if (SetProperty(ref _confirmChosenName, value)) OnPropertyChanged(nameof(ConfirmChangeMessage)); } }
     private string _confirmChosenPath = string.Empty;
     public string ConfirmChosenPath { get => _confirmChosenPath; set => SetProperty(ref _confirmChosenPath, value); }
     private string _confirmCurrentName = string.Empty;
@@ -623,7 +623,7 @@ public class MobileReceiveViewModel : BaseViewModel
     private bool _confirmDontAskAgain;
     public bool ConfirmDontAskAgain { get => _confirmDontAskAgain; set => SetProperty(ref _confirmDontAskAgain, value); }
     /// <summary>
-    /// Built on each read from ConfirmChosenName and the localized format.
+    /// Built on each read from ConfirmChosenName, whose setter raises this one too, and the localized format.
     /// </summary>
     public string ConfirmChangeMessage => string.Format(Loc.LibChangeDefaultMessageFormat, ConfirmChosenName);
 
