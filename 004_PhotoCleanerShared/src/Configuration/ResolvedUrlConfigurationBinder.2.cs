@@ -118,11 +118,11 @@ namespace PhotoCleaner.Shared.Configuration
                 // Handle ResolvedUrl properties
                 if (property.PropertyType == typeof(ResolvedUrl))
                 {
-                    // Only a string value is converted. A property that already holds a
-                    // ResolvedUrl object is left as it is.
-                    if (value is string template)
+                    // Only a value set as a plain string (finished, with no resolver) is
+                    // converted. One bound with a resolver is left as it is.
+                    if (value is ResolvedUrl { IsResolved: true } template)
                     {
-                        var resolved = ResolvedUrl.FromTemplate(template, urlResolver);
+                        var resolved = ResolvedUrl.FromTemplate(template.Template, urlResolver);
                         property.SetValue(obj, resolved);
                     }
                 }

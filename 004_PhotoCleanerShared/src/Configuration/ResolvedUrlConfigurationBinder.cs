@@ -107,10 +107,11 @@ namespace PhotoCleaner.Shared.Configuration
                 
                 if (property.PropertyType == typeof(ResolvedUrl))
                 {
-                    // If we have a string value that looks like a URL template, create ResolvedUrl
-                    if (value is string stringValue)
+                    // A template set as a plain string (a type's own initializer) is a finished
+                    // value with no resolver, so it is rebuilt as a template that resolves
+                    if (value is ResolvedUrl { IsResolved: true } plainUrl)
                     {
-                        var resolvedUrl = ResolvedUrl.FromTemplate(stringValue, urlResolver);
+                        var resolvedUrl = ResolvedUrl.FromTemplate(plainUrl.Template, urlResolver);
                         property.SetValue(obj, resolvedUrl);
                     }
                 }
