@@ -1080,6 +1080,7 @@ namespace PhotoCleaner.Avalonia.ViewModels
             OnPropertyChanged(nameof(RunSourceSummary));
             OnPropertyChanged(nameof(RunSourceIsFolder));
             _total = files.Count;
+            OnPropertyChanged(nameof(RunTotal));
             // Counters are reset before Status becomes Running, so the progress bindings start at
             // zero and not at the previous run.
             _processed = _imported = _duplicates = 0;
